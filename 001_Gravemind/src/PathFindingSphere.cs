@@ -1,0 +1,14 @@
+using Microsoft.DirectX;
+
+namespace Gravemind
+{
+    /// <summary>
+    /// Position starts at the zero vector, and Radius and NodeIndex start at 0 until set.
+    /// </summary>
+    public class PathFindingSphere
+    {
+        public int NodeIndex;
+        public float Radius;
+        public Vector3 Position = new Vector3();
+    }
+}
