@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace Gravemind
+namespace HaloMap.BSP
 {
     public class DetailObject
     {

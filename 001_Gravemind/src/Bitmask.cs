@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using System.Data;
 using System.Collections.Generic;
 
-namespace Gravemind
+namespace HaloMap
 {
 	/// <summary>
 	/// Shows one check box per bit of a Byte, Int16 or Int32 value; size stays 0 for any other

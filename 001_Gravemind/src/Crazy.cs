@@ -1,58 +1,24 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 
-namespace Gravemind
+namespace HaloMap
 {
-    public class SoundName
-    {
-        public ScriptReference Name = new ScriptReference();
-    }
-
-    public class SoundChoice
-    {
-        public int NameIndex;
-        public int Unknown1;
-        public int Unknown2;
-        public short SoundIndex;
-        public short ChunkCount;
-
-        public List<SoundChunk> SoundChunks = new List<SoundChunk>();
-    }
-
-    public class SoundPermutation
-    {
-        public short Unknown1;
-        public short Unknown2;
-        public byte Unknown3;
-        public byte ChunkNumber;
-        public short Unknown4;
-        public short ChoiceIndex;
-        public short ChunkCount;
-
-        public List<SoundChoice> Choices = new List<SoundChoice>();
-    }
-
-    public class SoundChunk
-    {
-        public int Offset = 0;
-        public int Size = 0;
-        public RawLocation RawLocation;
-        public byte[] Raw;
-    }
-
-    public class Crazy
+    public class Coconuts
     {
         public static List<SoundName> Names = new List<SoundName>();
         public static List<SoundChoice> Choices = new List<SoundChoice>();
         public static List<SoundPermutation> Permutations = new List<SoundPermutation>();
-        public static List<SoundChunk> SoundChunks1 = new List<SoundChunk>();
+        public static List<SoundChunk> SoundChunks = new List<SoundChunk>();
         public static List<SoundChunk> SoundChunks2 = new List<SoundChunk>();
+        public static List<ModelBlock> ModelRawBlocks = new List<ModelBlock>();
         /// <summary>
         /// Reads five reflexive blocks from the last tag's meta; the offsets 0x10 to 0x50 and the
         /// entry strides (4, 12, 16, 16, 44) fix the layout.
         /// </summary>
         public static void Read(Map map)
         {
+            Dispose();
             Tag t = map.Tags[map.Index.TagCount - 1];
             map.br.BaseStream.Position = t.MetaOffset + 0x10;
             Reflexive r = new Reflexive();
@@ -104,12 +70,17 @@ namespace Gravemind
             {
                 map.br.BaseStream.Position = r.Translation + i * 16;
                 SoundChunk sm = new SoundChunk();
+                sm.ChunkOffset = (int)map.br.BaseStream.Position;
                 sm.Offset = map.br.ReadInt32();
                 sm.Size = map.br.ReadInt32();
                 // RawLocator may rewrite Offset as it picks which file holds the data, so it is
                 // passed by ref.
                 sm.RawLocation = RawData.RawLocator(ref sm.Offset);
-                SoundChunks1.Add(sm);
+                BinaryReader reader = map.OpenMap(sm.RawLocation);
+                reader.BaseStream.Position = sm.Offset;
+                sm.Raw = reader.ReadBytes(sm.Size);
+                if (reader != map.br) reader.Close();
+                SoundChunks.Add(sm);
             }
             map.br.BaseStream.Position = t.MetaOffset + 0x50;
             r.Read(map, true);
@@ -123,6 +94,32 @@ namespace Gravemind
                 sm.RawLocation = RawData.RawLocator(ref sm.Offset);
                 SoundChunks2.Add(sm);
             }
+            // Section raw of every model: 92-byte entries at +36, offset and size at +56.
+            foreach (Tag m in Tags.FilterModels(map))
+            {
+                map.br.BaseStream.Position = m.MetaOffset + 36;
+                r.Read(map, true);
+                for (int i = 0; i < r.ChunkCount; i++)
+                {
+                    ModelBlock mb = new ModelBlock();
+                    mb.Pointer = r.Translation + i * 92 + 56;
+                    map.br.BaseStream.Position = mb.Pointer;
+                    mb.Offset = map.br.ReadInt32();
+                    mb.Size = map.br.ReadInt32();
+                    mb.RawLocation = RawData.RawLocator(ref mb.Offset);
+                    ModelRawBlocks.Add(mb);
+                }
+            }
+        }
+
+        public static void Dispose()
+        {
+            Names.Clear();
+            Choices.Clear();
+            Permutations.Clear();
+            SoundChunks.Clear();
+            SoundChunks2.Clear();
+            ModelRawBlocks.Clear();
         }
     }
 }

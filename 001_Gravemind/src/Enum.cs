@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 
-namespace Gravemind
+namespace HaloMap
 {
     public partial class Enum : UserControl
     {

@@ -1,4 +1,4 @@
-namespace Gravemind
+namespace HaloMap
 {
     /// <summary>
     /// Values follow the DDS header flag bits. DDS.cs combines them by addition, so each flag must

@@ -4,7 +4,7 @@ using System.Drawing;
 using Microsoft.DirectX.Direct3D;
 using System.IO;
 
-namespace Gravemind
+namespace HaloMap
 {
     public class Globals
     {

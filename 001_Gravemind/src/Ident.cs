@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows.Forms;
 
-namespace Gravemind
+namespace HaloMap
 {
     public partial class Ident : UserControl
     {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace Gravemind
+namespace HaloMap.BSP
 {
     /// <summary>
     /// Holds the three lists read from the three reflexives of one lightmap group entry.

@@ -1,6 +1,6 @@
 using Microsoft.DirectX;
 
-namespace Gravemind
+namespace HaloMap
 {
     /// <summary>
     /// Position starts at the zero vector, and Radius and NodeIndex start at 0 until set.

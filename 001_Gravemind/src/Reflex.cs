@@ -5,7 +5,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Xml;
 
-namespace Gravemind
+namespace HaloMap
 {
     /// <summary>
     /// Collapsible panel for one repeating block: builds a field control per layout element, shows

@@ -1,4 +1,4 @@
-namespace Gravemind
+namespace HaloMap
 {
     partial class String
     {

@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Forms;
 
-namespace Gravemind
+namespace HaloMap
 {
     public partial class String : UserControl
     {

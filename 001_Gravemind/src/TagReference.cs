@@ -3,7 +3,7 @@ using System.IO;
 
 using Microsoft.VisualBasic;
 
-namespace Gravemind
+namespace HaloMap
 {
     /// <summary>
     /// A tag reference is 8 bytes: a 4-character class stored reversed, then a 32-bit tag

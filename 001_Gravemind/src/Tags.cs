@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using Microsoft.VisualBasic;
 using System.Collections.Generic;
 
-namespace Gravemind
+namespace HaloMap
 {
     public class Tags
     {
@@ -84,6 +84,14 @@ namespace Gravemind
             }
             TV.Sort();
             TV.Nodes[0].Expand();
+        }
+        public void ReadMP(Map map)
+        {
+            Read(map);
+        }
+        public void ReadMP(Map map, TreeView TV)
+        {
+            Read(map, TV);
         }
         #endregion
         #region Filters
@@ -264,6 +272,10 @@ namespace Gravemind
             bw.Close();
             map.SelectedTag = selectedTag;
         }
+        public void MorphMeta(Map map, Tag Tag, string Location)
+        {
+            ExtractMeta(map, Tag, Location);
+        }
         public void InjectMeta(Map map, Tag Tag, string Location)
         {
             XmlTextReader xr = new XmlTextReader(new FileStream(Location, FileMode.Open, FileAccess.Read, FileShare.Read));
@@ -399,7 +411,7 @@ namespace Gravemind
             }
             sw.WriteLine(FinalPath + "." + Tag.Class);
         }
-        private void SaveRaw(Map map, Tag tag, string Location)
+        public void SaveRaw(Map map, Tag tag, string Location)
         {
             if (tag.Path != "Null" && tag.Class != "Null")
             {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-namespace Gravemind
+namespace HaloMap
 {
     public class UnicodeEntry
     {

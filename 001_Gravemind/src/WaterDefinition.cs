@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Windows.Forms;
 
-namespace Gravemind
+namespace HaloMap.BSP
 {
     /// <summary>
     /// Same raw fields and resources as the lightmap blocks, plus a shader reference.
