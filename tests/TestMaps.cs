@@ -45,8 +45,8 @@ namespace Gravemind.Tests
             b.AddTag("ugh!", "sound\\cache", 0x58 + 12 + 16 + 16);
             b.Layout();
             int[] m = b.MetaOffset;
-            b.Reflexive(m[0] + 8, 1, m[0] + 600);
-            b.TagRef(m[0] + 600, 1);
+            b.Reflexive(m[0] + 8, 1, m[0] + 660);
+            b.TagRef(m[0] + 660, 1);
 
             int detail = b.Raw(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
             b.Reflexive(m[2] + 156, 1, m[2] + 600);

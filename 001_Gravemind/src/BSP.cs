@@ -11,6 +11,8 @@ namespace HaloMap.BSP
         public int RawSize;
         public int RawHeaderSize;
         public int RawSizeWithoutHeader;
+        public DetailObjectRaw Raw = new DetailObjectRaw();
+        public List<Resource> Resources = new List<Resource>();
     }
 
     /// <summary>
@@ -21,6 +23,7 @@ namespace HaloMap.BSP
         public short VertexCount;
         public short TriangleCount;
         public short PartCount;
+        public float XMin, XMax, YMin, YMax, ZMin, ZMax, UMin, UMax, VMin, VMax;
         public int RawPointerOffset;
         public int RawOffset;
         public int RawSize;
@@ -35,8 +38,8 @@ namespace HaloMap.BSP
     public class Resource
     {
         public short PrimaryLocator;
-        public short SecondaryLocator;
-        public int ResourceSize;
-        public int ResourceOffset;
+        public short ChunkSize;
+        public int Size;
+        public int Offset;
     }
 }

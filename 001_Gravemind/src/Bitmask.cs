@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using System.Data;
 using System.Collections.Generic;
+using System.IO;
 
 namespace HaloMap
 {
@@ -185,6 +186,21 @@ namespace HaloMap
 				One <<= 1;
 			}
 			return Final;
+		}
+
+		/// <summary>
+		/// Writes the flags into the running game, the same bytes PluginReader.Save writes to the
+		/// file. Offset already holds MetaOffset, so it is the field's file position.
+		/// </summary>
+		public void Poke(Stream ps, int MetaOffset)
+		{
+			BinaryWriter bw = new BinaryWriter(ps);
+			ps.Position = Offset;
+			uint f = Save();
+			if (t == typeof(byte)) bw.Write((byte)f);
+			else if (t == typeof(short)) bw.Write((ushort)f);
+			else if (t == typeof(int)) bw.Write(f);
+			bw.Flush();
 		}
 
 		public static bool[] ConvertToBoolArray(byte[] Bytes)

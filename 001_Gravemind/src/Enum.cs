@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Windows.Forms;
 
 namespace HaloMap
@@ -9,6 +10,7 @@ namespace HaloMap
         //Fields
         public Type t;
         public List<string> Items;
+        public List<int> Values;
         public int Offset;
         public object Index;
         public string Description;
@@ -22,6 +24,15 @@ namespace HaloMap
             this.Description = Description;
             this.Items = Items;
             this.Index = Index;
+        }
+
+        /// <summary>
+        /// Also keeps the value of each option, in the order of Items.
+        /// </summary>
+        public Enum(Type t, int Offset, string Description, List<string> Items, List<int> Values, object Index)
+            : this(t, Offset, Description, Items, Index)
+        {
+            this.Values = Values;
         }
 
         private void Enum_Load(object sender, EventArgs e)
@@ -66,6 +77,26 @@ namespace HaloMap
         {
             this.Index = this.comboBox1.SelectedIndex;
             return this.Index;
+        }
+
+        /// <summary>
+        /// Writes the selection into the running game, the same bytes PluginReader.Save writes to
+        /// the file. Offset already holds MetaOffset, so it is the field's file position.
+        /// </summary>
+        public void Poke(Stream ps, int MetaOffset)
+        {
+            BinaryWriter bw = new BinaryWriter(ps);
+            ps.Position = Offset;
+            string s = Save().ToString();
+            if (t == typeof(byte))
+            {
+                byte b;
+                // As Save: a value that is no byte, such as -1 for no selection, is written as 255.
+                bw.Write(byte.TryParse(s, out b) ? b : (byte)255);
+            }
+            else if (t == typeof(short)) bw.Write(short.Parse(s));
+            else if (t == typeof(int)) bw.Write(int.Parse(s));
+            bw.Flush();
         }
     }
 }

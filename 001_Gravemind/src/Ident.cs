@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -55,6 +56,15 @@ namespace HaloMap
             Tag.Tag.Identifier = map.FindIdent(Tag.Class, Tag.Tag.Path);
             Tag.Offset = Offset;
             return Tag;
+        }
+        /// <summary>
+        /// Writes the reference into the running game, the same bytes TagReference.Write puts in
+        /// the file, at MetaOffset + Offset, the field's file position: the map's writer points at
+        /// the game's memory for the call.
+        /// </summary>
+        public void Poke(Stream ps, int MetaOffset)
+        {
+            RealTimeHalo.Redirect(map, ps, delegate { Save().Write(map, MetaOffset + Offset, true); });
         }
         private void comboBoxEx1_DropDown(object sender, EventArgs e)
         {

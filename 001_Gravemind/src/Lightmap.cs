@@ -95,9 +95,9 @@ namespace HaloMap.BSP
                         // 12 hold two shorts and two ints.
                         map.br.BaseStream.Position = RawRef1.Translation + (16 * k) + 4;
 						Resource.PrimaryLocator = map.br.ReadInt16();
-						Resource.SecondaryLocator = map.br.ReadInt16();
-						Resource.ResourceSize = map.br.ReadInt32();
-						Resource.ResourceOffset = map.br.ReadInt32();
+						Resource.ChunkSize = map.br.ReadInt16();
+						Resource.Size = map.br.ReadInt32();
+						Resource.Offset = map.br.ReadInt32();
 
                         Clustor.Resources.Add(Resource);
                     }
@@ -127,9 +127,9 @@ namespace HaloMap.BSP
 
                         map.br.BaseStream.Position = RawRef2.Translation + (16 * k) + 4;
 						Resource.PrimaryLocator = map.br.ReadInt16();
-						Resource.SecondaryLocator = map.br.ReadInt16();
-						Resource.ResourceSize = map.br.ReadInt32();
-						Resource.ResourceOffset = map.br.ReadInt32();
+						Resource.ChunkSize = map.br.ReadInt16();
+						Resource.Size = map.br.ReadInt32();
+						Resource.Offset = map.br.ReadInt32();
 
 						Defintion.Resources.Add(Resource);
 					}
@@ -160,9 +160,9 @@ namespace HaloMap.BSP
 
                         map.br.BaseStream.Position = RawRef3.Translation + (16 * k) + 4;
 						Resource.PrimaryLocator = map.br.ReadInt16();
-						Resource.SecondaryLocator = map.br.ReadInt16();
-						Resource.ResourceSize = map.br.ReadInt32();
-						Resource.ResourceOffset = map.br.ReadInt32();
+						Resource.ChunkSize = map.br.ReadInt16();
+						Resource.Size = map.br.ReadInt32();
+						Resource.Offset = map.br.ReadInt32();
 
 						Bucket.Resources.Add(Resource);
 					}

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 using System.Xml;
 
@@ -408,7 +409,7 @@ namespace HaloMap
                                             }
                                         }
 
-                                        Enum en = new Gravemind.Enum(typeof(byte), offset, name, e, o);
+                                        Enum en = new Enum(typeof(byte), offset, name, e, o);
                                         c.Add(en);
                                         en.Dock = DockStyle.Top;
                                         en.BringToFront();
@@ -439,7 +440,7 @@ namespace HaloMap
                                             }
                                         }
 
-                                        Enum en = new Gravemind.Enum(typeof(short), offset, name, e, o);
+                                        Enum en = new Enum(typeof(short), offset, name, e, o);
                                         c.Add(en);
                                         en.Dock = DockStyle.Top;
                                         en.BringToFront();
@@ -470,7 +471,7 @@ namespace HaloMap
                                             }
                                         }
 
-                                        Enum en = new Gravemind.Enum(typeof(int), offset, name, e, o);
+                                        Enum en = new Enum(typeof(int), offset, name, e, o);
                                         c.Add(en);
                                         en.Dock = DockStyle.Top;
                                         en.BringToFront();
@@ -1164,6 +1165,16 @@ namespace HaloMap
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Writes the selected entry into the running game: the same bytes Save writes to the
+        /// file, nested blocks included, with the map's writer pointed at the game's memory for the
+        /// call.
+        /// </summary>
+        public void Poke(Stream ps)
+        {
+            RealTimeHalo.Redirect(map, ps, Save);
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Windows.Forms;
 
 namespace HaloMap
@@ -67,6 +68,32 @@ namespace HaloMap
         {
             this.Value = this.textBox1.Text;
             return this.Value;
+        }
+
+        /// <summary>
+        /// Writes the text into the running game, the same bytes PluginReader.Save writes to the
+        /// file: string32/64 as characters padded with zero bytes, unicode64/256 as 32/128 slots of
+        /// a character and a zero byte. Offset already holds MetaOffset, so it is the field's file
+        /// position.
+        /// </summary>
+        public void Poke(Stream ps, int MetaOffset)
+        {
+            BinaryWriter bw = new BinaryWriter(ps);
+            ps.Position = Offset;
+            Save();
+            if (t == StringType.String32 || t == StringType.String64)
+            {
+                bw.Write(Value.ToCharArray());
+                for (int s = Value.Length; s < (t == StringType.String32 ? 32 : 64); ++s)
+                    bw.Write((byte)0);
+            }
+            else if (t == StringType.Unicode64 || t == StringType.Unicode256)
+                for (int s = 0; s < (t == StringType.Unicode64 ? 32 : 128); ++s)
+                {
+                    if (s < Value.Length) bw.Write(Value[s]); else bw.Write((byte)0);
+                    bw.Write((byte)0);
+                }
+            bw.Flush();
         }
     }
 }

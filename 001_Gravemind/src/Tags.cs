@@ -4,6 +4,7 @@ using System.Xml;
 using System.Windows.Forms;
 using Microsoft.VisualBasic;
 using System.Collections.Generic;
+using HaloMap.BSP;
 
 namespace HaloMap
 {

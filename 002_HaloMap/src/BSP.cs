@@ -261,9 +261,57 @@ namespace HaloMap
             Tag t = map.GetSky();
 
         }
+        /// <summary>
+        /// Reads detail object Index's raw block, laid out as ExportBSP writes it, into its Raw. The
+        /// counts come from its meta: FaceCount index entries (and as many parts), VertexCount
+        /// vertices.
+        /// </summary>
         public void LoadBSP(Map map, int Index)
         {
-
+            DetailObject d = DetailObjects[Index];
+            int Offset = d.RawOffset;
+            BinaryReader br = map.OpenMap(RawData.RawLocator(ref Offset));
+            // Skips the header int, the size, the 0x70 zero bytes, a marker and the zero int.
+            br.BaseStream.Position = Offset + 8 + 0x70 + 8;
+            d.Raw.IndiceCount = d.FaceCount;
+            d.Raw.VerticeCount = d.VertexCount;
+            for (int a = 0; a < d.Raw.IndiceCount; a++)
+            {
+                d.Raw.Mesh.ShaderNumber.Add(br.ReadInt16());
+                d.Raw.Mesh.IndiceStart.Add(br.ReadInt16());
+                d.Raw.Mesh.IndiceCount.Add(br.ReadInt16());
+            }
+            br.BaseStream.Position += 4;
+            for (int a = 0; a < d.Raw.IndiceCount; a++)
+            {
+                d.Raw.Indices.Indice.Add(br.ReadUInt16());
+            }
+            br.BaseStream.Position += 8;
+            for (int a = 0; a < d.Raw.VerticeCount; a++)
+            {
+                float X = DecompressVertice(br.ReadSingle(), d.Raw.MinX, d.Raw.MaxX);
+                float Y = DecompressVertice(br.ReadSingle(), d.Raw.MinY, d.Raw.MaxY);
+                float Z = DecompressVertice(br.ReadSingle(), d.Raw.MinZ, d.Raw.MaxZ);
+                d.Raw.Vertices.Vertice.Add(new Vector3(X, Y, Z));
+            }
+            br.BaseStream.Position += 4;
+            for (int a = 0; a < d.Raw.VerticeCount; a++)
+            {
+                // The same -1..-1 range ExportBSP packs with.
+                Vector2 uv = new Vector2();
+                uv.X = DecompressVertice(br.ReadSingle(), -1.0F, -1.0F);
+                uv.Y = DecompressVertice(br.ReadSingle(), -1.0F, -1.0F);
+                d.Raw.UVData.UVs.Add(uv);
+            }
+            br.BaseStream.Position += 4;
+            for (int a = 0; a < d.Raw.VerticeCount; a++)
+            {
+                d.Raw.Normals.Normals.Add(DecompressNormal(br.ReadInt32()));
+                d.Raw.Normals.Binormals.Add(DecompressNormal(br.ReadInt32()));
+                d.Raw.Normals.Tangents.Add(DecompressNormal(br.ReadInt32()));
+            }
+            if (br != map.br)
+                br.Close();
         }
         /// <summary>
         /// Writes only "v" and "vn" lines to OBJ text. No faces or texture coordinates are written.

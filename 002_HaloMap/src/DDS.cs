@@ -112,7 +112,7 @@ namespace HaloMap
     {
         public Int32 size;
         public Int32 Flags;
-        public String FourCC;
+        public string FourCC;
         public BitmapFormat Format;
         public Int32 RGBBitCount;
         public Int32 RBitMask;
@@ -322,7 +322,7 @@ namespace HaloMap
         /// Writes the generated header followed by the decoded bitmap bytes. The writer is closed
         /// only if nothing throws first.
         /// </summary>
-        public static void Extract(Map map, BitmapChunk Chunk, String Path)
+        public static void Extract(Map map, BitmapChunk Chunk, string Path)
         {
             BinaryWriter bw = new BinaryWriter(new FileStream(Path + ".dds", FileMode.Create, FileAccess.Write, FileShare.Write));
             byte[] Buff = Bitmap.Decode(map, Chunk);
@@ -332,7 +332,7 @@ namespace HaloMap
             bw.Write(Buff);
             bw.Close(); 
         }
-        public static void Inject(Map map, BitmapChunk Chunk, String Path)
+        public static void Inject(Map map, BitmapChunk Chunk, string Path)
         {
             BinaryReader br = new BinaryReader(new FileStream(Path, FileMode.Open, FileAccess.Read, FileShare.Read));
             DDS_Header dds = new DDS_Header();

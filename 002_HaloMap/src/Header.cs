@@ -9,7 +9,7 @@ namespace HaloMap
     /// </summary>
     public class Header
     {
-        public String Head;             // ASCII (should be "head")
+        public string Head;             // ASCII (should be "head")
 
         public int HaloVersion;
 
@@ -18,7 +18,7 @@ namespace HaloMap
         public int IndexSize;
         public int MetaTableSize;
         public int NonRawSize;
-        public String BuildDate;
+        public string BuildDate;
         public MapType MapType;
 
         public int SIDMetaTableOffset;
@@ -27,8 +27,8 @@ namespace HaloMap
         public int SIDIndexOffset;
         public int SIDTableOffset; //scenario instance table
 
-        public String MapName;
-        public String Scenario;
+        public string MapName;
+        public string Scenario;
         public int TagCount;
         public int FileTableOffset;
         public int FileTableSize;
@@ -39,7 +39,7 @@ namespace HaloMap
 
         public int Checksum;
 
-        public String Foot;            // ASCII (should be "foot")
+        public string Foot;            // ASCII (should be "foot")
 
         /// <summary>
         /// Rewinds the map reader to 0 and leaves it after the foot marker at 2048, so callers must
@@ -48,7 +48,7 @@ namespace HaloMap
         public void Read(Map map)
         {
             map.br.BaseStream.Position = 0;
-            this.Head = new String(map.br.ReadChars(4));
+            this.Head = new string(map.br.ReadChars(4));
             this.HaloVersion = map.br.ReadInt32();
             // Only version 8 is accepted; any other value aborts before the rest of the header is
             // read, leaving the later fields unset.
@@ -66,7 +66,7 @@ namespace HaloMap
             this.NonRawSize = map.br.ReadInt32();
 
             map.br.BaseStream.Position = 300;
-            this.BuildDate = new String(map.br.ReadChars(32));
+            this.BuildDate = new string(map.br.ReadChars(32));
             this.MapType = (HaloMap.MapType)map.br.ReadInt32();
 
             map.br.BaseStream.Position = 364;
@@ -79,9 +79,9 @@ namespace HaloMap
             map.br.BaseStream.Position = 420;
             // The name takes 35 characters and the next byte is skipped, so Scenario starts at
             // 456.
-            this.MapName = new String(map.br.ReadChars(35));
+            this.MapName = new string(map.br.ReadChars(35));
             map.br.BaseStream.Position += 1;
-            this.Scenario = new String(map.br.ReadChars(80));
+            this.Scenario = new string(map.br.ReadChars(80));
 
             map.br.BaseStream.Position = 716;
             this.TagCount = map.br.ReadInt32();
@@ -96,7 +96,7 @@ namespace HaloMap
 
             // 2044 is four bytes before 2048, so the foot marker closes a 2048-byte header.
             map.br.BaseStream.Position = 2044;
-            this.Foot = new String(map.br.ReadChars(4));
+            this.Foot = new string(map.br.ReadChars(4));
         }
     }
 }
