@@ -83,16 +83,24 @@ namespace DevComponents.DotNetBar
         private int height;
         private const int TitleHeight = 26;
 
+        private Label title = new Label();
+
         public ExpandablePanel()
         {
-            // Docked children are laid out below the title bar.
+            // Docked children are laid out below the title bar, a label kept in front of them so
+            // that a collapsed panel shows only the bar.
             Padding = new Padding(0, TitleHeight, 0, 0);
+            title.Height = TitleHeight;
+            title.BackColor = SystemColors.ActiveCaption;
+            title.ForeColor = SystemColors.ActiveCaptionText;
+            title.Click += delegate { Expanded = !Expanded; };
+            Controls.Add(title);
         }
 
         public string TitleText
         {
             get { return titleText; }
-            set { titleText = value; Invalidate(); }
+            set { titleText = value; ShowTitle(); }
         }
 
         public bool Expanded
@@ -114,24 +122,21 @@ namespace DevComponents.DotNetBar
                     Height = height;
                     AutoSize = autoSize;
                 }
+                ShowTitle();
             }
         }
 
-        protected override void OnPaint(PaintEventArgs e)
+        protected override void OnSizeChanged(System.EventArgs e)
         {
-            base.OnPaint(e);
-            Rectangle bar = new Rectangle(0, 0, Width, TitleHeight);
-            e.Graphics.FillRectangle(SystemBrushes.ActiveCaption, bar);
-            StringFormat f = new StringFormat();
-            f.Alignment = TitleStyle.Alignment;
-            f.LineAlignment = StringAlignment.Center;
-            e.Graphics.DrawString((expanded ? "- " : "+ ") + titleText, Font, SystemBrushes.ActiveCaptionText, bar, f);
+            base.OnSizeChanged(e);
+            title.Width = Width;
         }
 
-        protected override void OnMouseClick(MouseEventArgs e)
+        private void ShowTitle()
         {
-            base.OnMouseClick(e);
-            if (e.Y < TitleHeight) Expanded = !Expanded;
+            title.Text = (expanded ? "- " : "+ ") + titleText;
+            title.TextAlign = TitleStyle.Alignment == StringAlignment.Near ? ContentAlignment.MiddleLeft
+                : TitleStyle.Alignment == StringAlignment.Far ? ContentAlignment.MiddleRight : ContentAlignment.MiddleCenter;
         }
     }
 
