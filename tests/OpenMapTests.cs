@@ -13,7 +13,8 @@ namespace Gravemind.Tests
         {
             string external = TestMaps.Save(TestMaps.SinglePlayer(), "external.map");
             TestMaps.Settings(external);
-            string path = TestMaps.Save(TestMaps.SinglePlayer(0x1000), "sp.map");
+            MapBuilder b = TestMaps.SinglePlayer(0x1000);
+            string path = TestMaps.Save(b, "sp.map");
             MapForm form = TestMaps.Open(path);
             try
             {
@@ -23,6 +24,13 @@ namespace Gravemind.Tests
                 TreeNode bitm = tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "bitm");
                 Assert.Equal("textures\\sky", bitm.Nodes[0].Text);
                 Assert.Equal(6, tree.Nodes[0].Nodes.Count);
+                for (int i = 0; i < b.Classes.Count; i++)
+                {
+                    Assert.Equal(b.Classes[i], map.Tags[i].Class);
+                    Assert.Equal(b.Paths[i], map.Tags[i].Path);
+                    Assert.Equal(MapBuilder.Ident(i), map.Tags[i].Identifier);
+                    Assert.Equal(b.MetaOffset[i], map.Tags[i].MetaOffset);
+                }
                 Assert.Equal("Idle...", TestMaps.Find<StatusStrip>(form).Items[0].Text);
 
                 Assert.Equal(new[] { "default", "beep", "sky", "test", "one", "two", "three" },
