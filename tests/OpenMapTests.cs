@@ -1,5 +1,8 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 using HaloMap;
 using Xunit;
@@ -36,7 +39,7 @@ namespace Gravemind.Tests
                 Assert.Equal(new[] { "default", "beep", "sky", "test", "one", "two", "three" },
                     map.ScriptReferences.Select(s => s.Reference).ToArray());
                 Assert.Equal(0x1000, map.Index.SecondaryMagic);
-                Assert.Equal(2, map.Unicode.Tables[0].UnicodeStringCount);
+                Assert.Equal(new[] { "Hello", "World" }, map.Unicode.Tables[0].UnicodeStrings.Select(u => u.Unicode).ToArray());
 
                 Assert.Single(Coconuts.Permutations);
                 Assert.Equal(1, Coconuts.Permutations[0].ChunkCount);
@@ -51,6 +54,95 @@ namespace Gravemind.Tests
             finally
             {
                 form.Close();
+            }
+        }
+
+        [Fact]
+        public void AMultiplayerMapIsReadWithoutItsUnicodeTables()
+        {
+            TestMaps.Settings(TestMaps.Save(TestMaps.SinglePlayer(), "external.map"));
+            MapBuilder b = TestMaps.SinglePlayer(0, 1);
+            MapForm form = TestMaps.Open(TestMaps.Save(b, "mp.map"));
+            try
+            {
+                Assert.Equal(MapType.Multiplayer, form.map.Header.MapType);
+                Assert.Equal(b.Paths.ToArray(), form.map.Tags.Select(t => t.Path).ToArray());
+                Assert.Empty(form.map.Unicode.Tables[0].UnicodeStrings);
+                Assert.Equal("Idle...", TestMaps.Find<StatusStrip>(form).Items[0].Text);
+            }
+            finally
+            {
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void ReloadReadsTheChangedFileAndCloseReleasesIt()
+        {
+            TestMaps.Settings(TestMaps.Save(TestMaps.SinglePlayer(), "external.map"));
+            string path = TestMaps.Save(TestMaps.SinglePlayer(), "reload.map");
+            MapForm form = TestMaps.Open(path);
+            try
+            {
+                Assert.Equal("beep", form.map.ScriptReferences[1].Reference);
+                byte[] data = File.ReadAllBytes(path);
+                for (int i = 0; i + 4 <= data.Length; i++)
+                    if (Encoding.ASCII.GetString(data, i, 4) == "beep")
+                        Encoding.ASCII.GetBytes("bop!").CopyTo(data, i);
+                using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+                    fs.Write(data, 0, data.Length);
+                TestMaps.Click(form, "File", "Reload");
+                Assert.Equal("bop!", form.map.ScriptReferences[1].Reference);
+                Assert.Equal("sound\\bop!", form.map.Tags[4].Path);
+                Assert.Equal("Idle...", TestMaps.Find<StatusStrip>(form).Items[0].Text);
+
+                TestMaps.Click(form, "File", "Close");
+                using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.None))
+                    fs.WriteByte(0);
+            }
+            finally
+            {
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void MissingSettingsOrExternalMapsAreReportedAndTheMapStillOpens()
+        {
+            string path = TestMaps.Save(TestMaps.SinglePlayer(), "settings.map");
+            TestMaps.Settings(null);
+            MapForm form = null;
+            List<string> shown = TestMaps.Answering(() => form = TestMaps.Open(path));
+            form.Close();
+            Assert.Contains("Please set settings!", shown);
+            Assert.Equal(6, form.map.Tags.Count);
+
+            TestMaps.Settings(Path.Combine(TestMaps.Dir, "missing.map"));
+            Coconuts.Dispose();
+            shown = TestMaps.Answering(() => form = TestMaps.Open(path));
+            form.Close();
+            Assert.Contains("Error finding shared.map!", shown);
+            Assert.Empty(Coconuts.Permutations);
+            Assert.Equal("Idle...", form.map.lb.Text);
+        }
+
+        [Fact]
+        public void AFileOfAnotherVersionIsRefusedBeforeAnythingElseIsRead()
+        {
+            TestMaps.Settings(TestMaps.Save(TestMaps.SinglePlayer(), "external.map"));
+            MapBuilder b = TestMaps.SinglePlayer();
+            b.Int(4, 7);
+            Map map = new Map(TestMaps.Save(b, "version.map"));
+            try
+            {
+                Exception e = Assert.Throws<Exception>(() => map.Intialize(new ToolStripStatusLabel(), new TreeView()));
+                Assert.EndsWith("Map Type!", e.Message);
+                Assert.Equal(0, map.Header.MapSize);
+                Assert.Empty(map.Tags);
+            }
+            finally
+            {
+                map.fs.Close();
             }
         }
     }

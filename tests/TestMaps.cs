@@ -34,9 +34,9 @@ namespace Gravemind.Tests
         /// A single player map: scnr (sky reflexive, unicode tables), bitm, sbsp with one detail
         /// object, ltmp with one cluster, snd! and the sound cache tag last.
         /// </summary>
-        public static MapBuilder SinglePlayer(int magic = 0)
+        public static MapBuilder SinglePlayer(int magic = 0, int mapType = 0)
         {
-            MapBuilder b = new MapBuilder(0, magic);
+            MapBuilder b = new MapBuilder(mapType, magic);
             b.Strings.AddRange(new[] { "default", "beep", "sky", "test", "one", "two", "three" });
             b.Unicode.AddRange(new[] { "Hello", "World" });
             b.AddTag("scnr", "scenarios\\test", 700);
@@ -112,6 +112,15 @@ namespace Gravemind.Tests
             try { action(); }
             finally { timer.Dispose(); }
             return texts;
+        }
+
+        /// <summary>
+        /// Clicks a MapForm menu item, as a user would.
+        /// </summary>
+        public static void Click(MapForm form, string menu, string item)
+        {
+            ToolStripMenuItem top = (ToolStripMenuItem)Find<MenuStrip>(form).Items.Cast<ToolStripItem>().First(i => i.Text == menu);
+            top.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == item).PerformClick();
         }
 
         public static T Find<T>(Control parent) where T : Control

@@ -185,9 +185,11 @@ namespace HaloMap
                 map.br.BaseStream.Position = Tables[i].TableOffset;
                 for (int j = 0; j < Tables[i].UnicodeStringCount; j++)
                 {
-                    // Bytes are consumed until the stream reaches the table start plus entry j's
-                    // offset. Everything read up to that point is appended to entry j.
-                    while (map.br.BaseStream.Position < (Tables[i].TableOffset + Tables[i].UnicodeStrings[j].TableOffset))
+                    // Entry j's string runs from its own offset up to the next entry's offset (the
+                    // table's end for the last entry). Everything read up to that point is appended
+                    // to entry j.
+                    int End = j + 1 < Tables[i].UnicodeStringCount ? Tables[i].UnicodeStrings[j + 1].TableOffset : Tables[i].TableSize;
+                    while (map.br.BaseStream.Position < (Tables[i].TableOffset + End))
                     {
                         byte letter = map.br.ReadByte();
                         switch (letter)
@@ -224,6 +226,8 @@ namespace HaloMap
                                 map.br.BaseStream.Position += 1;
                                 Tables[i].UnicodeStrings[j].Unicode += " \\r\\n ";
                                 Tables[i].UnicodeStrings[j].Length += 1;
+                                break;
+                            case 0: // End of string
                                 break;
                             default:
                                 // Each byte becomes one char with no decoding, so other multi-byte
