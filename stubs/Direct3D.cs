@@ -117,13 +117,15 @@ namespace Microsoft.DirectX.Direct3D
 
         /// <summary>
         /// What was asked for: the last clear colour, whether a scene is open, the buffer bound to
-        /// stream 0, the triangles drawn since the last Present and the frames presented.
+        /// stream 0, the triangles drawn since the last Present, the frames presented and the vertex
+        /// buffers made on it.
         /// </summary>
         public Color ClearColor;
         public bool InScene;
         public VertexBuffer StreamSource;
         public int PrimitiveCount;
         public int FramesPresented;
+        public List<VertexBuffer> VertexBuffers = new List<VertexBuffer>();
 
         public Device(int adapter, DeviceType deviceType, Control renderWindow, CreateFlags behaviorFlags, PresentParameters presentationParameters)
         {
@@ -171,6 +173,7 @@ namespace Microsoft.DirectX.Direct3D
         public VertexBuffer(Type typeVertexType, int numVerts, Device device, Usage usage, VertexFormats vertexFormat, Pool pool)
         {
             Data = Array.CreateInstance(typeVertexType, numVerts);
+            device.VertexBuffers.Add(this);
             VertexFormat = vertexFormat;
         }
         public Array Lock(int offsetToLock, LockFlags flags)

@@ -19,6 +19,8 @@ namespace Gravemind.Tests
         public List<string> Strings = new List<string>(), Unicode = new List<string>();
         public int[] MetaOffset;
         public int IndexOffset, IndexSize;
+        /// <summary>Zero bytes left before the index, for raw data placed there (at IndexOffset - Gap).</summary>
+        public int Gap;
         MemoryStream ms = new MemoryStream();
         BinaryWriter bw;
 
@@ -59,6 +61,7 @@ namespace Gravemind.Tests
             foreach (string s in Unicode) { bw.Write(Encoding.UTF8.GetBytes(s)); bw.Write((byte)0); }
             int uniSize = Here() - uniTable;
 
+            bw.Write(new byte[Gap]);
             IndexOffset = Here();
             IndexSize = 32 + 16 * n;
             int metaStart = IndexOffset + IndexSize, metaSize = 0;

@@ -177,13 +177,13 @@ namespace HaloMap
 		{
 			List<bool> bits = new List<bool>();
 			uint One = 1, Final = 0;
-			// Weights follow box position rather than Tag: box 0 is weight 1. With boxes 0 and 2
-			// checked, the result is 1 + 4 = 5.
-			for (int i = groupPanel1.Controls.Count - 1; i > -1; i--)
+			// Each box sets or clears its Tag's bit, as Load read it. The named boxes come last in
+			// Controls, so they win over a hidden box for the same bit.
+			for (int i = 0; i < groupPanel1.Controls.Count; i++)
 			{
 				CheckBox check = (CheckBox)groupPanel1.Controls[i];
-				if (check.Checked) Final += One;
-				One <<= 1;
+				One = (uint)1 << (int)check.Tag;
+				Final = check.Checked ? Final | One : Final & ~One;
 			}
 			return Final;
 		}

@@ -205,6 +205,10 @@ namespace Gravemind
         {
             LoadReflexives(this.map);
             this.treeView1.Nodes.Add(this.map.SelectedTag.Path);
+            // The root carries no reflexive offset: selected from the start, Copy and Clone answer
+            // it with their error messages.
+            this.treeView1.Nodes[0].Tag = -2;
+            this.treeView1.SelectedNode = this.treeView1.Nodes[0];
             foreach (Reflexive rf in this.map.SelectedTag.Reflexives)
             {
                 this.treeView1.Nodes[0].Nodes.Add(rf.Description);
@@ -222,7 +226,7 @@ namespace Gravemind
                 {
                     n.Nodes.Add(r2.Description);
                     this.AddNodes(r2, n.Nodes[n.Nodes.Count - 1]);
-                    n.Nodes[n.Nodes.Count - 1].Tag = r.Offset;
+                    n.Nodes[n.Nodes.Count - 1].Tag = r2.Offset;
                 }
             }
             else
@@ -318,7 +322,7 @@ namespace Gravemind
                     r2.Offset = offset + (r.Translation - map.SelectedTag.MetaOffset) + (r.ChunkSize * i);
                     r2.ChunkSize = Size;
                     r2.Read(map, r2.Offset);
-                    map.SelectedTag.Reflexives[map.SelectedTag.Reflexives.Count - 1].Chunks.Add(r2);
+                    r.Chunks.Add(r2);
                     if (xr.NodeType == XmlNodeType.Element)
                     {
                         RecrusivlyLoadReflexives(map, r2, xr.ReadSubtree());
@@ -451,8 +455,7 @@ namespace Gravemind
                         int Stop = this.map.FindIndex(this.map.SelectedTag.Identifier);
 
                         // Each later tag is made SelectedTag so its reflexives can be parsed and
-                        // shifted. After this loop SelectedTag no longer refers to the tag the
-                        // clone started from.
+                        // shifted; the cloned tag is selected and shown again afterwards.
                         for (int i = Stop + 1; i < this.map.Tags.Count; i++)
                         {
                             this.map.SelectedTag = this.map.Tags[i];
@@ -464,7 +467,8 @@ namespace Gravemind
                                 this.map.bw.Write(this.map.SelectedTag.Reflexives[j].RawTranslation + Shift);
                             }
                         }
-                        this.map.bw.BaseStream.Position = this.map.Tags[Stop + 1].IndexOffset + Shift;
+                        // The index lies before the meta, so its entries did not move.
+                        this.map.bw.BaseStream.Position = this.map.Tags[Stop].IndexOffset + 16;
 
                         // Index entries are 16 bytes apart: 8 bytes are skipped, the 4-byte meta
                         // offset is written, and 4 more are skipped.
@@ -479,6 +483,8 @@ namespace Gravemind
                             this.map.Tags[i].MetaOffset = this.map.Tags[i].RawMetaOffset - this.map.Index.SecondaryMagic;
                             this.map.bw.BaseStream.Position += 4;
                         }
+                        this.map.SelectedTag = this.map.Tags[Stop];
+                        PluginReader.Read(this.map, ref this.form.Meta);
                         MessageBox.Show("Done!");
                     }
                 }

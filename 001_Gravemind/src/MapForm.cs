@@ -184,13 +184,19 @@ namespace Gravemind
         private void soundChunksToolStripMenuItem_Click(object sender, EventArgs e)
         {
             SoundRaw.Read(map);
+            MessageBox.Show(string.Join("\n", SoundRaw.Sounds.ConvertAll(c => c.RawLocation + " " + c.Offset + " " + c.Size).ToArray()), "Sound Chunks");
         }
         #endregion
 
         #region BSP
+        /// <summary>
+        /// The selected sbsp tag's BSP, with its detail objects' geometry loaded from their raw.
+        /// </summary>
         private Bsp SelectedBsp()
         {
-            return map.Bsps[map.FindBsp(map.SelectedTag.Identifier)];
+            Bsp b = map.Bsps[map.FindBsp(map.SelectedTag.Identifier)];
+            for (int i = 0; i < b.DetailObjects.Count; i++) b.LoadBSP(map, i);
+            return b;
         }
 
         private void exportBSPToolStripMenuItem_Click(object sender, EventArgs e)
@@ -207,12 +213,13 @@ namespace Gravemind
 
         private void bspViewerToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            new BSPViewer(map, SelectedBsp()).Show();
+            // The viewers show themselves and return when their window closes.
+            new BSPViewer(map, SelectedBsp());
         }
 
         private void collisionViewerToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            new CollisionViewer(map).Show();
+            new CollisionViewer(map);
         }
         #endregion
     }

@@ -928,9 +928,8 @@ namespace HaloMap
                         Ident v = (Ident)panelEx1.Controls[i];
                         // Absolute offsets are moved from the old Translation to the new one. For
                         // example, old 0x1000, stored 0x1010 and new 0x2000 give 0x2010. The
-                        // stored Offset is not changed, so every later Update uses it again as its
-                        // base.
-                        map.br.BaseStream.Position = Reflexive.Translation + (v.Offset - translation);
+                        // stored Offset moves with them, so Save and a later Update start from it.
+                        map.br.BaseStream.Position = v.Offset = Reflexive.Translation + (v.Offset - translation);
                         TagReference tr = new TagReference();
                         tr.Read(map, true);
                         // Only the inner Tag is replaced; the control keeps its existing
@@ -943,20 +942,20 @@ namespace HaloMap
                         Reflex v = (Reflex)panelEx1.Controls[i];
                         // A nested block is rebased the same way and then recursively refreshes
                         // its own fields.
-                        v.Update(Reflexive.Translation + (v.Offset - translation));
+                        v.Update(v.Offset = Reflexive.Translation + (v.Offset - translation));
                     }
                     else if (panelEx1.Controls[i].GetType() == typeof(StringID))
                     {
                         StringID v = (StringID)panelEx1.Controls[i];
                         ScriptReference sr = new ScriptReference();
-                        sr.Read(map, Reflexive.Translation + (v.Offset - translation), true);
+                        sr.Read(map, v.Offset = Reflexive.Translation + (v.Offset - translation), true);
                         v.Script = sr;
                         v.Update();
                     }
                     else if (panelEx1.Controls[i].GetType() == typeof(Enum))
                     {
                         Enum v = (Enum)panelEx1.Controls[i];
-                        map.br.BaseStream.Position = Reflexive.Translation + (v.Offset - translation);
+                        map.br.BaseStream.Position = v.Offset = Reflexive.Translation + (v.Offset - translation);
                         object o = 0;
                         if (v.t == typeof(byte))
                         {
@@ -975,7 +974,7 @@ namespace HaloMap
                     else if (panelEx1.Controls[i].GetType() == typeof(Bitmask))
                     {
                         Bitmask v = (Bitmask)panelEx1.Controls[i];
-                        map.br.BaseStream.Position = Reflexive.Translation + (v.Offset - translation);
+                        map.br.BaseStream.Position = v.Offset = Reflexive.Translation + (v.Offset - translation);
                         object o = 0;
                         if (v.t == typeof(byte))
                         {
@@ -994,7 +993,7 @@ namespace HaloMap
                     else if (panelEx1.Controls[i].GetType() == typeof(String))
                     {
                         String v = (String)panelEx1.Controls[i];
-                        map.br.BaseStream.Position = Reflexive.Translation + (v.Offset - translation);
+                        map.br.BaseStream.Position = v.Offset = Reflexive.Translation + (v.Offset - translation);
                         string s = "";
                         if (v.t == StringType.String32)
                         {

@@ -47,6 +47,7 @@ namespace HaloMap
             for (int i = 0; i < map.Index.TagCount; i++)
             {
                 Tag tag = new Tag();
+                tag.IndexOffset = (int)map.br.BaseStream.Position;
                 tag.Class = Strings.StrReverse(new string(map.br.ReadChars(4)));
                 tag.Identifier = map.br.ReadInt32();
                 tag.RawMetaOffset = map.br.ReadInt32();
@@ -313,9 +314,9 @@ namespace HaloMap
                             TagReference TR = new TagReference();
                             TR.Tag = new Tag();
                             xr.ReadStartElement();
-                            TR.Tag.Class = xr.ReadElementString("Class");
+                            TR.Class = TR.Tag.Class = xr.ReadElementString("Class");
                             TR.Tag.Path = xr.ReadElementString("Path");
-                            TR.Tag.Identifier = Convert.ToInt32(xr.ReadElementString("Ident"));
+                            TR.Ident = TR.Tag.Identifier = Convert.ToInt32(xr.ReadElementString("Ident"));
                             TR.Offset = Convert.ToInt32(xr.ReadElementString("Offset"));
                             xr.ReadEndElement();
                             Tag.Idents.Add(TR);
@@ -358,14 +359,14 @@ namespace HaloMap
                 TagReference tempRef = tagref;
                 map.bw.BaseStream.Position = Tag.MetaOffset + tempRef.Offset;
                 tempRef.Tag = map.FindTag(tempRef.Ident);
-                tempRef.Write(map, (int)map.bw.BaseStream.Position);
+                tempRef.Write(map, tempRef.Offset);
             }
             foreach (Reflexive reflexive in Tag.Reflexives)
             {
                 Reflexive tempRef = reflexive;
                 map.bw.BaseStream.Position = Tag.MetaOffset + tempRef.Offset;
-                tempRef.Translation += (int)Tag.MetaOffset + map.Index.SecondaryMagic;
-                tempRef.Write(map, (int)map.bw.BaseStream.Position);
+                tempRef.Translation += (int)Tag.MetaOffset;
+                tempRef.Write(map, tempRef.Offset);
             }
             foreach (ScriptReference script in Tag.ScriptReferences)
             {
@@ -373,7 +374,8 @@ namespace HaloMap
                 map.bw.BaseStream.Position = Tag.MetaOffset + tempRef.Offset;
                 tempRef.Index = map.FindScript(tempRef.Reference);
                 tempRef.Reference = map.ScriptReferences[tempRef.Index].Reference;
-                tempRef.Write(map, (int)map.bw.BaseStream.Position);
+                tempRef.Length = (byte)tempRef.Reference.Length;
+                tempRef.Write(map, tempRef.Offset);
             }
         }
         public void RecrusiveExtract(Map map, string Location)
@@ -416,10 +418,33 @@ namespace HaloMap
         {
             if (tag.Path != "Null" && tag.Class != "Null")
             {
+                Directory.CreateDirectory(Location + "\\" + tag.Path.Substring(0, tag.Path.LastIndexOf("\\") + 1));
                 switch (tag.Class)
                 {
                     case "bitm":
                         BitmapRaw.Decompile(map, tag, Location + "\\" + tag.Path);
+                        break;
+                    case "mode":
+                        ModelRaw.Decompile(map, tag, Location + "\\" + tag.Path);
+                        break;
+                    case "DECR":
+                        DecoratorRaw.Decompile(map, tag, Location + "\\" + tag.Path);
+                        break;
+                    case "PRTM":
+                        ParticleRaw.Decompile(map, tag, Location + "\\" + tag.Path);
+                        break;
+                    case "weat":
+                        WeatherRaw.Decompile(map, tag, Location + "\\" + tag.Path);
+                        break;
+                    case "jmad":
+                        AnimationRaw.Decompile(map, tag, Location + "\\" + tag.Path);
+                        break;
+                    case "snd!":
+                        SoundRaw.Decompile(map, tag, Location + "\\" + tag.Path);
+                        break;
+                    default:
+                        if (tag == map.Tags[map.Index.TagCount - 1])
+                            CoconutRaw.Decompile(map, tag, Location + "\\" + tag.Path);
                         break;
                 }
             }
@@ -438,7 +463,7 @@ namespace HaloMap
 
             List<string> XMLlist = new List<string>();
             List<int> Idents = new List<int>();
-            string Directory = Location.Substring(0, Location.LastIndexOf("\\"));
+            string Directory = Path.GetDirectoryName(Location);
             StreamReader sr = new StreamReader(new FileStream(Location, FileMode.Open, FileAccess.Read, FileShare.Read));
             while (!sr.EndOfStream)
             {
@@ -1114,14 +1139,14 @@ namespace HaloMap
                 #region Fix Scripts
                 foreach (ScriptReference script in newTag.ScriptReferences)
                 {
-                    if (map.FindScript(script.Reference) == 0)
+                    if (map.FindScript(script.Reference) == -1)
                     {
                         ScriptReference sidRef = new ScriptReference();
                         sidRef.Reference = script.Reference;
                         sidRef.Length = (byte)script.Reference.Length;
                         sidRef.Index = map.Header.SIDCount;
                         map.Header.SIDMetaTableOffset += ShiftAmount;
-                        int size = map.Header.SIDMetaTableOffset + (128 * map.Header.SIDCount) - map.Header.SIDIndexOffset;
+                        int size = map.Header.SIDIndexOffset - (map.Header.SIDMetaTableOffset + (128 * map.Header.SIDCount)) + ShiftAmount;
                         map.br.BaseStream.Position = map.Header.SIDIndexOffset + ShiftAmount;
                         byte[] Extra = map.br.ReadBytes((int)(map.br.BaseStream.Length - map.br.BaseStream.Position));
                         map.bw.BaseStream.Position = map.Header.SIDMetaTableOffset + (map.Header.SIDCount * 128);
@@ -1138,11 +1163,11 @@ namespace HaloMap
                         ShiftAmount -= size;
 
                         map.Header.SIDIndexOffset += ShiftAmount;
-                        size = map.Header.SIDIndexOffset + (4 * map.Header.SIDCount) - map.Header.SIDTableOffset;
+                        size = map.Header.SIDTableOffset - (map.Header.SIDIndexOffset + (4 * map.Header.SIDCount)) + ShiftAmount;
                         map.br.BaseStream.Position = map.Header.SIDTableOffset + ShiftAmount;
                         Extra = map.br.ReadBytes((int)(map.br.BaseStream.Length - map.br.BaseStream.Position));
                         map.bw.BaseStream.Position = map.Header.SIDIndexOffset + (4 * map.Header.SIDCount);
-                        map.bw.Write(map.Header.SIDCount * 4);
+                        map.bw.Write(map.Header.SIDTableSize + 1);
                         Padding = map.Padding();
                         map.bw.Write(new byte[Padding]);
                         map.bw.Write(Extra);
@@ -1151,7 +1176,7 @@ namespace HaloMap
                         ShiftAmount -= size;
 
                         map.Header.SIDTableOffset += ShiftAmount;
-                        size = map.Header.SIDTableOffset + map.Header.SIDTableSize - map.Header.FileTableIndexOffset;
+                        size = map.Header.FileTableOffset - (map.Header.SIDTableOffset + map.Header.SIDTableSize) + ShiftAmount;
                         map.br.BaseStream.Position = map.Header.FileTableOffset + ShiftAmount;
                         Extra = map.br.ReadBytes((int)(map.br.BaseStream.Length - map.br.BaseStream.Position));
                         map.bw.BaseStream.Position = map.Header.SIDTableOffset + map.Header.SIDTableSize;
@@ -1375,7 +1400,7 @@ namespace HaloMap
                 //fix sids
                 foreach (ScriptReference script in newTag.ScriptReferences)
                 {
-                    map.bw.BaseStream.Position = newTag.MetaOffset + script.Offset;
+                    map.bw.BaseStream.Position = newTag.MetaOffset + script.Offset + ShiftAmount;
                     map.bw.Write((short)map.FindScript(script.Reference));
                     map.bw.Write((byte)0);
                     map.bw.Write((byte)script.Reference.Length);
@@ -1423,7 +1448,7 @@ namespace HaloMap
                     map.br.BaseStream.Position = reflexive2.Translation + (j * 52) + 20 + ShiftAmount;
                     tempReflexive.Read(map, true);
                     tempReflexive.Translation += newTag.MetaSize;
-                    reflexive2.Write(map, true);
+                    tempReflexive.Write(map, true);
                 }
 
                 map.br.BaseStream.Position = newTag.MetaOffset + newTag.MetaSize + 56 + ShiftAmount;
@@ -1447,11 +1472,11 @@ namespace HaloMap
                     map.br.BaseStream.Position = reflexive2.Translation + (j * 28) + ShiftAmount;
                     tempReferflexive.Read(map, true);
                     tempReferflexive.Translation += newTag.MetaSize;
-                    reflexive2.Write(map, true);
+                    tempReferflexive.Write(map, true);
                     map.br.BaseStream.Position = reflexive2.Translation + (j * 28) + 8 + ShiftAmount;
                     tempReferflexive.Read(map, true);
                     tempReferflexive.Translation += newTag.MetaSize;
-                    reflexive2.Write(map, true);
+                    tempReferflexive.Write(map, true);
                 }
 
                 map.br.BaseStream.Position = newTag.MetaOffset + newTag.MetaSize + 80 + ShiftAmount;
@@ -1465,7 +1490,7 @@ namespace HaloMap
                     map.br.BaseStream.Position = reflexive2.Translation + (j * 44) + 24 + ShiftAmount;
                     tempReferflexive.Read(map, true);
                     tempReferflexive.Translation += newTag.MetaSize;
-                    reflexive2.Write(map, true);
+                    tempReferflexive.Write(map, true);
                 }
 
                 for (int j = lastTag.MetaOffset + newTag.MetaSize + ShiftAmount; j < lastTag.MetaOffset + newTag.MetaSize + ShiftAmount + lastTag.MetaSize; j += 4)

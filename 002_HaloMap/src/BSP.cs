@@ -63,9 +63,9 @@ namespace HaloMap
                 for (int a = 0; a < Resources.ChunkCount; a++)
                 {
                     HaloMap.BSP.Resource r = new HaloMap.BSP.Resource();
-                    // Resource entries here are 0xC bytes apart. The first 4 bytes of each are
+                    // Resource entries are 0x10 bytes apart. The first 4 bytes of each are
                     // skipped.
-                    map.br.BaseStream.Position = Resources.Translation + (a * 0xC) + 0x4;
+                    map.br.BaseStream.Position = Resources.Translation + (a * 0x10) + 0x4;
                     r.PrimaryLocator = map.br.ReadInt16();
                     r.ChunkSize = map.br.ReadInt16();
                     r.Size = map.br.ReadInt32();
@@ -87,11 +87,12 @@ namespace HaloMap
                 map.br.BaseStream.Position = Blocks.Translation + 24 + (i * 200);
                 Reflexive Reflexive1 = new Reflexive();
                 Reflexive1.Read(map, true);
-                // Reads sequentially from wherever the reflexive read left the stream. Each chunk
+                // Reads the chunks in turn from where the reflexive points. Each chunk
                 // overwrites the same fields, so the last chunk's bounds are the ones kept, and
                 // none are read when the count is zero.
                 for (int n = 0; n < Reflexive1.ChunkCount; n++)
                 {
+                    map.br.BaseStream.Position = Reflexive1.Translation + n * 40;
                     bsp.XMin = map.br.ReadSingle();
                     bsp.XMax = map.br.ReadSingle();
                     bsp.YMin = map.br.ReadSingle();
@@ -116,8 +117,8 @@ namespace HaloMap
                 for (int a = 0; a < Reflexive2.ChunkCount; a++)
                 {
                     HaloMap.BSP.Resource r = new HaloMap.BSP.Resource();
-                    // Permutation and water resource entries are 0x10 bytes apart, unlike the 0xC
-                    // stride used for detail objects.
+                    // Permutation and water resource entries are 0x10 bytes apart, as for detail
+                    // objects.
                     map.br.BaseStream.Position = Reflexive2.Translation + (a * 0x10) + 0x4;
                     r.PrimaryLocator = map.br.ReadInt16();
                     r.ChunkSize = map.br.ReadInt16();
@@ -227,8 +228,8 @@ namespace HaloMap
                 bw.Write((int)0x72737263);
                 for (int a = 0; a < DetailObjects[i].Raw.VerticeCount; a++)
                 {
-                    bw.Write(CompressVertice(DetailObjects[i].Raw.UVData.UVs[a].X, -1.0F, -1.0F));
-                    bw.Write(CompressVertice(DetailObjects[i].Raw.UVData.UVs[a].Y, -1.0F, -1.0F));
+                    bw.Write(CompressVertice(DetailObjects[i].Raw.UVData.UVs[a].X, -1.0F, 1.0F));
+                    bw.Write(CompressVertice(DetailObjects[i].Raw.UVData.UVs[a].Y, -1.0F, 1.0F));
                 }
                 bw.Write((int)0x72737263);
                 for (int a = 0; a < DetailObjects[i].Raw.VerticeCount; a++)
@@ -273,6 +274,9 @@ namespace HaloMap
             BinaryReader br = map.OpenMap(RawData.RawLocator(ref Offset));
             // Skips the header int, the size, the 0x70 zero bytes, a marker and the zero int.
             br.BaseStream.Position = Offset + 8 + 0x70 + 8;
+            // The lists are made anew, so loading again does not add the geometry twice.
+            d.Raw.Mesh = new DetailObjectMesh(); d.Raw.Indices = new DetailObjectIndices(); d.Raw.Vertices = new DetailObjectVertices();
+            d.Raw.UVData = new DetailObjectUVs(); d.Raw.Normals = new DetailObjectNormals();
             d.Raw.IndiceCount = d.FaceCount;
             d.Raw.VerticeCount = d.VertexCount;
             for (int a = 0; a < d.Raw.IndiceCount; a++)
@@ -297,10 +301,10 @@ namespace HaloMap
             br.BaseStream.Position += 4;
             for (int a = 0; a < d.Raw.VerticeCount; a++)
             {
-                // The same -1..-1 range ExportBSP packs with.
+                // The same -1..1 range ExportBSP packs with.
                 Vector2 uv = new Vector2();
-                uv.X = DecompressVertice(br.ReadSingle(), -1.0F, -1.0F);
-                uv.Y = DecompressVertice(br.ReadSingle(), -1.0F, -1.0F);
+                uv.X = DecompressVertice(br.ReadSingle(), -1.0F, 1.0F);
+                uv.Y = DecompressVertice(br.ReadSingle(), -1.0F, 1.0F);
                 d.Raw.UVData.UVs.Add(uv);
             }
             br.BaseStream.Position += 4;
@@ -513,16 +517,16 @@ namespace HaloMap.Models
             {
                 Vector2 x = new Vector2();
                 // The % keeps only the fractional part, and the sign of the result follows the
-                // sign of the unpacked value.
+                // sign of the unpacked value; a negative fraction is wrapped into 0..1.
                 x.X = (Model.DecompressVertice(br.ReadSingle(), bb.XMin, bb.XMax) % 1);
                 if (x.X < 0)
                 {
-                    x.X = 1 - x.X;
+                    x.X = 1 + x.X;
                 }
                 x.Y = (Model.DecompressVertice(br.ReadSingle(), bb.YMin, bb.YMax) % 1);
                 if (x.Y < 0)
                 {
-                    x.Y = 1 - x.Y;
+                    x.Y = 1 + x.Y;
                 }
                 UVs.Add(x);
             }

@@ -117,8 +117,8 @@ namespace HaloMap
             Dev.RenderState.FillMode = FillMode.Solid;
             Dev.SetStreamSource(0, DetailObjects, 0);
             Dev.VertexFormat = VertexFormats.Position | VertexFormats.Normal;
-            // A triangle strip of n vertices yields n - 2 triangles, so the 100-vertex buffer
-            // gives 98.
+            // A triangle strip of n vertices yields n - 2 triangles, so 98 triangles read 100
+            // vertices.
             Dev.DrawPrimitives(PrimitiveType.TriangleStrip, 0, 98);
 
             //End
@@ -152,24 +152,27 @@ namespace HaloMap
         }
         public void SetUp()
         {
-                // The buffer holds 100 vertices, which is the count Render draws.
-                DetailObjects = new VertexBuffer(typeof(CustomVertex.PositionNormalTextured), 100, this.Dev, Usage.Dynamic, VertexFormats.Position | VertexFormats.Normal, Pool.Default);
-                CustomVertex.PositionNormalTextured[] verts = (CustomVertex.PositionNormalTextured[])DetailObjects.Lock(0, LockFlags.None);
-                // Entries past index 99 fall outside the locked array. Any entry that throws is
-                // dropped by the empty catch, and the loop moves on.
+                // The buffer holds the vertices of all detail objects, one after another.
+                int Count = 0, v = 0;
                 for (int i = 0; i < b.DetailObjects.Count; i++)
+                    Count += b.DetailObjects[i].Raw.Vertices.Vertice.Count;
+                DetailObjects = new VertexBuffer(typeof(CustomVertex.PositionNormalTextured), Count, this.Dev, Usage.Dynamic, VertexFormats.Position | VertexFormats.Normal, Pool.Default);
+                CustomVertex.PositionNormalTextured[] verts = (CustomVertex.PositionNormalTextured[])DetailObjects.Lock(0, LockFlags.None);
+                // Any entry that throws is dropped by the empty catch, and the loop moves on.
+                for (int i = 0; i < b.DetailObjects.Count; i++)
+                for (int a = 0; a < b.DetailObjects[i].Raw.Vertices.Vertice.Count; a++, v++)
                 {
                     try
                     {
                         BSP.DetailObject d = b.DetailObjects[i];
-                        verts[i].X = d.Raw.Vertices.Vertice[i].X;
-                        verts[i].Y = d.Raw.Vertices.Vertice[i].Y;
-                        verts[i].Z = d.Raw.Vertices.Vertice[i].Z;
-                        verts[i].Nx = d.Raw.Normals.Normals[i].X;
-                        verts[i].Ny = d.Raw.Normals.Normals[i].Y;
-                        verts[i].Nz = d.Raw.Normals.Normals[i].Z;
-                        verts[i].Tu = d.Raw.UVData.UVs[i].X;
-                        verts[i].Tv = d.Raw.UVData.UVs[i].Y;
+                        verts[v].X = d.Raw.Vertices.Vertice[a].X;
+                        verts[v].Y = d.Raw.Vertices.Vertice[a].Y;
+                        verts[v].Z = d.Raw.Vertices.Vertice[a].Z;
+                        verts[v].Nx = d.Raw.Normals.Normals[a].X;
+                        verts[v].Ny = d.Raw.Normals.Normals[a].Y;
+                        verts[v].Nz = d.Raw.Normals.Normals[a].Z;
+                        verts[v].Tu = d.Raw.UVData.UVs[a].X;
+                        verts[v].Tv = d.Raw.UVData.UVs[a].Y;
                     }
                     catch { }
                 }

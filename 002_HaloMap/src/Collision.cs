@@ -17,9 +17,9 @@ namespace HaloMap
             map.br.BaseStream.Position = map.SelectedTag.MetaOffset;
             Reflexive r = new Reflexive();
             r.Read(map, true);
-            map.br.BaseStream.Position = r.Translation;
             for (int i = 0; i < r.ChunkCount; i++)
             {
+                map.br.BaseStream.Position = r.Translation + i * 20;
                 PathFindingSphere s = new PathFindingSphere();
                 s.NodeIndex = map.br.ReadInt32();
                 s.Radius = map.br.ReadSingle();

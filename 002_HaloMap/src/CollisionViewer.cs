@@ -96,18 +96,14 @@ namespace HaloMap
                     MessageBox.Show("0 Spheres, Could not focus camera!");
                 }
                 Loaded = true;
-                // Frames are drawn only while the window has focus. Losing focus exits the loop,
-                // which closes the viewer rather than pausing it.
+                // Frames are drawn only while the window has focus; without it the viewer pauses.
                 while (frm.Created)
                 {
                     if (frm.Focused)
-                    {
                         frm.Render();
-                        // DoEvents lets mouse, key and close messages through between frames;
-                        // without it the window would stop responding.
-                        Application.DoEvents();
-                    }
-                    else break;
+                    // DoEvents lets mouse, key and close messages through between frames;
+                    // without it the window would stop responding.
+                    Application.DoEvents();
                 }
             }
         }

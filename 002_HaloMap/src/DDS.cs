@@ -207,7 +207,7 @@ namespace HaloMap
                     Flags += 0x00000004;
                     break;
                 case BitmapFormat.DXT5:
-                    FourCC = "DXT4";
+                    FourCC = "DXT5";
                     Flags += 0x00000004;
                     break;
                 default:
@@ -422,21 +422,21 @@ namespace HaloMap
                                 int LOD1 = map.br.ReadInt32();
                                 int LOD2 = map.br.ReadInt32();
                                 int LOD3 = map.br.ReadInt32();
-                                // Only positive internal pointers are moved. Zero or negative
-                                // pointers and external pointers are left untouched.
-                                if (LOD1 > 0 && RawData.RawLocator(LOD1) == RawLocation.Internal)
+                                // Only internal pointers past the old data are moved. Pointers
+                                // before it, negative ones and external ones are left untouched.
+                                if (LOD1 > Chunk.LOD1 && RawData.RawLocator(LOD1) == RawLocation.Internal)
                                 {
                                     LOD1 += Added;
                                     map.bw.BaseStream.Position = r.Translation + i * 116 + 28 + Added;
                                     map.bw.Write(LOD1);
                                 }
-                                if (LOD2 > 0 && RawData.RawLocator(LOD2) == RawLocation.Internal)
+                                if (LOD2 > Chunk.LOD1 && RawData.RawLocator(LOD2) == RawLocation.Internal)
                                 {
                                     LOD2 += Added;
                                     map.bw.BaseStream.Position = r.Translation + i * 116 + 28 + Added + 4;
                                     map.bw.Write(LOD2);
                                 }
-                                if (LOD3 > 0 && RawData.RawLocator(LOD3) == RawLocation.Internal)
+                                if (LOD3 > Chunk.LOD1 && RawData.RawLocator(LOD3) == RawLocation.Internal)
                                 {
                                     LOD3 += Added;
                                     map.bw.BaseStream.Position = r.Translation + i * 116 + 28 + Added + 8;
@@ -445,7 +445,14 @@ namespace HaloMap
                             }
                         }
                     }
-                    
+                    map.Header.IndexOffset += Added;
+                    map.bw.BaseStream.Position = 8;
+                    map.bw.Write((Int32)map.bw.BaseStream.Length);
+                    map.bw.BaseStream.Position += 4;
+                    map.bw.Write(map.Header.IndexOffset);
+                    map.Index.Read(map);
+                    map.TagHandler.Read(map);
+                    map.SelectedTag = map.FindTag(map.SelectedTag.Identifier);
                 }
                 else
                 {
@@ -473,13 +480,13 @@ namespace HaloMap
             Reflexive r2 = new Reflexive();
             r2.Read(map, true);
             map.bw.BaseStream.Position = r2.Translation + 4;
-            // Width, height and depth start at entry +4. Four bytes are skipped, then the format
-            // is written as an Int32.
+            // Width, height and depth start at entry +4. The type is skipped, then the format
+            // is written at +12; the flags at +14 are kept.
             map.bw.Write(Chunk.Width);
             map.bw.Write(Chunk.Height);
             map.bw.Write(Chunk.Depth);
-            map.bw.BaseStream.Position += 4;
-            map.bw.Write((Int32)Chunk.BitmapFormat);
+            map.bw.BaseStream.Position += 2;
+            map.bw.Write((UInt16)Chunk.BitmapFormat);
             map.bw.BaseStream.Position = r2.Translation + 28;
             map.bw.Write(Chunk.LOD1);
             // The data size of the first LOD is stored at entry +52.

@@ -258,7 +258,7 @@ namespace HaloMap
                 {
                     if (Bsps[i].DetailObjects[x].RawOffset > 0)
                     {
-                        bw.BaseStream.Position = Bsps[i].DetailObjects[x].RawPointerOffset;
+                        bw.BaseStream.Position = Bsps[i].DetailObjects[x].RawOffset;
                         bw.Write(new byte[Bsps[i].DetailObjects[x].RawSize]);
                     }
                 }
@@ -266,7 +266,7 @@ namespace HaloMap
                 {
                     if (Bsps[i].Permutations[x].RawOffset > 0)
                     {
-                        bw.BaseStream.Position = Bsps[i].Permutations[x].RawPointerOffset;
+                        bw.BaseStream.Position = Bsps[i].Permutations[x].RawOffset;
                         bw.Write(new byte[Bsps[i].Permutations[x].RawSize]);
                     }
                 }
@@ -274,7 +274,7 @@ namespace HaloMap
                 {
                     if (Bsps[i].WaterDefinitions[x].RawOffset > 0)
                     {
-                        bw.BaseStream.Position = Bsps[i].WaterDefinitions[x].RawPointerOffset;
+                        bw.BaseStream.Position = Bsps[i].WaterDefinitions[x].RawOffset;
                         bw.Write(new byte[Bsps[i].WaterDefinitions[x].RawSize]);
                     }
                 }
@@ -288,7 +288,7 @@ namespace HaloMap
                     {
                         if (Lightmaps[i].Groups[x].Clustors[y].RawOffset > 0)
                         {
-                            bw.BaseStream.Position = Lightmaps[i].Groups[x].Clustors[y].RawPointerOffset;
+                            bw.BaseStream.Position = Lightmaps[i].Groups[x].Clustors[y].RawOffset;
                             bw.Write(new byte[Lightmaps[i].Groups[x].Clustors[y].RawSize]);
                         }
                     }
@@ -296,7 +296,7 @@ namespace HaloMap
                     {
                         if (Lightmaps[i].Groups[x].PoopDefintions[y].RawOffset > 0)
                         {
-                            bw.BaseStream.Position = Lightmaps[i].Groups[x].PoopDefintions[y].RawPointerOffset;
+                            bw.BaseStream.Position = Lightmaps[i].Groups[x].PoopDefintions[y].RawOffset;
                             bw.Write(new byte[Lightmaps[i].Groups[x].PoopDefintions[y].RawSize]);
                         }
                     }
@@ -304,7 +304,7 @@ namespace HaloMap
                     {
                         if (Lightmaps[i].Groups[x].GeometryBuckets[y].RawOffset > 0)
                         {
-                            bw.BaseStream.Position = Lightmaps[i].Groups[x].GeometryBuckets[y].RawPointerOffset;
+                            bw.BaseStream.Position = Lightmaps[i].Groups[x].GeometryBuckets[y].RawOffset;
                             bw.Write(new byte[Lightmaps[i].Groups[x].GeometryBuckets[y].RawSize]);
                         }
                     }
@@ -337,7 +337,8 @@ namespace HaloMap
         {
             int DecoratorMin = 1000000000;
             int DecoratorMax = 0;
-            int ModelMin, ModelMax;
+            int ModelMin = 1000000000;
+            int ModelMax = 0;
             int ParticleMin = 1000000000;
             int ParticleMax = 0;
             int WeatherMin = 1000000000;
@@ -345,10 +346,6 @@ namespace HaloMap
             int BSPMin = 1000000000;
             int BSPMax = 0;
 
-            // Seeded from block 0 whether or not it is internal, so at least one model block must
-            // exist.
-            ModelMin = Coconuts.ModelRawBlocks[0].Offset;
-            ModelMax = Coconuts.ModelRawBlocks[0].Offset;
             for (int a = 0; a < Coconuts.ModelRawBlocks.Count; a++)
             {
                 if (Coconuts.ModelRawBlocks[a].RawLocation == RawLocation.Internal)
@@ -666,8 +663,8 @@ namespace HaloMap
                 {
                     // Rebases the chunk pointer from a map address to an offset inside the
                     // exported .bsp file. That file starts with 16 zero bytes, hence the +16. For
-                    // example, Translation = MetaOffset + 100 becomes 116.
-                    bsps.tag.Reflexives[i].RawTranslation = bsps.tag.Reflexives[i].Translation - bsps.tag.MetaOffset + 16;
+                    // example, Translation = MetaOffset + 100 is written as 116.
+                    bsps.tag.Reflexives[i].Translation = bsps.tag.Reflexives[i].Translation - bsps.tag.MetaOffset + 16 - Index.SecondaryMagic;
                     bsps.tag.Reflexives[i].Write(this);
                     xw.WriteStartElement("Reflexive");
                     xw.WriteElementString("Offset", (bsps.tag.Reflexives[i].Offset + 16).ToString());
@@ -771,10 +768,6 @@ namespace HaloMap
             return reader;
         }
 
-        /// <summary>
-        /// The Unicode subfolder must already exist under Location, or the StreamWriter throws
-        /// DirectoryNotFoundException.
-        /// </summary>
         public void DecompileMap(string Location)
         {
             StreamWriter p = new StreamWriter(ResolveUnder(Location, "\\" + Header.MapName.Replace("\0", "") + ".haloproject"));
@@ -790,7 +783,7 @@ namespace HaloMap
             tl.Close();
 
             StreamWriter ls = new StreamWriter(Location + "\\Strings.list");
-            for (int i = 0; i < Index.TagCount; i++)
+            for (int i = 0; i < ScriptReferences.Count; i++)
             {
                 ls.WriteLine(ScriptReferences[i].Reference);
             }
@@ -799,7 +792,8 @@ namespace HaloMap
             string[] Languages = new string[] { "English", "Japanese", "German", "French", "Spanish", "Italian", "Korean", "Chinese", "Portuguese" };
 
 
-            for (int i = 0; i < 8; i++)
+            Directory.CreateDirectory(Location + "\\Unicode");
+            for (int i = 0; i < 9; i++)
             {
                 StreamWriter uw = new StreamWriter(Location + "\\Unicode\\" + Languages[i] + ".unicode");
                 for (int a = 0; a < Unicode.Tables[i].UnicodeStrings.Count; a++)

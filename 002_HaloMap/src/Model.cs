@@ -49,18 +49,21 @@ namespace HaloMap
             Pool.Managed);
             HaloVertex[] vBuffer = (HaloVertex[])VBuffer.Lock(0, LockFlags.None);
             device.VertexFormat = HaloVertex.FVF;
+            // Each section's vertices follow the previous section's in the shared buffer.
+            int Start = 0;
             for (int i = 0; i < Model1.Count; i++)
             {
                 x = 0;
                 for (; (x < Model1[i].VertexCount); x++)
                 {
-                    vBuffer[x].Position = new Microsoft.DirectX.Vector3(Model1[i].RawData.Vertices.Verts[x].X, Model1[i].RawData.Vertices.Verts[x].Y, Model1[i].RawData.Vertices.Verts[x].Z);
-                    vBuffer[x].Tu0 = Model1[i].RawData.UVData.UVs[x].X;
-                    vBuffer[x].Tv0 = Model1[i].RawData.UVData.UVs[x].Y;
-                    vBuffer[x].Normal = new Microsoft.DirectX.Vector3(Model1[i].RawData.Normals.Normals[x].X, Model1[i].RawData.Normals.Normals[x].Y, Model1[i].RawData.Normals.Normals[x].Z);
-                    vBuffer[x].specular =1;
-                    vBuffer[x].diffuse =1;
+                    vBuffer[Start + x].Position = new Microsoft.DirectX.Vector3(Model1[i].RawData.Vertices.Verts[x].X, Model1[i].RawData.Vertices.Verts[x].Y, Model1[i].RawData.Vertices.Verts[x].Z);
+                    vBuffer[Start + x].Tu0 = Model1[i].RawData.UVData.UVs[x].X;
+                    vBuffer[Start + x].Tv0 = Model1[i].RawData.UVData.UVs[x].Y;
+                    vBuffer[Start + x].Normal = new Microsoft.DirectX.Vector3(Model1[i].RawData.Normals.Normals[x].X, Model1[i].RawData.Normals.Normals[x].Y, Model1[i].RawData.Normals.Normals[x].Z);
+                    vBuffer[Start + x].specular =1;
+                    vBuffer[Start + x].diffuse =1;
                 }
+                Start += x;
                 ModelMetaBlock meta = Model1[i];
                 mOut[i] = Rendering.MakeMesh(ref meta,ref device);
             }

@@ -54,6 +54,7 @@ namespace HaloMap
             xr.XmlResolver = null;
             //Making sure everything is ready for use
             Controls.Clear();
+            Revisions.Clear();
             // The panel is hidden with layout suspended so it doesn't re-layout once for every
             // editor added.
             Meta.Hide();
@@ -506,7 +507,7 @@ namespace HaloMap
         /// <summary>
         /// Writes every editor in Meta back to the map file at its stored offset. Editors are
         /// matched by exact runtime type, so a subclass of one of these controls is skipped.
-        /// Nothing is flushed here.
+        /// The writer is flushed at the end, so the last field written reaches the file at once.
         /// </summary>
         public static void Save(Map map, ref Panel Meta)
         {
@@ -533,6 +534,8 @@ namespace HaloMap
                         map.bw.Write(uint.Parse(value.ToString()));
                     else if (temp.t == typeof(float))
                         map.bw.Write(float.Parse(value.ToString()));
+                    else if (temp.t == typeof(long))
+                        map.bw.Write(long.Parse(value.ToString()));
                     else if (temp.t == typeof(System.Char[]))
                     {
                         string Temp = value.ToString();
@@ -610,6 +613,8 @@ namespace HaloMap
                     #region String
                     String temp = (String)Meta.Controls[i];
                     map.bw.BaseStream.Position = temp.Offset;
+                    // Takes the edited text into Value, which the unicode branches write.
+                    temp.Save();
                     if (temp.t == StringType.String32)
                     {
                         // Zero bytes fill from the value's length up to 32; a 10-character value
@@ -658,6 +663,7 @@ namespace HaloMap
                     #endregion
                 }
             }
+            map.bw.Flush();
         }
         /// <summary>
         /// Writes the editors' values into the running game's memory through RealTimeHalo.ps
@@ -722,7 +728,7 @@ namespace HaloMap
         }
         /// <summary>
         /// Releases the current editors and clears the header fields; Read calls this before
-        /// building. Revisions is not touched.
+        /// building. Read clears Revisions itself.
         /// </summary>
         public static void Dispose()
         {

@@ -61,8 +61,8 @@ namespace HaloMap
             map.br.BaseStream.Position = tag.MetaOffset + 80;
             Reflexive reflexive = new Reflexive();
             reflexive.Read(map, true);
-            // The XML records the offset after RawLocator may have changed it, together with the
-            // location, so the pair is enough to find the chunk again.
+            // The XML records the packed offset, before RawLocator masks it, together with the
+            // location.
             writer.WriteElementString("RawChunks", reflexive.ChunkCount.ToString());
             for (int i = 0; i < reflexive.ChunkCount; i++)
             {
@@ -93,11 +93,11 @@ namespace HaloMap
             }
             writer.WriteEndElement();
             writer.Close();
+            File.Delete(Location + ".Raw");
             for (int i = 0; i < Coconuts.Count; i++)
             {
                 // The data file is reopened per chunk and written at its end, so chunks are
-                // concatenated in list order. Because OpenOrCreate does not truncate, a file left
-                // from an earlier export is appended to, not replaced.
+                // concatenated in list order.
                 BinaryWriter bw = new BinaryWriter(new FileStream(Location + ".Raw", FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write));
                 bw.BaseStream.Position = bw.BaseStream.Length;
                 // Empty chunks add no bytes, so the XML Size, not position in the data file, must
@@ -245,6 +245,7 @@ namespace HaloMap
             }
             writer.WriteEndElement();
             writer.Close();
+            File.Delete(Location + ".Raw");
             for (int i = 0; i < Sounds.Count; i++)
             {
                 BinaryWriter bw = new BinaryWriter(new FileStream(Location + ".Raw", FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write));

@@ -165,8 +165,7 @@ namespace HaloMap
                 Reader.WriteElementString("Offset", ((BitmapData.Translation + (116 * i)) - tag.MetaOffset).ToString());
 
                 Chunk.Class = map.br.ReadChars(4);
-                // A char array's ToString gives its type name, not the four characters.
-                Reader.WriteElementString("Class", Chunk.Class.ToString());
+                Reader.WriteElementString("Class", new string(Chunk.Class));
 
                 Chunk.Width = map.br.ReadUInt16();
                 Reader.WriteElementString("Width", Chunk.Width.ToString());
@@ -251,10 +250,10 @@ namespace HaloMap
             Reader.WriteEndElement();
             Reader.Close();
 
+            File.Delete(Location + ".Raw");
             for (int i = 0; i < BitmapRaw.RawChunks.Count; i++)
             {
-                // OpenOrCreate plus seeking to the end appends. An existing .Raw file is not
-                // truncated, so a second export adds onto old data.
+                // OpenOrCreate plus seeking to the end appends each chunk to the new .Raw file.
                 BinaryWriter bw = new BinaryWriter(new FileStream(Location + ".Raw", FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write));
                 bw.BaseStream.Position = bw.BaseStream.Length;
                 
@@ -415,6 +414,7 @@ namespace HaloMap
             // Closes Model1 only; the root Raw element closes after Model2.
             Reader.WriteEndElement();
 
+            File.Delete(Location + ".Model1");
             for (int i = 0; i < ModelRaw.Model1.Count; i++)
             {
                 BinaryWriter bw = new BinaryWriter(new FileStream(Location + ".Model1", FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write));
@@ -472,6 +472,7 @@ namespace HaloMap
             Reader.WriteEndElement();
             Reader.Close();
 
+            File.Delete(Location + ".Model2");
             for (int i = 0; i < ModelRaw.Model2.Count; i++)
             {
                 BinaryWriter bw = new BinaryWriter(new FileStream(Location + ".Model2", FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write));
@@ -767,6 +768,7 @@ namespace HaloMap
             Reader.Close();
 
             // The .Raw file is reopened for each chunk and appended to, in chunk order.
+            File.Delete(Location + ".Raw");
             for (int i = 0; i < Weather.Count; i++)
             {
                 BinaryWriter bw = new BinaryWriter(new FileStream(Location + ".Raw", FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write));
@@ -875,6 +877,7 @@ namespace HaloMap
             Reader.Close();
 
             // Only chunks with data add bytes to the appended .Raw file.
+            File.Delete(Location + ".Raw");
             for (int i = 0; i < AnimationRaw.Animation.Count; i++)
             {
                 BinaryWriter bw = new BinaryWriter(new FileStream(Location + ".Raw", FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write));
