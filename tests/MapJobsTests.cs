@@ -148,9 +148,15 @@ namespace Gravemind.Tests
                 int x = 0;
                 for (int i = 2048; i + 4 <= file.Length; i += 4) x ^= BitConverter.ToInt32(file, i);
                 Assert.NotEqual(0, x);
-                map.Resign();
-                Assert.Equal(x, BitConverter.ToInt32(Bytes(map, 752, 4), 0));
+                TestMaps.Click(form, "Map", "Resign");
                 Assert.Equal(x, map.Header.Checksum);
+                // Closing the window writes the checksum through to the file.
+                form.Close();
+                using (FileStream fs = new FileStream(map.fs.Name, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    fs.Position = 752;
+                    Assert.Equal(x, new BinaryReader(fs).ReadInt32());
+                }
             }
             finally { form.Close(); }
         }

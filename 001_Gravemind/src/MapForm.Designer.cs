@@ -338,6 +338,7 @@ namespace Gravemind
             this.Name = "MapForm";
             this.Text = "Gravemind";
             this.Load += new System.EventHandler(this.MapForm_Load);
+            this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.MapForm_FormClosed);
             this.menuStrip1.ResumeLayout(false);
             this.menuStrip1.PerformLayout();
             this.statusStrip1.ResumeLayout(false);

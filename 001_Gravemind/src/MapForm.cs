@@ -24,6 +24,15 @@ namespace Gravemind
         }
 
         /// <summary>
+        /// Writes what the jobs left in the map stream's buffer to the file, unless Close has
+        /// already released it.
+        /// </summary>
+        private void MapForm_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            if (map.fs.CanWrite) map.fs.Flush();
+        }
+
+        /// <summary>
         /// A path node sits under its class node, which sits under the map node.
         /// </summary>
         private void treeView1_AfterSelect(object sender, TreeViewEventArgs e)
