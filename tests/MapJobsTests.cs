@@ -87,7 +87,7 @@ namespace Gravemind.Tests
                 Map map = form.map;
                 string dir = Folder("jobs7-decompile");
                 TestMaps.Answering(() => map.DecompileMap(dir));
-                Assert.Equal(b.Paths.Select((p, i) => "\\" + p + "." + b.Classes[i]), File.ReadAllLines(Path.Combine(dir, "test.haloproject")));
+                Assert.Equal(b.Paths.Select((p, i) => "\\" + p + "." + b.Classes[i]), File.ReadAllLines(Directory.GetFiles(dir, "test.*project").Single()));
                 Assert.Equal(b.Paths.Select((p, i) => p + "." + b.Classes[i]), File.ReadAllLines(Path.Combine(dir, "Tags.list")));
                 Assert.Equal(b.Strings, File.ReadAllLines(Path.Combine(dir, "Strings.list")));
                 Assert.Equal(new[] { "Hello", "World" }, File.ReadAllLines(Path.Combine(dir, "Unicode", "English.unicode")));
