@@ -11,7 +11,8 @@ namespace Gravemind.Tests
 {
     /// <summary>
     /// Job 4 on a test class "tcln": Outer (16-byte entries) holds Inner (12) holds Deep (4), then
-    /// Blocks (4); entries are laid out depth first, as the clone's list of later reflexives expects.
+    /// Blocks (4); entries are laid out depth first. The sound cache tag is last, its chunk's data
+    /// before the index.
     /// The plugin is written one element a line, as the readers skip an element that follows a start
     /// tag directly.
     /// </summary>
@@ -29,7 +30,12 @@ namespace Gravemind.Tests
             b.AddTag("scnr", "scenarios\\test", 700);
             b.AddTag("tcln", "test\\first", 192);
             b.AddTag("tcln", "test\\second", 152);
+            b.AddTag("ugh!", "sound\\cache", 0x58 + 16);
+            b.Gap = 16;
             b.Layout();
+            int u = b.MetaOffset[3];
+            b.Bytes(b.IndexOffset - 16, Sound);
+            b.Reflexive(u + 0x40, 1, u + 0x58); b.Int(u + 0x58, b.IndexOffset - 16); b.Int(u + 0x5C, 6);
             int m = b.MetaOffset[1];
             b.Reflexive(m + 96, 2, m + 112); b.Reflexive(m + 104, 2, m + 184);
             b.Int(m + 112, 11); b.Reflexive(m + 116, 2, m + 144);
@@ -44,14 +50,17 @@ namespace Gravemind.Tests
             return b;
         }
 
+        static readonly byte[] Sound = { 0x52, 0x49, 0x46, 0x46, 0x10, 0x20 };
+
         static MapForm Open(string path, int tag)
         {
             TestMaps.Settings(TestMaps.Save(TestMaps.SinglePlayer(), "external.map"));
             Directory.CreateDirectory(Path.Combine(Application.StartupPath, "Plugins"));
             File.WriteAllText(Path.Combine(Application.StartupPath, "Plugins", "tcln.Xml"), Plugin.Replace("><", ">\n<"));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Plugins", "ugh!.Xml"), Path.Combine(Application.StartupPath, "Plugins", "ugh!.Xml"), true);
             MapForm form = TestMaps.Open(path);
             TreeView tree = TestMaps.Find<TreeView>(form);
-            tree.SelectedNode = tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "tcln").Nodes[tag - 1];
+            tree.SelectedNode = tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == (tag == 3 ? "ugh!" : "tcln")).Nodes[tag == 3 ? 0 : tag - 1];
             return form;
         }
 
@@ -108,6 +117,7 @@ namespace Gravemind.Tests
                 ChunkClonner c = Cloner(form);
                 Assert.Equal("test\\first", Node(c).Text);
                 Assert.Equal(new[] { "Deep[0]", "Deep[1]" }, Node(c, "Outer", "Inner[0]").Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Equal(new[] { "Deep[0]" }, Node(c, "Outer", "Inner[1]").Nodes.Cast<TreeNode>().Select(n => n.Text));
                 Assert.Equal(new[] { "Chunk #0", "Chunk #1" }, Node(c, "Blocks").Nodes.Cast<TreeNode>().Select(n => n.Text));
 
                 Assert.Equal(new[] { "Done!" }, Click(c, "btnCloneChunks", Node(c, "Outer", "Inner[0]", "Deep[0]", "Chunk #0")));
@@ -117,22 +127,24 @@ namespace Gravemind.Tests
             }
             finally { form.Close(); }
 
+            // Up to the second tag: the two copies after Deep's entry, the sizes, Deep's count, the
+            // moved pointers of Inner[1] and Blocks, and the later tags' meta offsets.
             byte[] f = File.ReadAllBytes(path);
             int m = b.MetaOffset[1], idx = b.IndexOffset + 32;
+            byte[] e = before.Take(m + 172).Concat(new byte[] { 24, 0, 0, 0, 24, 0, 0, 0 }).Concat(before.Skip(m + 172)).ToArray();
+            int[,] changed = { { 8, f.Length }, { 24, Int(before, 24) + 8 }, { 28, Int(before, 28) + 8 }, { idx + 28, 200 },
+                { idx + 40, b.MetaOffset[2] + 8 + 0x1000 }, { idx + 56, b.MetaOffset[3] + 8 + 0x1000 }, { m + 148, 3 },
+                { m + 136, m + 180 + 0x1000 }, { m + 108, m + 192 + 0x1000 } };
+            for (int i = 0; i < changed.GetLength(0); i++) BitConverter.GetBytes(changed[i, 1]).CopyTo(e, changed[i, 0]);
             Assert.Equal(before.Length + 8, f.Length);
-            Assert.Equal(before.Take(idx + 40), f.Take(idx + 40));
-            Assert.Equal(before.Skip(idx + 44).Take(m + 60 - idx), f.Skip(idx + 44).Take(m + 60 - idx));
-            Assert.Equal(3, Int(f, m + 148));
-            Assert.Equal(new[] { 24, 24, 24, 23 }, new[] { Int(f, m + 168), Int(f, m + 172), Int(f, m + 176), Int(f, m + 180) });
-            Assert.Equal(m + 180 + 0x1000, Int(f, m + 136));
-            Assert.Equal(m + 192 + 0x1000, Int(f, m + 108));
-            Assert.Equal(b.MetaOffset[2] + 8 + 0x1000, Int(f, idx + 40));
+            Assert.Equal(e.Take(b.MetaOffset[2] + 8), f.Take(b.MetaOffset[2] + 8));
 
             form = Open(path, 2);
             try
             {
                 Assert.Equal(b.MetaOffset[2] + 8, form.map.Tags[2].MetaOffset);
                 Assert.Equal(new[] { "41", "42", "43", "51" }, new[] { "A", "B", "C", "N" }.Select(n => Field(form.Meta, n)));
+                Assert.Equal(Sound, Coconuts.SoundChunks.Single().Raw);
             }
             finally { form.Close(); }
         }
@@ -164,7 +176,7 @@ namespace Gravemind.Tests
         {
             MapBuilder b = Build();
             string path = TestMaps.Save(b, "last.map");
-            MapForm form = Open(path, 2);
+            MapForm form = Open(path, 3);
             byte[] before = File.ReadAllBytes(path);
             try
             {
@@ -173,20 +185,22 @@ namespace Gravemind.Tests
                 Assert.Same(Node(c), root);
                 Assert.Equal(new[] { "Invalid Section!" }, TestMaps.Answering(() => F<Button>(c, "btnCopy").PerformClick()));
                 Assert.Equal(new[] { "Clone chunks not reflexives!" }, Click(c, "btnCloneChunks", root));
-                Assert.Equal(new[] { "Clone chunks not reflexives!" }, Click(c, "btnCloneChunks", Node(c, "Blocks")));
-                Assert.Throws<FormatException>(() => Click(c, "btnCloneChunks", Node(c, "Blocks", "Chunk #1"), "x"));
+                Assert.Equal(new[] { "Clone chunks not reflexives!" }, Click(c, "btnCloneChunks", Node(c, "Sound Chunks")));
+                Assert.Throws<FormatException>(() => Click(c, "btnCloneChunks", Node(c, "Sound Chunks", "Chunk #0"), "x"));
                 Assert.Equal(before, File.ReadAllBytes(path));
 
-                Assert.Equal(new[] { "Done!" }, Click(c, "btnCloneChunks", Node(c, "Blocks", "Chunk #1"), "1"));
-                Assert.Same(form.map.Tags[2], form.map.SelectedTag);
+                Assert.Equal(new[] { "Done!" }, Click(c, "btnCloneChunks", Node(c, "Sound Chunks", "Chunk #0"), "1"));
+                Assert.Same(form.map.Tags[3], form.map.SelectedTag);
                 c.Close();
             }
             finally { form.Close(); }
-            byte[] f = File.ReadAllBytes(path);
-            int m = b.MetaOffset[2];
-            Assert.Equal(before.Take(m + 104).Concat(new byte[] { 3 }).Concat(before.Skip(m + 105).Take(47)).ToArray(), f.Take(m + 152).ToArray());
-            Assert.Equal(52, Int(f, m + 152));
-            Assert.Equal(before.Skip(m + 152), f.Skip(m + 156));
+            byte[] f = File.ReadAllBytes(path), e = before.Concat(before.Skip(before.Length - 16)).ToArray();
+            int[,] changed = { { 8, f.Length }, { 24, Int(before, 24) + 16 }, { 28, Int(before, 28) + 16 },
+                { b.IndexOffset + 32 + 60, 0x58 + 32 }, { b.MetaOffset[3] + 0x40, 2 } };
+            for (int i = 0; i < changed.GetLength(0); i++) BitConverter.GetBytes(changed[i, 1]).CopyTo(e, changed[i, 0]);
+            Assert.Equal(e, f);
+            TestMaps.Open(path).Close();
+            Assert.Equal(new[] { Sound, Sound }, Coconuts.SoundChunks.Select(k => k.Raw));
         }
     }
 }

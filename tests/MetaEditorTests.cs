@@ -112,7 +112,7 @@ namespace Gravemind.Tests
 
             MapForm form = TestMaps.Open(path);
             TreeView tree = TestMaps.Find<TreeView>(form);
-            Assert.Equal(new[] { "Can not find plugin!" }, TestMaps.Answering(() => tree.SelectedNode = Node(tree, "ugh!")));
+            Assert.Equal(new[] { "Can not find plugin!" }, TestMaps.Answering(() => tree.SelectedNode = Node(tree, "scnr")));
             tree.SelectedNode = Node(tree, "mted");
             Application.DoEvents();
             Assert.Equal("1", P<TextBox>(C(form.Meta, "tint"), "textBox1").Text);

@@ -312,6 +312,8 @@ namespace Gravemind
                 string name = xr.GetAttribute("name");
                 int offset = Convert.ToInt32(xr.GetAttribute("offset"));
                 int Size = Convert.ToInt32(xr.GetAttribute("size"));
+                // Read once, so that each entry of r gets its own reader of the nested layout.
+                string layout = xr.ReadOuterXml();
                 for (int i = 0; i < r.ChunkCount; i++)
                 {
                     Reflexive r2 = new Reflexive();
@@ -323,10 +325,7 @@ namespace Gravemind
                     r2.ChunkSize = Size;
                     r2.Read(map, r2.Offset);
                     r.Chunks.Add(r2);
-                    if (xr.NodeType == XmlNodeType.Element)
-                    {
-                        RecrusivlyLoadReflexives(map, r2, xr.ReadSubtree());
-                    }
+                    RecrusivlyLoadReflexives(map, r2, XmlReader.Create(new StringReader(layout)));
                 }
             }
         }
@@ -444,12 +443,16 @@ namespace Gravemind
                         // For example, a 0x40-byte chunk cloned 5 times gives a Shift of 0x140.
                         int Shift = ToClone.Length * TimesToCopy;
 
-                        int Index = this.map.SelectedTag.Reflexives.IndexOf(rf);
-                        //Fix offsets
-                        for (int x = Index + 1; x < this.map.SelectedTag.Reflexives.Count; x++)
+                        int End = rf.Translation + (rf.ChunkCount * rf.ChunkSize);
+                        //Fix offsets: every block from End on moved by Shift, and so did the
+                        //pointers that lie there
+                        foreach (Reflexive r in this.map.SelectedTag.Reflexives)
                         {
-                            this.map.bw.BaseStream.Position = this.map.SelectedTag.MetaOffset + this.map.SelectedTag.Reflexives[x].Offset + 4;
-                            this.map.bw.Write(this.map.SelectedTag.Reflexives[x].RawTranslation + Shift);
+                            if (r.Translation < End)
+                                continue;
+                            int At = this.map.SelectedTag.MetaOffset + r.Offset + 4;
+                            this.map.bw.BaseStream.Position = At < End ? At : At + Shift;
+                            this.map.bw.Write(r.RawTranslation + Shift);
                         }
 
                         int Stop = this.map.FindIndex(this.map.SelectedTag.Identifier);
@@ -467,8 +470,15 @@ namespace Gravemind
                                 this.map.bw.Write(this.map.SelectedTag.Reflexives[j].RawTranslation + Shift);
                             }
                         }
-                        // The index lies before the meta, so its entries did not move.
-                        this.map.bw.BaseStream.Position = this.map.Tags[Stop].IndexOffset + 16;
+                        // The map, its meta and the cloned tag grew by Shift. The index lies
+                        // before the meta, so its entries did not move.
+                        this.map.bw.BaseStream.Position = 8;
+                        this.map.bw.Write(this.map.Header.MapSize += Shift);
+                        this.map.bw.BaseStream.Position = 24;
+                        this.map.bw.Write(this.map.Header.MetaTableSize += Shift);
+                        this.map.bw.Write(this.map.Header.NonRawSize += Shift);
+                        this.map.bw.BaseStream.Position = this.map.Tags[Stop].IndexOffset + 12;
+                        this.map.bw.Write(this.map.Tags[Stop].MetaSize += Shift);
 
                         // Index entries are 16 bytes apart: 8 bytes are skipped, the 4-byte meta
                         // offset is written, and 4 more are skipped.

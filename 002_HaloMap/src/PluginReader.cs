@@ -1063,6 +1063,9 @@ namespace HaloMap
                                     string name = xr.GetAttribute("name");
                                     int offset = Convert.ToInt32(xr.GetAttribute("offset"));
                                     int chunkSize = Convert.ToInt32(xr.GetAttribute("size"));
+                                    // Read once, so that each entry of r gets its own reader of
+                                    // the nested layout.
+                                    string layout = xr.ReadOuterXml();
                                     for (int cur = 0; cur < r.ChunkCount; ++cur)
                                     {
                                         if (r.RawTranslation != -1)
@@ -1077,8 +1080,7 @@ namespace HaloMap
                                             Temp.Read(map, Temp.Offset);
                                             map.SelectedTag.Reflexives.Add(Temp);
                                             //Recrusive Call
-                                            if (xr.NodeType == XmlNodeType.Element)
-                                                RecrusivlyLoadReflexives(map, Temp, xr.ReadSubtree());
+                                            RecrusivlyLoadReflexives(map, Temp, XmlReader.Create(new StringReader(layout)));
                                         }
                                     }
                                 } break;
@@ -1163,6 +1165,9 @@ namespace HaloMap
                                     // that.
                                     int offset = Convert.ToInt32(xr.GetAttribute("offset")) + Shift;
                                     int chunkSize = Convert.ToInt32(xr.GetAttribute("size"));
+                                    // Read once, so that each entry of r gets its own reader of
+                                    // the nested layout.
+                                    string layout = xr.ReadOuterXml();
                                     for (int cur = 0; cur < r.ChunkCount; ++cur)
                                     {
                                         if (r.RawTranslation != -1)
@@ -1174,8 +1179,7 @@ namespace HaloMap
                                             Temp.Read(map, Temp.Offset);
                                             map.SelectedTag.Reflexives.Add(Temp);
                                             //Recrusive Call
-                                            if (xr.NodeType == XmlNodeType.Element)
-                                                RecrusivlyParseReflexives(map, Temp, xr.ReadSubtree(), Shift);
+                                            RecrusivlyParseReflexives(map, Temp, XmlReader.Create(new StringReader(layout)), Shift);
                                         }
                                     }
                                 } break;
