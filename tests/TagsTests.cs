@@ -8,14 +8,17 @@ namespace Gravemind.Tests
 {
     public class TagsTests
     {
-        // Tag 2 "thing" (64 bytes): +0 bitm reference, +8 reflexive of 16-byte parts at +40 (part
-        // reference at +0, weight at +8), +16 string id, +20 value. Tag 3 "other": same class, zeros.
+        static readonly byte[] Pixels = { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16 };
+
+        // Tag 1 "sky": one bitmap whose 16 pixel bytes lie before the index. Tag 2 "thing" (64
+        // bytes): +0 bitm reference, +8 reflexive of 16-byte parts at +40 (part reference at +0,
+        // weight at +8), +16 string id, +20 value, +24 string id. Tag 3 "other": same class, zeros.
         static MapBuilder Small(int magic)
         {
             File.WriteAllText(Path.Combine(Application.StartupPath, "Plugins", "test.Xml"),
                 "<plugin class='test'>\n <ident name='Bitmap' offset='0'/>\n <reflexive name='Parts' offset='8' size='16'>\n" +
                 "  <ident name='Part' offset='0'/>\n  <int name='Weight' offset='8'/>\n </reflexive>\n" +
-                " <stringid name='Name' offset='16'/>\n <int name='Value' offset='20'/>\n</plugin>");
+                " <stringid name='Name' offset='16'/>\n <int name='Value' offset='20'/>\n <stringid name='Kind' offset='24'/>\n</plugin>");
             MapBuilder b = new MapBuilder(0, magic);
             b.Strings.AddRange(new[] { "default", "beep", "sky", "test" });
             b.AddTag("scnr", "scenarios\\test", 700);
@@ -23,12 +26,19 @@ namespace Gravemind.Tests
             b.AddTag("test", "objects\\thing", 64);
             b.AddTag("test", "objects\\other", 64);
             b.AddTag("ugh!", "sound\\cache", 220);
+            b.Gap = 16;
             b.Layout();
+            b.Bytes(b.IndexOffset - 16, Pixels);
+            b.Reflexive(b.MetaOffset[1] + 68, 1, b.MetaOffset[1] + 80);
+            b.Ascii(b.MetaOffset[1] + 80, "mtib");
+            b.Int(b.MetaOffset[1] + 80 + 28, b.IndexOffset - 16);
+            b.Int(b.MetaOffset[1] + 80 + 52, 16);
             int m = b.MetaOffset[2];
             b.TagRef(m, 1);
             b.Reflexive(m + 8, 1, m + 40);
             b.StringId(m + 16, 1);
             b.Int(m + 20, 1234);
+            b.StringId(m + 24, 0);
             b.TagRef(m + 40, 3);
             b.Int(m + 48, 7);
             int u = b.MetaOffset[4];
@@ -42,7 +52,8 @@ namespace Gravemind.Tests
         static MapForm OpenOn(MapBuilder b, string name, string cls, string path)
         {
             TestMaps.Settings(TestMaps.Save(TestMaps.SinglePlayer(), "external.map"));
-            MapForm form = TestMaps.Open(b == null ? Path.Combine(TestMaps.Dir, "build.map") : TestMaps.Save(b, name));
+            File.Copy(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Plugins", "bitm.Xml"), Path.Combine(Application.StartupPath, "Plugins", "bitm.Xml"), true);
+            MapForm form = TestMaps.Open(b == null ? Path.Combine(TestMaps.Dir, name) : TestMaps.Save(b, name));
             form.map.SelectedTag = form.map.FindTag(cls, path);
             return form;
         }
@@ -51,6 +62,39 @@ namespace Gravemind.Tests
         {
             map.br.BaseStream.Position = tag.MetaOffset;
             return map.br.ReadBytes(tag.MetaSize);
+        }
+
+        static byte[] BitmapPixels(Map map, Tag tag)
+        {
+            Reflexive r = new Reflexive();
+            r.Read(map, tag.MetaOffset + 68, true);
+            map.br.BaseStream.Position = r.Translation + 28;
+            map.br.BaseStream.Position = map.br.ReadInt32();
+            return map.br.ReadBytes(16);
+        }
+
+        [Fact]
+        public void RecursiveExtractWritesTheTagEveryTagItReferencesTheBitmapRawAndTheListOrStopsWithoutTheExternalMaps()
+        {
+            string dir = Path.Combine(TestMaps.Dir, "recursive");
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            Directory.CreateDirectory(dir);
+            MapForm form = OpenOn(Small(0x1000), "recursive.map", "test", "objects\\thing");
+            Map map = form.map;
+            Assert.Empty(TestMaps.Answering(() => map.TagHandler.RecrusiveExtract(map, dir)));
+            Assert.Equal(new[] { "\\textures\\sky.bitm", "\\objects\\other.test", "\\objects\\thing.test" },
+                File.ReadAllLines(Path.Combine(dir, "thing.Tag")));
+            Assert.Equal(Meta(map, map.FindTag("test", "objects\\other")), File.ReadAllBytes(Path.Combine(dir, "objects", "other")));
+            Assert.Contains("<Path>objects\\other</Path>", File.ReadAllText(Path.Combine(dir, "objects", "thing.test")));
+            Assert.Contains("<Translation>80</Translation>", File.ReadAllText(Path.Combine(dir, "textures", "sky.bitm")));
+            Assert.Equal(Pixels, File.ReadAllBytes(Path.Combine(dir, "textures", "sky.Raw")));
+
+            TestMaps.Settings(Path.Combine(dir, "missing.map"));
+            File.Delete(Path.Combine(dir, "thing.Tag"));
+            Assert.Equal(new[] { "Error finding shared.map!", "Error finding external map!" },
+                TestMaps.Answering(() => map.TagHandler.RecrusiveExtract(map, dir)));
+            Assert.False(File.Exists(Path.Combine(dir, "thing.Tag")));
+            form.Close();
         }
 
         [Fact]
@@ -95,8 +139,34 @@ namespace Gravemind.Tests
             form.Close();
         }
 
+        // The last tag's reflexives (+48, +72, +80 and those in their entries) point past the tags
+        // built in front of it.
+        static void AssertLastTagMoved(Map map)
+        {
+            Tag last = map.Tags[map.Tags.Count - 1];
+            Assert.Equal("ugh!", last.Class);
+            foreach (int at in new[] { 88 + 20, 140, 148, 168 + 24 })
+            {
+                Reflexive r = new Reflexive();
+                r.Read(map, last.MetaOffset + at, true);
+                Assert.Equal(last.MetaOffset + 212, r.Translation);
+            }
+        }
+
+        static void AssertThing(Map map, Tag tag, string[] refs, string[] sids)
+        {
+            map.SelectedTag = tag;
+            PluginReader.ReadReferences(map);
+            Assert.Equal(refs, tag.Idents.Select(r => r.Tag.Path).ToArray());
+            Assert.Equal(tag.MetaOffset + 40, tag.Reflexives[0].Translation);
+            Assert.Equal(sids, tag.ScriptReferences.Select(r => r.Reference + r.Length).ToArray());
+            byte[] meta = Meta(map, tag);
+            Assert.Equal(1234, System.BitConverter.ToInt32(meta, 20));
+            Assert.Equal(7, System.BitConverter.ToInt32(meta, 48));
+        }
+
         [Fact]
-        public void BuildingAOneTagListAddsANewTagTheReopenedMapListsAndReads()
+        public void BuildingATagListAddsNewTagsPointingAtEachOtherThatTheReopenedMapListsAndReads()
         {
             string dir = Path.Combine(TestMaps.Dir, "build");
             Directory.CreateDirectory(dir);
@@ -104,35 +174,49 @@ namespace Gravemind.Tests
             Map map = form.map;
             map.TagHandler.ExtractMeta(map, map.SelectedTag, Path.Combine(dir, "thing"));
             File.WriteAllText(Path.Combine(dir, "one.Tag"), "\\thing.test\r\n");
-            File.WriteAllText(Path.Combine(dir, "thing.test"), File.ReadAllText(Path.Combine(dir, "thing.test")).Replace("beep", "fresh"));
+            File.WriteAllText(Path.Combine(dir, "thing.test"), File.ReadAllText(Path.Combine(dir, "thing.test")).Replace("beep", "fresh").Replace("default", "more"));
             Assert.Empty(TestMaps.Answering(() => map.TagHandler.Build(map, Path.Combine(dir, "one.Tag"))));
             map.bw.Flush();
             form.Close();
 
-            form = OpenOn(null, null, "test", "objects\\thing(1)");
+            form = OpenOn(null, "build.map", "test", "objects\\thing(1)");
             map = form.map;
-            Assert.Equal(6, map.Tags.Count);
             Assert.Equal(new[] { "objects\\other", "objects\\thing", "objects\\thing(1)" },
                 TestMaps.Find<TreeView>(form).Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "test").Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray());
-            Tag tag = map.SelectedTag;
-            Assert.Equal(MapBuilder.Ident(4), tag.Identifier);
-            Assert.Equal(MapBuilder.Ident(5), map.Tags[5].Identifier);
-            Assert.Equal("ugh!", map.Tags[5].Class);
-            PluginReader.ReadReferences(map);
-            Assert.Equal(new[] { "textures\\sky", "objects\\other" }, tag.Idents.Select(r => r.Tag.Path).ToArray());
-            Assert.Equal(tag.MetaOffset + 40, tag.Reflexives[0].Translation);
-            Assert.Equal("fresh", tag.ScriptReferences[0].Reference);
-            Assert.Equal(5, tag.ScriptReferences[0].Length);
-            Assert.Equal(new[] { "default", "beep", "sky", "test", "fresh" }, map.ScriptReferences.Select(r => r.Reference).ToArray());
-            byte[] meta = Meta(map, tag);
-            Assert.Equal(1234, System.BitConverter.ToInt32(meta, 20));
-            Assert.Equal(7, System.BitConverter.ToInt32(meta, 48));
-            foreach (int at in new[] { 88 + 20, 140, 148, 168 + 24 })
-            {
-                Reflexive r = new Reflexive();
-                r.Read(map, map.Tags[5].MetaOffset + at, true);
-                Assert.Equal(map.Tags[5].MetaOffset + 212, r.Translation);
-            }
+            Assert.Equal(Enumerable.Range(0, 6).Select(MapBuilder.Ident), map.Tags.Select(t => t.Identifier));
+            AssertThing(map, map.Tags[4], new[] { "textures\\sky", "objects\\other" }, new[] { "fresh5", "more4" });
+            Assert.Equal(new[] { "default", "beep", "sky", "test", "fresh", "more" }, map.ScriptReferences.Select(r => r.Reference).ToArray());
+            AssertLastTagMoved(map);
+
+            // The recursive list (a bitmap with its raw and a new string id, and two tags referring
+            // to it and to each other) built into another map.
+            map.SelectedTag = map.FindTag("test", "objects\\thing");
+            Assert.Empty(TestMaps.Answering(() => map.TagHandler.RecrusiveExtract(map, dir)));
+            form.Close();
+            File.WriteAllBytes(Path.Combine(dir, "textures", "sky.Raw"), Pixels.Reverse().ToArray());
+            File.WriteAllText(Path.Combine(dir, "textures", "sky.bitm"), File.ReadAllText(Path.Combine(dir, "textures", "sky.bitm")).Replace("<ScriptCount>0", "<ScriptCount>1")
+                .Replace("</Tag>", "<ScriptReference><Offset>0</Offset><Index>0</Index><Reference>new</Reference></ScriptReference></Tag>"));
+            File.WriteAllText(Path.Combine(dir, "objects", "thing.test"), File.ReadAllText(Path.Combine(dir, "objects", "thing.test")).Replace("beep", "again").Replace("default", "last"));
+            form = OpenOn(Small(0x1000), "build2.map", "test", "objects\\thing");
+            map = form.map;
+            Assert.Empty(TestMaps.Answering(() => map.TagHandler.Build(map, Path.Combine(dir, "thing.Tag"))));
+            map.bw.Flush();
+            form.Close();
+
+            form = OpenOn(null, "build2.map", "test", "objects\\thing");
+            map = form.map;
+            Assert.Equal(new[] { "scenarios\\test", "textures\\sky", "objects\\thing", "objects\\other", "textures\\sky(1)",
+                "objects\\other(1)", "objects\\thing(1)", "sound\\cache" }, map.Tags.Select(t => t.Path).ToArray());
+            Assert.Equal(Enumerable.Range(0, 8).Select(MapBuilder.Ident), map.Tags.Select(t => t.Identifier));
+            map.br.BaseStream.Position = map.Header.FileTableIndexOffset;
+            Assert.Equal(map.Tags.Select(t => t.FileTableOffset - map.Header.FileTableOffset), map.Tags.Select(t => map.br.ReadInt32()).ToArray());
+            AssertThing(map, map.Tags[6], new[] { "textures\\sky(1)", "objects\\other(1)" }, new[] { "again5", "last4" });
+            AssertThing(map, map.Tags[2], new[] { "textures\\sky", "objects\\other" }, new[] { "beep4", "default7" });
+            Assert.Equal(new[] { "default", "beep", "sky", "test", "new", "again", "last" }, map.ScriptReferences.Select(r => r.Reference).ToArray());
+            Assert.Equal(new byte[] { 4, 0, 0, 3 }, Meta(map, map.Tags[4]).Take(4));
+            Assert.Equal(Pixels.Reverse(), BitmapPixels(map, map.Tags[4]));
+            Assert.Equal(Pixels, BitmapPixels(map, map.Tags[1]));
+            AssertLastTagMoved(map);
             form.Close();
         }
     }

@@ -468,19 +468,19 @@ namespace HaloMap
             while (!sr.EndOfStream)
             {
                 XMLlist.Add(sr.ReadLine());
-                Idents.Add(map.Tags[map.Index.TagCount - 1].Identifier + (65537 * (XMLlist.Count)));
+                Idents.Add(map.Tags[map.Index.TagCount - 1].Identifier + (65537 * (XMLlist.Count - 1)));
             }
-            List<Tag> bspList = Tags.FilterBSP(map);
-            List<Tag> lightmapList = Tags.FilterLightmaps(map);
-            List<Tag> modelList = Tags.FilterModels(map);
-            List<Tag> decoratorList = Tags.FilterDecorators(map);
-            List<Tag> particleList = Tags.FilterParticles(map);
-            List<Tag> weatherList = Tags.FilterWeather(map);
-            List<Tag> collisionList = Tags.FilterCollision(map);
-            List<Tag> animationList = Tags.FilterAnimations(map);
-            List<Tag> bitmapList = Tags.FilterBitmaps(map);
             for (int i = 0; i < XMLlist.Count; i++)
             {
+                List<Tag> bspList = Tags.FilterBSP(map);
+                List<Tag> lightmapList = Tags.FilterLightmaps(map);
+                List<Tag> modelList = Tags.FilterModels(map);
+                List<Tag> decoratorList = Tags.FilterDecorators(map);
+                List<Tag> particleList = Tags.FilterParticles(map);
+                List<Tag> weatherList = Tags.FilterWeather(map);
+                List<Tag> collisionList = Tags.FilterCollision(map);
+                List<Tag> animationList = Tags.FilterAnimations(map);
+                List<Tag> bitmapList = Tags.FilterBitmaps(map);
                 map.UpdateProccess("Building (" + i + "/" + XMLlist.Count + ")...");
                 int ShiftAmount = 0;
                 bool isBSP = false;
@@ -1193,8 +1193,15 @@ namespace HaloMap
 
                         map.Header.SIDCount += 1;
                         map.ScriptReferences.Add(sidRef);
+                        //the next string id shifts from here again
+                        map.Header.SIDMetaTableOffset -= ShiftAmount;
+                        map.Header.SIDIndexOffset -= ShiftAmount;
+                        map.Header.SIDTableOffset -= ShiftAmount;
                     }
                 }
+                map.Header.SIDMetaTableOffset += ShiftAmount;
+                map.Header.SIDIndexOffset += ShiftAmount;
+                map.Header.SIDTableOffset += ShiftAmount;
                 #endregion
 
                 #region Fix Tag
@@ -1239,7 +1246,7 @@ namespace HaloMap
                 byte[] ExtraY = map.br.ReadBytes((int)(map.br.BaseStream.Length - map.br.BaseStream.Position));
                 map.bw.BaseStream.Position = (map.Header.FileTableIndexOffset + (map.Index.TagCount * 4)) - 4;
                 map.bw.Write(newTag.FileTableOffset - map.Header.FileTableOffset);
-                map.bw.Write(newTag.FileTableOffset - map.Header.FileTableOffset + ShiftAmount);
+                map.bw.Write(lastTag.FileTableOffset - map.Header.FileTableOffset);
                 pad = map.Padding();
                 map.bw.Write(new byte[pad]);
                 map.bw.Write(ExtraY);
@@ -1265,26 +1272,6 @@ namespace HaloMap
 
                 #region Fix Bitmaps
 
-                if (XMLlist[i].EndsWith(".bitm"))
-                {
-                    #region Insert Raw
-                    RawType RawType = RawType.Bitmap;
-                    map.br.BaseStream.Position = map.Header.IndexOffset;
-                    rc = new RawChunk();
-                    rc.Raw = File.ReadAllBytes(Directory + XMLlist[i].Replace(".rawxml", ".raw"));
-                    rc.Offset = (int)map.br.BaseStream.Position;
-                    rc.Size = rc.Raw.Length;
-                    rc.RawLocation = RawLocation.Internal;
-                    byte[] ExtraData = map.br.ReadBytes((int)(map.br.BaseStream.Length - map.br.BaseStream.Position));
-                    rc.Offset = (int)map.bw.BaseStream.Position;
-                    map.bw.Write(rc.Raw);
-                    int Padding = map.Padding();
-                    map.bw.Write(new byte[Padding]);
-                    map.bw.Write(ExtraData);
-                    ShiftAmount += rc.Size;
-                    ShiftAmount += Padding;
-                    #endregion
-                }
                 foreach (Tag temptag in bitmapList)
                 {
                     Reflexive bitmaps = new Reflexive();
@@ -1316,6 +1303,26 @@ namespace HaloMap
                     }
                 }
 
+                if (XMLlist[i].EndsWith(".bitm"))
+                {
+                    #region Insert Raw
+                    RawType RawType = RawType.Bitmap;
+                    map.br.BaseStream.Position = map.Header.IndexOffset + ShiftAmount;
+                    rc = new RawChunk();
+                    rc.Raw = File.ReadAllBytes(Directory + XMLlist[i].Replace(".bitm", ".Raw"));
+                    rc.Offset = (int)map.br.BaseStream.Position;
+                    rc.Size = rc.Raw.Length;
+                    rc.RawLocation = RawLocation.Internal;
+                    byte[] ExtraData = map.br.ReadBytes((int)(map.br.BaseStream.Length - map.br.BaseStream.Position));
+                    map.bw.BaseStream.Position = rc.Offset;
+                    map.bw.Write(rc.Raw);
+                    int Padding = map.Padding();
+                    map.bw.Write(new byte[Padding]);
+                    map.bw.Write(ExtraData);
+                    ShiftAmount += rc.Size;
+                    ShiftAmount += Padding;
+                    #endregion
+                }
                 #endregion
 
                 #endregion
@@ -1390,11 +1397,24 @@ namespace HaloMap
                 //fix tagrefs
                 foreach (TagReference tagref in newTag.Idents)
                 {
-                    map.bw.BaseStream.Position = newTag.MetaOffset + tagref.Offset + 4;
-                    int tempInt = XMLlist.IndexOf(tagref.Tag.Path);
+                    map.bw.BaseStream.Position = newTag.MetaOffset + tagref.Offset + 4 + ShiftAmount;
+                    int tempInt = XMLlist.IndexOf("\\" + tagref.Tag.Path + "." + tagref.Tag.Class);
                     if (!(tempInt == -1))
                     {
                         map.bw.Write(Idents[tempInt]);
+                    }
+                }
+                //fix bitmap raw
+                if (XMLlist[i].EndsWith(".bitm"))
+                {
+                    Reflexive bitmaps = new Reflexive();
+                    bitmaps.Read(map, newTag.MetaOffset + 68 + ShiftAmount, true);
+                    for (int j = 0; j < bitmaps.ChunkCount; j++)
+                    {
+                        map.bw.BaseStream.Position = bitmaps.Translation + (j * 116) + 28 + ShiftAmount;
+                        map.bw.Write(rc.Offset);
+                        map.br.BaseStream.Position = bitmaps.Translation + (j * 116) + 52 + ShiftAmount;
+                        rc.Offset += map.br.ReadInt32();
                     }
                 }
                 //fix sids
@@ -1509,6 +1529,7 @@ namespace HaloMap
 
                 #endregion
 
+                map.Index.SecondaryMagic = Diff;
                 map.TagHandler.Read(map);
             }
 
