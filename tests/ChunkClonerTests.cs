@@ -28,7 +28,7 @@ namespace Gravemind.Tests
             MapBuilder b = new MapBuilder(0, 0x1000);
             b.Strings.Add("default");
             b.AddTag("scnr", "scenarios\\test", 700);
-            b.AddTag("tcln", "test\\first", 192);
+            b.AddTag("tcln", "test\\first", 196);
             b.AddTag("tcln", "test\\second", 152);
             b.AddTag("ugh!", "sound\\cache", 0x58 + 16);
             b.Gap = 16;
@@ -37,11 +37,12 @@ namespace Gravemind.Tests
             b.Bytes(b.IndexOffset - 16, Sound);
             b.Reflexive(u + 0x40, 1, u + 0x58); b.Int(u + 0x58, b.IndexOffset - 16); b.Int(u + 0x5C, 6);
             int m = b.MetaOffset[1];
-            b.Reflexive(m + 96, 2, m + 112); b.Reflexive(m + 104, 2, m + 184);
+            b.Reflexive(m + 96, 2, m + 112); b.Reflexive(m + 104, 2, m + 188);
             b.Int(m + 112, 11); b.Reflexive(m + 116, 2, m + 144);
             b.Int(m + 128, 12); b.Reflexive(m + 132, 1, m + 172);
             b.Int(m + 144, 21); b.Reflexive(m + 148, 1, m + 168); b.Int(m + 156, 22);
-            b.Int(m + 168, 24); b.Int(m + 172, 23); b.Int(m + 184, 31); b.Int(m + 188, 32);
+            b.Int(m + 168, 24); b.Int(m + 172, 23); b.Reflexive(m + 176, 1, m + 184); b.Int(m + 184, 25);
+            b.Int(m + 188, 31); b.Int(m + 192, 32);
             m = b.MetaOffset[2];
             b.Reflexive(m + 96, 1, m + 112); b.Reflexive(m + 104, 2, m + 144);
             b.Int(m + 112, 41); b.Reflexive(m + 116, 1, m + 128);
@@ -128,13 +129,14 @@ namespace Gravemind.Tests
             finally { form.Close(); }
 
             // Up to the second tag: the two copies after Deep's entry, the sizes, Deep's count, the
-            // moved pointers of Inner[1] and Blocks, and the later tags' meta offsets.
+            // moved pointers of Inner[1], of its Deep (now 8 bytes on) and of Blocks, and the later
+            // tags' meta offsets.
             byte[] f = File.ReadAllBytes(path);
             int m = b.MetaOffset[1], idx = b.IndexOffset + 32;
             byte[] e = before.Take(m + 172).Concat(new byte[] { 24, 0, 0, 0, 24, 0, 0, 0 }).Concat(before.Skip(m + 172)).ToArray();
-            int[,] changed = { { 8, f.Length }, { 24, Int(before, 24) + 8 }, { 28, Int(before, 28) + 8 }, { idx + 28, 200 },
+            int[,] changed = { { 8, f.Length }, { 24, Int(before, 24) + 8 }, { 28, Int(before, 28) + 8 }, { idx + 28, 204 },
                 { idx + 40, b.MetaOffset[2] + 8 + 0x1000 }, { idx + 56, b.MetaOffset[3] + 8 + 0x1000 }, { m + 148, 3 },
-                { m + 136, m + 180 + 0x1000 }, { m + 108, m + 192 + 0x1000 } };
+                { m + 136, m + 180 + 0x1000 }, { m + 188, m + 192 + 0x1000 }, { m + 108, m + 196 + 0x1000 } };
             for (int i = 0; i < changed.GetLength(0); i++) BitConverter.GetBytes(changed[i, 1]).CopyTo(e, changed[i, 0]);
             Assert.Equal(before.Length + 8, f.Length);
             Assert.Equal(e.Take(b.MetaOffset[2] + 8), f.Take(b.MetaOffset[2] + 8));
