@@ -15,6 +15,7 @@ namespace Gravemind.Tests
         // weight at +8), +16 string id, +20 value, +24 string id. Tag 3 "other": same class, zeros.
         static MapBuilder Small(int magic)
         {
+            Directory.CreateDirectory(Path.Combine(Application.StartupPath, "Plugins"));
             File.WriteAllText(Path.Combine(Application.StartupPath, "Plugins", "test.Xml"),
                 "<plugin class='test'>\n <ident name='Bitmap' offset='0'/>\n <reflexive name='Parts' offset='8' size='16'>\n" +
                 "  <ident name='Part' offset='0'/>\n  <int name='Weight' offset='8'/>\n </reflexive>\n" +
