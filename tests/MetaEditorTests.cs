@@ -150,5 +150,44 @@ namespace Gravemind.Tests
             Assert.Single(PluginReader.Revisions);
             form.map.Dispose(); form.Close();
         }
+
+        [Fact]
+        public void AnEnumShowsAndSavesItsOptionsByValue()
+        {
+            TestMaps.Settings(TestMaps.Save(TestMaps.SinglePlayer(), "external.map"));
+            Directory.CreateDirectory(Path.Combine(Application.StartupPath, "Plugins"));
+            File.WriteAllText(Path.Combine(Application.StartupPath, "Plugins", "menv.Xml"),
+                "<plugin class='menv'>\n<int name='i' offset='0'/>\n<enum16 name='e' offset='4'>\n<option name='none' value='0'/>\n" +
+                "<option name='gold' value='2'/>\n<option name='red' value='5'/>\n</enum16>\n</plugin>");
+            MapBuilder b = new MapBuilder(0, 0);
+            b.Strings.AddRange(new[] { "default", "beep" });
+            b.AddTag("scnr", "scenarios\\test", 700);
+            b.AddTag("menv", "test\\enum", 8);
+            b.AddTag("ugh!", "sound\\cache", 0x58);
+            b.Layout();
+            int m = b.MetaOffset[1];
+            b.Short(m + 4, (short)2);
+            string path = TestMaps.Save(b, "enum.map");
+
+            MapForm form = TestMaps.Open(path);
+            TreeView tree = TestMaps.Find<TreeView>(form);
+            tree.SelectedNode = Node(tree, "menv");
+            Application.DoEvents();
+            ComboBox e = P<ComboBox>(C(form.Meta, "e"), "comboBox1");
+            Assert.Equal("gold", e.Text);
+            P<TextBox>(C(form.Meta, "i"), "textBox1").Text = "9";
+            PluginReader.Save(form.map, ref form.Meta);
+            form.map.fs.Flush();
+            Assert.Equal(2, BitConverter.ToInt16(File.ReadAllBytes(path), m + 4));
+            e.SelectedIndex = 2;
+            PluginReader.Save(form.map, ref form.Meta);
+            PluginReader.Poke(form.map, ref form.Meta);
+            form.map.fs.Flush();
+            Assert.Equal(5, BitConverter.ToInt16(File.ReadAllBytes(path), m + 4));
+            byte[] mem = new byte[2];
+            RealTimeHalo.ps.Base = 0; RealTimeHalo.ps.Position = m + 4; RealTimeHalo.ps.Read(mem, 0, 2);
+            Assert.Equal(5, BitConverter.ToInt16(mem, 0));
+            form.map.Dispose(); form.Close();
+        }
     }
 }

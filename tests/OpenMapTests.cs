@@ -95,8 +95,16 @@ namespace Gravemind.Tests
                 Assert.Equal("bop!", form.map.ScriptReferences[1].Reference);
                 Assert.Equal("sound\\bop!", form.map.Tags[4].Path);
                 Assert.Equal("Idle...", TestMaps.Find<StatusStrip>(form).Items[0].Text);
+                TreeView tree = TestMaps.Find<TreeView>(form);
+                Assert.Single(tree.Nodes);
+                Assert.Equal(6, tree.Nodes[0].Nodes.Count);
+                TreeNode snd = tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "snd!");
+                Assert.Equal(new[] { "sound\\bop!" }, snd.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray());
+                TestMaps.Answering(() => tree.SelectedNode = snd.Nodes[0]);
+                Assert.Same(form.map.Tags[4], form.map.SelectedTag);
 
                 TestMaps.Click(form, "File", "Close");
+                Assert.True(form.IsDisposed);
                 using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.None))
                     fs.WriteByte(0);
             }

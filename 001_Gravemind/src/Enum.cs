@@ -45,37 +45,41 @@ namespace HaloMap
                 this.comboBox1.Items.Add(s);
             }
 
-            // Index may be any object. Its text form must parse as an int within the item range,
-            // or the failure is swallowed and nothing is selected.
+            // Index may be any object. Its text form must parse as an int: the option's position,
+            // or with Values, the option's value. Else nothing is selected.
             string Indexme = this.Index.ToString();
             try
             {
-                this.comboBox1.SelectedIndex = Convert.ToInt32(Indexme);
+                this.comboBox1.SelectedIndex = Values == null ? Convert.ToInt32(Indexme) : Values.IndexOf(Convert.ToInt32(Indexme));
             }
             catch (Exception) { }
         }
 
         /// <summary>
         /// Follows the same rule as loading: a non-numeric or out-of-range value leaves the
-        /// selection unchanged.
+        /// selection unchanged; with Values, a value that no option has clears it.
         /// </summary>
         public void Update(object Value)
         {
             string Val = Value.ToString();
             try
             {
-                this.comboBox1.SelectedIndex = Convert.ToInt32(Val);
+                this.comboBox1.SelectedIndex = Values == null ? Convert.ToInt32(Val) : Values.IndexOf(Convert.ToInt32(Val));
             }
             catch (Exception) { }
         }
 
         /// <summary>
-        /// Returns a boxed int whatever type Index held before. It returns -1 when nothing is
-        /// selected.
+        /// Returns a boxed int whatever type Index held before: the selected option's position, or
+        /// with Values its value. Without Values it returns -1 when nothing is selected; with
+        /// Values it keeps the value it held.
         /// </summary>
         public Object Save()
         {
-            this.Index = this.comboBox1.SelectedIndex;
+            if (Values == null)
+                this.Index = this.comboBox1.SelectedIndex;
+            else if (this.comboBox1.SelectedIndex != -1)
+                this.Index = Values[this.comboBox1.SelectedIndex];
             return this.Index;
         }
 

@@ -70,9 +70,13 @@ namespace Gravemind
             map.ReLoad();
         }
 
+        /// <summary>
+        /// Dispose takes the window's status label with the map, so the window goes too.
+        /// </summary>
         private void closeToolStripMenuItem_Click(object sender, EventArgs e)
         {
             map.Dispose();
+            Close();
         }
         #endregion
 

@@ -27,6 +27,7 @@ namespace HaloMap
         public Tag SelectedTag = null;
 
         public ToolStripStatusLabel lb;
+        public TreeView TV;
 
         public Map(string Location)
         {
@@ -44,6 +45,7 @@ namespace HaloMap
         public void Intialize(ToolStripStatusLabel lb, TreeView TV)
         {
             this.lb = lb;
+            this.TV = TV;
             UpdateProccess("Reading Header...");
             Header.Read(this);
             UpdateProccess("Reading Index...");
@@ -134,7 +136,7 @@ namespace HaloMap
 
         /// <summary>
         /// Repeats the Intialize sequence on the already open stream after Clear. It reuses the
-        /// status label stored by Intialize, so Intialize must have run first.
+        /// status label and the tag tree stored by Intialize, so Intialize must have run first.
         /// </summary>
         public void ReLoad()
         {
@@ -144,10 +146,11 @@ namespace HaloMap
             UpdateProccess("Reading Index...");
             Index.Read(this);
             UpdateProccess("Reading Tags...");
+            TV.Nodes.Clear();
             if (Header.MapType == MapType.Multiplayer)
-                TagHandler.ReadMP(this);
+                TagHandler.ReadMP(this, TV);
             else
-                TagHandler.Read(this);
+                TagHandler.Read(this, TV);
             UpdateProccess("Reading Script Data...");
             Scripts.ReadReferences(this);
             if (!(Header.MapType == MapType.Multiplayer))
