@@ -21,6 +21,8 @@ namespace Gravemind.Tests
         static Vector3[] Normals = { new Vector3(0.5f, -0.25f, 0.75f), new Vector3(0, 1, 0), new Vector3(-0.5f, 0, 0.25f), new Vector3(0, 0, -1) };
         static float[] U = { 0.25f, -0.5f, 0.125f, 0.625f }, V = { 0.5f, 0.75f, -0.25f, 0.375f };
 
+        static byte[] PermutationRaw = { 0x70, 0x65, 0x72, 0x6D, 1, 2, 3 };
+
         static void W(MemoryStream ms, params float[] f) { foreach (float x in f) new BinaryWriter(ms).Write(x); }
 
         /// <summary>A detail object raw block as ExportBSP writes it: 3 parts and indices, 4 vertices.</summary>
@@ -41,14 +43,14 @@ namespace Gravemind.Tests
             return ms.ToArray();
         }
 
-        /// <summary>Model section i's raw: 16-byte header, then vertices, UVs, normals of 2 vertices.</summary>
+        /// <summary>Model section i's raw: 16-byte header, then vertices, UVs, normals of vertices i to i + 2.</summary>
         static byte[] SectionRaw(int i)
         {
             MemoryStream ms = new MemoryStream();
             ms.Write(new byte[16], 0, 16);
-            for (int a = 2 * i; a < 2 * i + 2; a++) W(ms, Model.CompressVertice(Verts[a].X, -10, 10), Model.CompressVertice(Verts[a].Y, -10, 10), Model.CompressVertice(Verts[a].Z, -10, 10));
-            for (int a = 2 * i; a < 2 * i + 2; a++) W(ms, Model.CompressVertice(U[a], -2, 2), Model.CompressVertice(V[a], -2, 2));
-            for (int a = 2 * i; a < 2 * i + 2; a++) { new BinaryWriter(ms).Write(Model.CompressNormal(Normals[a])); W(ms, 0, 0); }
+            for (int a = i; a < i + 3; a++) W(ms, Model.CompressVertice(Verts[a].X, -10, 10), Model.CompressVertice(Verts[a].Y, -10, 10), Model.CompressVertice(Verts[a].Z, -10, 10));
+            for (int a = i; a < i + 3; a++) W(ms, Model.CompressVertice(U[a], -2, 2), Model.CompressVertice(V[a], -2, 2));
+            for (int a = i; a < i + 3; a++) { new BinaryWriter(ms).Write(Model.CompressNormal(Normals[a])); W(ms, 0, 0); }
             return ms.ToArray();
         }
 
@@ -76,6 +78,7 @@ namespace Gravemind.Tests
             for (int i = 0; i < 6; i++) b.Float(d + 0x54 + 4 * i, new float[] { -5, 5, -5, 5, 0, 10 }[i]);
             b.Reflexive(s + 312, 1, s + 320);
             b.Reflexive(s + 320 + 24, 1, s);
+            b.Int(s + 360, b.Raw(PermutationRaw)); b.Int(s + 364, PermutationRaw.Length);
             for (int i = 0; i < 10; i++) b.Float(s + 4 * i, i + 1);
 
             int md = m[2];
@@ -86,9 +89,9 @@ namespace Gravemind.Tests
             {
                 int e = md + 88 + 92 * i, res = md + 280 + 48 * i;
                 byte[] sr = SectionRaw(i);
-                b.Int(e, 2); b.Int(e + 56, b.Raw(sr)); b.Int(e + 60, sr.Length); b.Int(e + 64, 16);
+                b.Int(e, 3); b.Int(e + 56, b.Raw(sr)); b.Int(e + 60, sr.Length); b.Int(e + 64, 16);
                 b.Reflexive(e + 72, 3, res);
-                b.Short(res + 6, 6); b.Int(res + 28, 24); b.Int(res + 44, 40);
+                b.Short(res + 6, 6); b.Int(res + 28, 36); b.Int(res + 44, 60);
             }
             b.Reflexive(m[3], 2, m[3] + 8);
             for (int i = 0; i < 8; i++) b.Float(m[3] + 12 + 4 * i + 4 * (i / 4), new float[] { 1, 5, 6, 7, 2, 1, 2, 3 }[i]);
@@ -119,8 +122,8 @@ namespace Gravemind.Tests
         public void ExportedBlockLoadsAgainAndExtractWritesObj()
         {
             string dir = Path.Combine(TestMaps.Dir, "bsp");
-            Directory.CreateDirectory(Path.Combine(dir, "DetailObjects"));
-            Directory.CreateDirectory(Path.Combine(dir, "Permutations"));
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            Directory.CreateDirectory(dir);
             MapForm form;
             for (int pass = 0; pass < 2; pass++)
             {
@@ -143,6 +146,7 @@ namespace Gravemind.Tests
                     b.Extract(map, dir);
                     // Both 16-byte resource entries, as Read took them.
                     Assert.Equal("010003000500000007000000020004000600000008000000", BitConverter.ToString(File.ReadAllBytes(Path.Combine(dir, "DetailObjects", "Block[0].meta"))).Replace("-", ""));
+                    Assert.Equal(PermutationRaw, File.ReadAllBytes(Path.Combine(dir, "Permutations", "Block[0].raw")));
                 }
                 finally { form.Close(); }
                 string[] obj = File.ReadAllLines(Path.Combine(dir, "DetailObject[0].obj"));
@@ -253,7 +257,7 @@ namespace Gravemind.Tests
         }
 
         [Fact]
-        public void ModelReadsItsSectionsAndDrawMeshesBuffersThemAll()
+        public void ModelReadsItsSectionsAndDrawMeshesBuffersAndDrawsThemAll()
         {
             MapForm form;
             Map map = Open(out form);
@@ -266,11 +270,14 @@ namespace Gravemind.Tests
                 Device dev = new Device(0, DeviceType.Hardware, form, CreateFlags.SoftwareVertexProcessing, new PresentParameters());
                 m.DrawMeshes(ref dev);
                 HaloVertex[] all = (HaloVertex[])dev.VertexBuffers[0].Data;
-                Assert.Equal(4, all.Length);
-                Near(Verts, i => all[i].Position, 0.01f);
-                Near(Normals, i => all[i].Normal);
+                Assert.Equal(6, all.Length);
+                int[] at = { 0, 1, 2, 1, 2, 3 };
+                Near(at.Select(a => Verts[a]).ToArray(), i => all[i].Position, 0.01f);
+                Near(at.Select(a => Normals[a]).ToArray(), i => all[i].Normal);
                 // Texture coordinates keep their fraction, wrapped into 0..1.
-                for (int i = 0; i < 4; i++) { Assert.Equal(U[i] < 0 ? 1 + U[i] : U[i], all[i].Tu0, 3); Assert.Equal(V[i] < 0 ? 1 + V[i] : V[i], all[i].Tv0, 3); }
+                for (int i = 0; i < 6; i++) { Assert.Equal(U[at[i]] < 0 ? 1 + U[at[i]] : U[at[i]], all[i].Tu0, 3); Assert.Equal(V[at[i]] < 0 ? 1 + V[at[i]] : V[at[i]], all[i].Tv0, 3); }
+                // One triangle of each section's strip.
+                Assert.Equal(2, dev.PrimitiveCount);
             }
             finally { form.Close(); }
         }

@@ -184,12 +184,14 @@ namespace HaloMap
             }
         }
         /// <summary>
-        /// Writes one .raw and one .meta file per detail object into the DetailObjects subfolder.
-        /// FileMode.Create overwrites existing files, and the folders must already exist.
+        /// Writes one .raw and one .meta file per detail object into the DetailObjects subfolder,
+        /// and each permutation's raw into the Permutations subfolder, making both.
+        /// FileMode.Create overwrites existing files.
         /// </summary>
         public void ExportBSP(Map map, string Path)
         {
-
+            Directory.CreateDirectory(Path + "\\DetailObjects");
+            Directory.CreateDirectory(Path + "\\Permutations");
 
             for (int i = 0; i < DetailObjects.Count; i++ )
             {
@@ -257,7 +259,14 @@ namespace HaloMap
             for (int i = 0; i < Permutations.Count; i++)
             {
                 BinaryWriter bw = new BinaryWriter(new FileStream(Path + "\\Permutations\\" + "Block[" + i.ToString() + "].raw", FileMode.Create, FileAccess.Write, FileShare.Write));
-
+                // The raw as the map stores it, from this map or the one its offset names.
+                int Offset = Permutations[i].RawOffset;
+                BinaryReader br = map.OpenMap(RawData.RawLocator(ref Offset));
+                br.BaseStream.Position = Offset;
+                bw.Write(br.ReadBytes(Permutations[i].RawSize));
+                if (br != map.br)
+                    br.Close();
+                bw.Close();
             }
             Tag t = map.GetSky();
 

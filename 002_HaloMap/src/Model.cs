@@ -71,9 +71,10 @@ namespace HaloMap
             device.RenderState.FillMode = FillMode.Solid;
             device.SetStreamSource(0, VBuffer, 0);
             x = 0;
+            // Each section's mesh holds its faces in its own subset 0.
             for (; x < Model1.Count; x++)
             {
-                mOut[x].DrawSubset(x);
+                mOut[x].DrawSubset(0);
             }
         }
         /// <summary>
