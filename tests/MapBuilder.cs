@@ -6,9 +6,9 @@ using System.Text;
 namespace Gravemind.Tests
 {
     /// <summary>
-    /// Builds small map files laid out as the editor reads them: header, string ids, file table,
-    /// English unicode table, index, meta, then raw data. Pointers in meta are file offsets plus
-    /// Magic.
+    /// Builds small map files laid out as the editor reads them: header, sound raw and the model
+    /// raw table, string ids, file table, English unicode table, index, meta, then raw data.
+    /// Pointers in meta are file offsets plus Magic.
     /// </summary>
     public class MapBuilder
     {
@@ -21,6 +21,9 @@ namespace Gravemind.Tests
         public int IndexOffset, IndexSize;
         /// <summary>Zero bytes left before the index, for raw data placed there (at IndexOffset - Gap).</summary>
         public int Gap;
+        /// <summary>Raw after the header: sound raw, then from TableStart the model raw table.</summary>
+        List<byte> front = new List<byte>();
+        public int TableStart = 2048;
         MemoryStream ms = new MemoryStream();
         BinaryWriter bw;
 
@@ -45,6 +48,7 @@ namespace Gravemind.Tests
         {
             int n = Classes.Count;
             bw.Write(new byte[2048]);
+            bw.Write(front.ToArray());
             int sidMeta = Here();
             foreach (string s in Strings) { bw.Write(Encoding.ASCII.GetBytes(s)); bw.Write(new byte[128 - s.Length]); }
             int sidIndex = Here(), sidTable = sidIndex + 4 * Strings.Count, t = 0;
@@ -90,7 +94,7 @@ namespace Gravemind.Tests
             Int(364, sidMeta); Int(368, Strings.Count); Int(372, sidTableSize); Int(376, sidIndex); Int(380, sidTable);
             Ascii(420, Name); Ascii(456, "scenarios\\" + Name);
             Int(716, n); Int(720, fileTable); Int(724, fileTableSize); Int(728, fileIndex);
-            Int(744, metaStart + metaSize); Ascii(2044, "foot");
+            Int(744, TableStart); Int(748, 2048 + front.Count - TableStart); Ascii(2044, "foot");
             ms.Position = ms.Length;
         }
 
@@ -105,6 +109,13 @@ namespace Gravemind.Tests
         public void Reflexive(int pos, int count, int target) { Int(pos, count); Int(pos + 4, target + Magic); }
         public void TagRef(int pos, int tag) { char[] c = Classes[tag].ToCharArray(); Array.Reverse(c); Ascii(pos, new string(c)); Int(pos + 4, Ident(tag)); }
         public void StringId(int pos, int index) { Short(pos, (short)index); Bytes(pos + 3, new byte[] { (byte)Strings[index].Length }); }
+
+        /// <summary>Adds bytes to the raw after the header (before Layout) and returns their offset.</summary>
+        public int Front(byte[] data)
+        {
+            front.AddRange(data);
+            return 2048 + front.Count - data.Length;
+        }
 
         /// <summary>Appends bytes after everything written so far and returns their offset.</summary>
         public int Raw(byte[] data)

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -10,16 +11,21 @@ namespace Gravemind.Tests
     {
         static readonly byte[] Pixels = { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16 };
 
-        // Tag 1 "sky": one bitmap whose 16 pixel bytes lie before the index. Tag 2 "thing" (64
-        // bytes): +0 bitm reference, +8 reflexive of 16-byte parts at +40 (part reference at +0,
-        // weight at +8), +16 string id, +20 value, +24 string id. Tag 3 "other": same class, zeros.
-        static MapBuilder Small(int magic)
+        static void TestPlugin()
         {
             Directory.CreateDirectory(Path.Combine(Application.StartupPath, "Plugins"));
             File.WriteAllText(Path.Combine(Application.StartupPath, "Plugins", "test.Xml"),
                 "<plugin class='test'>\n <ident name='Bitmap' offset='0'/>\n <reflexive name='Parts' offset='8' size='16'>\n" +
                 "  <ident name='Part' offset='0'/>\n  <int name='Weight' offset='8'/>\n </reflexive>\n" +
                 " <stringid name='Name' offset='16'/>\n <int name='Value' offset='20'/>\n <stringid name='Kind' offset='24'/>\n</plugin>");
+        }
+
+        // Tag 1 "sky": one bitmap whose 16 pixel bytes lie before the index. Tag 2 "thing" (64
+        // bytes): +0 bitm reference, +8 reflexive of 16-byte parts at +40 (part reference at +0,
+        // weight at +8), +16 string id, +20 value, +24 string id. Tag 3 "other": same class, zeros.
+        static MapBuilder Small(int magic)
+        {
+            TestPlugin();
             MapBuilder b = new MapBuilder(0, magic);
             b.Strings.AddRange(new[] { "default", "beep", "sky", "test" });
             b.AddTag("scnr", "scenarios\\test", 700);
@@ -53,7 +59,8 @@ namespace Gravemind.Tests
         static MapForm OpenOn(MapBuilder b, string name, string cls, string path)
         {
             TestMaps.Settings(TestMaps.Save(TestMaps.SinglePlayer(), "external.map"));
-            File.Copy(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Plugins", "bitm.Xml"), Path.Combine(Application.StartupPath, "Plugins", "bitm.Xml"), true);
+            foreach (string plugin in Directory.GetFiles(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Plugins")))
+                File.Copy(plugin, Path.Combine(Application.StartupPath, "Plugins", Path.GetFileName(plugin)), true);
             MapForm form = TestMaps.Open(b == null ? Path.Combine(TestMaps.Dir, name) : TestMaps.Save(b, name));
             form.map.SelectedTag = form.map.FindTag(cls, path);
             return form;
@@ -218,6 +225,109 @@ namespace Gravemind.Tests
             Assert.Equal(Pixels.Reverse(), BitmapPixels(map, map.Tags[4]));
             Assert.Equal(Pixels, BitmapPixels(map, map.Tags[1]));
             AssertLastTagMoved(map);
+            form.Close();
+        }
+
+        static byte[] Data(int n, int seed) { return Enumerable.Range(0, n).Select(i => (byte)(seed + i)).ToArray(); }
+
+        // Raw after the header: the sound's chunk and the cache's raw chunk, then the model raw table
+        // (model sections and block, decorator, two weather blocks, particle). "thing" refers to the
+        // sound and the model, "scene" to the decorator, the weather and the particle; every raw is
+        // internal and the cache tag's blocks lie in the order of their reflexives.
+        static MapBuilder RawSource()
+        {
+            TestPlugin();
+            MapBuilder b = new MapBuilder(0, 0x1000);
+            b.Strings.AddRange(new[] { "default", "beep", "sky", "test" });
+            b.Unicode.AddRange(new[] { "Hello", "World" });
+            foreach (string[] t in new[] { new[] { "scnr", "scenarios\\test", "700" }, new[] { "test", "objects\\thing", "64" }, new[] { "snd!", "sound\\beep", "16" },
+                new[] { "mode", "objects\\box", "344" }, new[] { "test", "objects\\scene", "72" }, new[] { "DECR", "decals\\leaf", "64" },
+                new[] { "weat", "weather\\rain", "288" }, new[] { "PRTM", "effects\\spark", "168" }, new[] { "ugh!", "sound\\cache", "180" } })
+                b.AddTag(t[0], t[1], int.Parse(t[2]));
+            int sound = b.Front(Data(6, 0x30)), cache = b.Front(Data(5, 0x40));
+            b.TableStart = 2048 + 11;
+            int[] table = { b.Front(Data(10, 0x50)), b.Front(Data(7, 0x60)), b.Front(Data(4, 0x70)), b.Front(Data(3, 0x80)), b.Front(Data(5, 0x90)), b.Front(Data(8, 0xA0)) };
+            b.Layout();
+            int[] m = b.MetaOffset;
+            b.TagRef(m[1], 2); b.Reflexive(m[1] + 8, 1, m[1] + 40); b.TagRef(m[1] + 40, 3);
+            b.Reflexive(m[3] + 20, 1, m[3] + 124); b.Reflexive(m[3] + 36, 1, m[3] + 164); b.Reflexive(m[3] + 116, 1, m[3] + 256);
+            b.Int(m[3] + 164 + 56, table[0]); b.Int(m[3] + 164 + 60, 10); b.Int(m[3] + 256 + 52, table[1]); b.Int(m[3] + 256 + 56, 7);
+            b.TagRef(m[4], 5); b.Reflexive(m[4] + 8, 2, m[4] + 40); b.TagRef(m[4] + 40, 6); b.TagRef(m[4] + 56, 7);
+            b.Int(m[5] + 56, table[2]); b.Int(m[5] + 60, 4);
+            b.Reflexive(m[6], 2, m[6] + 8);
+            b.Int(m[6] + 8 + 64, table[3]); b.Int(m[6] + 8 + 68, 3); b.Int(m[6] + 148 + 64, table[4]); b.Int(m[6] + 148 + 68, 5);
+            b.Int(m[7] + 160, table[5]); b.Int(m[7] + 164, 8);
+            int u = m[8];
+            int[] at = { 0x58, 0x58, 0x58, 0x5C, 0x5C, 0x68, 0x78, 0x78, 0x78, 0x88, 0x88 }, count = { 0, 0, 1, 0, 1, 1, 0, 0, 1, 0, 1 };
+            for (int i = 0; i < 11; i++) b.Reflexive(u + 8 * i, count[i], u + at[i]);
+            b.StringId(u + 0x58, 1);
+            b.Short(u + 0x5C + 10, 1); b.Short(u + 0x68 + 14, 1);
+            b.Int(u + 0x78, sound); b.Int(u + 0x7C, 6);
+            b.Int(u + 0x88 + 8, cache); b.Int(u + 0x88 + 12, 5); b.Reflexive(u + 0x88 + 24, 0, u + 0xB4);
+            return b;
+        }
+
+        // Extract Raw of each tag (by class and path) into a folder of its own; the files by name.
+        static Dictionary<string, byte[]> Raw(Map map, string dir, params string[] tags)
+        {
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            for (int i = 0; i < tags.Length; i += 2) map.TagHandler.SaveRaw(map, map.FindTag(tags[i], tags[i + 1]), dir);
+            return Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith("xml")).ToDictionary(f => f.Substring(dir.Length), File.ReadAllBytes);
+        }
+
+        // Extracts the list of the tag at path from the source map, builds it into a fresh copy and
+        // reopens that copy; the source's raw files and the built copy's are compared.
+        static MapForm BuildList(string name, string path, string[] classes, string[] paths)
+        {
+            string dir = Path.Combine(TestMaps.Dir, name);
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            Directory.CreateDirectory(dir);
+            MapForm form = OpenOn(RawSource(), name + "-source.map", "test", path);
+            Assert.Empty(TestMaps.Answering(() => form.map.TagHandler.RecrusiveExtract(form.map, dir)));
+            string[] pairs = classes.SelectMany((c, i) => new[] { c, paths[i] }).ToArray(), old = pairs.Concat(new[] { "ugh!", "sound\\cache" }).ToArray();
+            Dictionary<string, byte[]> source = Raw(form.map, dir + "-raw", old);
+            form.Close();
+            form = OpenOn(RawSource(), name + ".map", "test", path);
+            Assert.Empty(TestMaps.Answering(() => form.map.TagHandler.Build(form.map, Path.Combine(dir, path.Substring(8) + ".Tag"))));
+            form.map.bw.Flush();
+            form.Close();
+            form = OpenOn(null, name + ".map", "test", path);
+            Map map = form.map;
+            TreeNode[] classNodes = TestMaps.Find<TreeView>(form).Nodes[0].Nodes.Cast<TreeNode>().ToArray();
+            for (int i = 0; i < classes.Length; i++)
+                Assert.Contains(paths[i] + "(1)", classNodes.Single(n => n.Text == classes[i]).Nodes.Cast<TreeNode>().Select(n => n.Text));
+            Assert.Equal(source, Raw(map, dir + "-old", old));
+            Assert.Equal(source.Where(f => !f.Key.Contains("cache")).ToDictionary(f => f.Key.Replace(".", "(1)."), f => f.Value), Raw(map, dir + "-new", pairs.Select((p, i) => i % 2 == 0 ? p : p + "(1)").ToArray()));
+            Assert.Equal(new[] { "Hello", "World" }, map.Unicode.Tables[0].UnicodeStrings.Select(s => s.Unicode).ToArray());
+            Assert.Equal(new[] { "default", "beep", "sky", "test" }, map.ScriptReferences.Select(r => r.Reference).ToArray());
+            Tag thing = map.FindTag("test", path + "(1)");
+            map.SelectedTag = thing;
+            PluginReader.ReadReferences(map);
+            Assert.Equal(paths.Select(p => p + "(1)"), thing.Idents.Select(r => r.Tag.Path));
+            return form;
+        }
+
+        [Fact]
+        public void BuildingASoundAndAModelInsertsTheirRawAndTheSoundsCacheEntries()
+        {
+            MapForm form = BuildList("soundbuild", "objects\\thing", new[] { "snd!", "mode" }, new[] { "sound\\beep", "objects\\box" });
+            Map map = form.map;
+            map.SelectedTag = map.FindTag("snd!", "sound\\beep(1)");
+            string[] shown = TestMaps.Answering(() => TestMaps.Click(form, "Raw", "Sound Chunks")).Single().Split(' ');
+            Assert.Equal(new[] { "Internal", "6" }, new[] { shown[0], shown[2] });
+            Assert.Equal(Data(6, 0x30), SoundRaw.Sounds.Single().Raw);
+            Assert.Equal(2, Coconuts.Permutations.Count);
+            map.SelectedTag = map.FindTag("snd!", "sound\\beep");
+            Assert.Equal(new[] { "Internal 2048 6" }, TestMaps.Answering(() => TestMaps.Click(form, "Raw", "Sound Chunks")));
+            form.Close();
+        }
+
+        [Fact]
+        public void BuildingADecoratorWeatherAndParticleInsertsTheirRawAndMovesOnlyTheRawAfterIt()
+        {
+            MapForm form = BuildList("effectbuild", "objects\\scene", new[] { "DECR", "weat", "PRTM" }, new[] { "decals\\leaf", "weather\\rain", "effects\\spark" });
+            form.map.SelectedTag = form.map.FindTag("snd!", "sound\\beep");
+            Assert.Equal(new[] { "Internal 2048 6" }, TestMaps.Answering(() => TestMaps.Click(form, "Raw", "Sound Chunks")));
             form.Close();
         }
     }

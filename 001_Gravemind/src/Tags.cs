@@ -451,6 +451,19 @@ namespace HaloMap
         }
         #endregion
         #region Build Tags
+        /// <summary>
+        /// Inserts Size zero bytes at Offset, moving what lies after them, and leaves the writer
+        /// at Offset.
+        /// </summary>
+        private void MakeRoom(Map map, int Offset, int Size)
+        {
+            map.br.BaseStream.Position = Offset;
+            byte[] ExtraData = map.br.ReadBytes((int)(map.br.BaseStream.Length - Offset));
+            map.bw.BaseStream.Position = Offset;
+            map.bw.Write(new byte[Size]);
+            map.bw.Write(ExtraData);
+            map.bw.BaseStream.Position = Offset;
+        }
         public void Build(Map map, string Location)
         {
             if (map.Header.MapType != MapType.Multiplayer && map.Header.MapType != MapType.Singleplayer)
@@ -498,7 +511,7 @@ namespace HaloMap
                     RawType RawType = RawType.Sound;
                     map.br.BaseStream.Position = map.Header.ModelRawTableStart;
                     rc = new RawChunk();
-                    rc.Raw = File.ReadAllBytes(Directory + XMLlist[i].Replace(".rawxml", ".raw"));
+                    rc.Raw = File.ReadAllBytes(Directory + XMLlist[i].Replace(".snd!", ".Raw"));
                     rc.Offset = (int)map.br.BaseStream.Position;
                     rc.Size = rc.Raw.Length;
                     rc.RawLocation = RawLocation.Internal;
@@ -540,7 +553,7 @@ namespace HaloMap
                     LangReflexive.Write(map, true);
 
                     //Early pitch range
-                    map.br.BaseStream.Position = lastTag.MetaOffset + 40 + ShiftAmount;
+                    map.br.BaseStream.Position = lastTag.MetaOffset + 48 + ShiftAmount;
                     sndr.Read(map, true);
                     for (int j = 0; j < sndr.ChunkCount; j++)
                     {
@@ -551,7 +564,7 @@ namespace HaloMap
                         PitchRange.Write(map, true);
                     }
 
-                    sndr.Translation += 16;
+                    sndr.Translation += 32;
                     sndr.Write(map, true);
 
                     map.br.BaseStream.Position = lastTag.MetaOffset + 56 + ShiftAmount;
@@ -573,14 +586,14 @@ namespace HaloMap
                         map.br.BaseStream.Position = sndr.Translation + ShiftAmount + (28 * j);
                         Reflexive playback = new Reflexive();
                         playback.Read(map, true);
-                        playback.Translation += 44;
+                        playback.Translation += 48;
                         playback.Write(map, true);
                         map.br.BaseStream.Position = sndr.Translation + ShiftAmount + (28 * j) + 8;
                         playback.Read(map, true);
-                        playback.Translation += 44;
+                        playback.Translation += 48;
                         playback.Write(map, true);
                     }
-                    sndr.Translation += 44;
+                    sndr.Translation += 48;
                     sndr.Write(map, true);
 
                     map.br.BaseStream.Position = lastTag.MetaOffset + 80 + ShiftAmount;
@@ -590,36 +603,41 @@ namespace HaloMap
                         map.br.BaseStream.Position = sndr.Translation + ShiftAmount + (44 * j) + 24;
                         Reflexive ER = new Reflexive();
                         ER.Read(map, true);
-                        ER.Translation += 44;
+                        ER.Translation += 48;
                         ER.Write(map, true);
                     }
-                    sndr.Translation += 44;
+                    sndr.Translation += 48;
                     sndr.Write(map, true);
 
-                    map.bw.BaseStream.Position = platReflexive.Translation + ShiftAmount + (platReflexive.ChunkCount * 4) + 4;
+                    // The new entries go at the end of their blocks, each block taken where the
+                    // entries before it have moved it; the cache tag grows by them.
+                    MakeRoom(map, platReflexive.Translation + ShiftAmount + ((platReflexive.ChunkCount - 1) * 4), 4);
                     map.bw.Write((int)0x0);
 
-                    map.bw.BaseStream.Position = permReflexive.Translation + ShiftAmount + (permReflexive.ChunkCount * 12);
+                    MakeRoom(map, permReflexive.Translation + ShiftAmount + ((permReflexive.ChunkCount - 1) * 12), 12);
                     map.bw.Write((Int16)0);
                     map.bw.Write((Int16)0);
                     map.bw.Write((Byte)0);
-                    map.bw.Write(permReflexive.ChunkCount - 1);
+                    map.bw.Write((Byte)(permReflexive.ChunkCount - 1));
                     map.bw.Write((Int16)0);
 
-                    map.bw.Write((Int16)LangReflexive.ChunkCount - 1);
+                    map.bw.Write((Int16)(LangReflexive.ChunkCount - 1));
                     map.bw.Write((Int16)1);
 
-                    map.bw.BaseStream.Position = LangReflexive.Translation + ShiftAmount + (LangReflexive.ChunkCount * 16) + 16;
+                    MakeRoom(map, LangReflexive.Translation + ShiftAmount + ((LangReflexive.ChunkCount - 1) * 16), 16);
                     map.bw.Write(platReflexive.ChunkCount - 1);
                     map.bw.Write((int)0);
                     map.bw.Write((int)0);
 
-                    map.bw.Write((Int16)indReflexive.ChunkCount - 1);
+                    map.bw.Write((Int16)(indReflexive.ChunkCount - 1));
                     map.bw.Write((Int16)1);
 
-                    map.bw.BaseStream.Position = indReflexive.Translation + ShiftAmount + (indReflexive.ChunkCount * 12) + 12;
+                    MakeRoom(map, indReflexive.Translation + ShiftAmount + ((indReflexive.ChunkCount - 1) * 16), 16);
                     map.bw.Write(rc.Offset);
                     map.bw.Write(rc.Size);
+                    lastTag.MetaSize += 48;
+                    map.Header.MetaTableSize += 48;
+                    map.Header.NonRawSize += 48;
 
                     RawCount = permReflexive.ChunkCount - 1;
                     map.Header.ModelRawTableStart += ShiftAmount;
@@ -636,7 +654,12 @@ namespace HaloMap
                     RawType RawType = RawType.Model;
                     map.br.BaseStream.Position = map.Header.ModelRawTableStart;
                     rc = new RawChunk();
-                    rc.Raw = File.ReadAllBytes(Directory + XMLlist[i].Replace(".rawxml", ".raw"));
+                    // The raw of the +36 sections, then of the +116 blocks, as ModelRaw.Decompile
+                    // wrote them; a model without +116 blocks has no .Model2.
+                    List<byte> ModelData = new List<byte>(File.ReadAllBytes(Directory + XMLlist[i].Replace(".mode", ".Model1")));
+                    if (File.Exists(Directory + XMLlist[i].Replace(".mode", ".Model2")))
+                        ModelData.AddRange(File.ReadAllBytes(Directory + XMLlist[i].Replace(".mode", ".Model2")));
+                    rc.Raw = ModelData.ToArray();
                     rc.Offset = (int)map.br.BaseStream.Position;
                     rc.Size = rc.Raw.Length;
                     rc.RawLocation = RawLocation.Internal;
@@ -747,7 +770,7 @@ namespace HaloMap
 
                     map.br.BaseStream.Position = BestOffset + BestSize;
                     rc = new RawChunk();
-                    rc.Raw = File.ReadAllBytes(Directory + XMLlist[i].Replace(".rawxml", ".raw"));
+                    rc.Raw = File.ReadAllBytes(Directory + XMLlist[i].Replace(".DECR", ".Raw"));
                     rc.Offset = (int)map.br.BaseStream.Position;
                     rc.Size = rc.Raw.Length;
                     rc.RawLocation = RawLocation.Internal;
@@ -777,22 +800,29 @@ namespace HaloMap
                     int BestSize = 0;
                     for (int j = 0; j < weatherList.Count; j++)
                     {
-                        map.br.BaseStream.Position = weatherList[j].MetaOffset + 56;
-                        int Offset = map.br.ReadInt32();
-                        int Size = map.br.ReadInt32();
-                        if (Offset > 0 && Size > 0 && RawData.RawLocator(Offset) == RawLocation.Internal)
+                        // The raw of each 140-byte entry of the reflexive at +0, as WeatherRaw reads it.
+                        map.br.BaseStream.Position = weatherList[j].MetaOffset;
+                        Reflexive Root = new Reflexive();
+                        Root.Read(map, true);
+                        for (int k = 0; k < Root.ChunkCount; k++)
                         {
-                            if (Offset > BestOffset)
+                            map.br.BaseStream.Position = Root.Translation + (k * 140) + 64;
+                            int Offset = map.br.ReadInt32();
+                            int Size = map.br.ReadInt32();
+                            if (Offset > 0 && Size > 0 && RawData.RawLocator(Offset) == RawLocation.Internal)
                             {
-                                BestOffset = Offset;
-                                BestSize = Size;
+                                if (Offset > BestOffset)
+                                {
+                                    BestOffset = Offset;
+                                    BestSize = Size;
+                                }
                             }
                         }
                     }
 
                     map.br.BaseStream.Position = BestOffset + BestSize;
                     rc = new RawChunk();
-                    rc.Raw = File.ReadAllBytes(Directory + XMLlist[i].Replace(".rawxml", ".raw"));
+                    rc.Raw = File.ReadAllBytes(Directory + XMLlist[i].Replace(".weat", ".Raw"));
                     rc.Offset = (int)map.br.BaseStream.Position;
                     rc.Size = rc.Raw.Length;
                     rc.RawLocation = RawLocation.Internal;
@@ -820,7 +850,7 @@ namespace HaloMap
 
                     map.bw.BaseStream.Position = map.Header.ModelRawTableStart + map.Header.ModelRawTableSize;
                     rc = new RawChunk();
-                    rc.Raw = File.ReadAllBytes(Directory + XMLlist[i].Replace(".rawxml", ".raw"));
+                    rc.Raw = File.ReadAllBytes(Directory + XMLlist[i].Replace(".PRTM", ".Raw"));
                     rc.Offset = (int)map.br.BaseStream.Position;
                     rc.Size = rc.Raw.Length;
                     rc.RawLocation = RawLocation.Internal;
@@ -954,7 +984,7 @@ namespace HaloMap
                             int Index = map.br.ReadInt32();
                             if (Index > 0 && RawData.RawLocator(Index) == RawLocation.Internal)
                             {
-                                Index += rc.Size;
+                                Index += ShiftAmount;
                             }
                             map.bw.BaseStream.Position = root.Translation + (j * 88) + 52 + ShiftAmount;
                             map.bw.Write(Index);
@@ -977,7 +1007,7 @@ namespace HaloMap
                             Translation = map.br.ReadInt32();
                             if (Translation > 0 && RawData.RawLocator(Translation) == RawLocation.Internal)
                             {
-                                Translation += rc.Size;
+                                Translation += ShiftAmount;
                             }
                             map.bw.BaseStream.Position = detailobj.RawPointerOffset + ShiftAmount;
                             map.bw.Write(Translation);
@@ -988,7 +1018,7 @@ namespace HaloMap
                             Translation = map.br.ReadInt32();
                             if (Translation > 0 && RawData.RawLocator(Translation) == RawLocation.Internal)
                             {
-                                Translation += rc.Size;
+                                Translation += ShiftAmount;
                             }
                             map.bw.BaseStream.Position = perm.RawPointerOffset + ShiftAmount;
                             map.bw.Write(Translation);
@@ -999,7 +1029,7 @@ namespace HaloMap
                             Translation = map.br.ReadInt32();
                             if (Translation > 0 && RawData.RawLocator(Translation) == RawLocation.Internal)
                             {
-                                Translation += rc.Size;
+                                Translation += ShiftAmount;
                             }
                             map.bw.BaseStream.Position = waterdef.RawPointerOffset + ShiftAmount;
                             map.bw.Write(Translation);
@@ -1012,7 +1042,7 @@ namespace HaloMap
                                 Translation = map.br.ReadInt32();
                                 if (Translation > 0 && RawData.RawLocator(Translation) == RawLocation.Internal)
                                 {
-                                    Translation += rc.Size;
+                                    Translation += ShiftAmount;
                                 }
                                 map.bw.BaseStream.Position = cache.RawPointerOffset + ShiftAmount;
                                 map.bw.Write(Translation);
@@ -1038,7 +1068,7 @@ namespace HaloMap
                                 Translation = map.br.ReadInt32();
                                 if (Translation > 0 && RawData.RawLocator(Translation) == RawLocation.Internal)
                                 {
-                                    Translation += rc.Size;
+                                    Translation += ShiftAmount;
                                 }
                                 map.bw.BaseStream.Position = clustor.RawPointerOffset + ShiftAmount;
                                 map.bw.Write(Translation);
@@ -1049,7 +1079,7 @@ namespace HaloMap
                                 Translation = map.br.ReadInt32();
                                 if (Translation > 0 && RawData.RawLocator(Translation) == RawLocation.Internal)
                                 {
-                                    Translation += rc.Size;
+                                    Translation += ShiftAmount;
                                 }
                                 map.bw.BaseStream.Position = poop.RawPointerOffset + ShiftAmount;
                                 map.bw.Write(Translation);
@@ -1060,7 +1090,7 @@ namespace HaloMap
                                 Translation = map.br.ReadInt32();
                                 if (Translation > 0 && RawData.RawLocator(Translation) == RawLocation.Internal)
                                 {
-                                    Translation += rc.Size;
+                                    Translation += ShiftAmount;
                                 }
                                 map.bw.BaseStream.Position = bucket.RawPointerOffset + ShiftAmount;
                                 map.bw.Write(Translation);
@@ -1073,7 +1103,7 @@ namespace HaloMap
 
                 #region Fix Decorators
 
-                if (FixStart <= 3)
+                if (FixStart < 3)
                 {
                     Translation = 0;
                     foreach (Tag tag in decoratorList)
@@ -1082,7 +1112,7 @@ namespace HaloMap
                         Translation = map.br.ReadInt32();
                         if (Translation > 0 && RawData.RawLocator(Translation) == RawLocation.Internal)
                         {
-                            Translation += rc.Size;
+                            Translation += ShiftAmount;
                         }
                         map.bw.BaseStream.Position = tag.MetaOffset + 56 + ShiftAmount;
                         map.bw.Write(Translation);
@@ -1094,7 +1124,7 @@ namespace HaloMap
 
                 #region Fix Weather
 
-                if (FixStart <= 4)
+                if (FixStart < 4)
                 {
                     Translation = 0;
                     foreach (Tag tag in weatherList)
@@ -1104,13 +1134,13 @@ namespace HaloMap
                         Root.Read(map, true);
                         for (int j = 0; j < Root.ChunkCount; j++)
                         {
-                            map.br.BaseStream.Position = Root.Translation + (j * 140) + 65 + ShiftAmount;
+                            map.br.BaseStream.Position = Root.Translation + (j * 140) + 64 + ShiftAmount;
                             Translation = map.br.ReadInt32();
                             if (Translation > 0 && RawData.RawLocator(Translation) == RawLocation.Internal)
                             {
-                                Translation += rc.Size;
+                                Translation += ShiftAmount;
                             }
-                            map.bw.BaseStream.Position = Root.Translation + (j * 140) + 65 + ShiftAmount;
+                            map.bw.BaseStream.Position = Root.Translation + (j * 140) + 64 + ShiftAmount;
                             map.bw.Write(Translation);
                         }
                     }
@@ -1120,17 +1150,20 @@ namespace HaloMap
 
                 #region Fix Particles
 
-                Translation = 0;
-                foreach (Tag tag in particleList)
+                if (FixStart < 5)
                 {
-                    map.br.BaseStream.Position = tag.MetaOffset + 160 + ShiftAmount;
-                    Translation = map.br.ReadInt32();
-                    if (Translation > 0 && RawData.RawLocator(Translation) == RawLocation.Internal)
+                    Translation = 0;
+                    foreach (Tag tag in particleList)
                     {
-                        Translation += rc.Size;
+                        map.br.BaseStream.Position = tag.MetaOffset + 160 + ShiftAmount;
+                        Translation = map.br.ReadInt32();
+                        if (Translation > 0 && RawData.RawLocator(Translation) == RawLocation.Internal)
+                        {
+                            Translation += ShiftAmount;
+                        }
+                        map.bw.BaseStream.Position = tag.MetaOffset + 160 + ShiftAmount;
+                        map.bw.Write(Translation);
                     }
-                    map.bw.BaseStream.Position = tag.MetaOffset + 160 + ShiftAmount;
-                    map.bw.Write(Translation);
                 }
 
                 #endregion
@@ -1416,6 +1449,57 @@ namespace HaloMap
                         map.br.BaseStream.Position = bitmaps.Translation + (j * 116) + 52 + ShiftAmount;
                         rc.Offset += map.br.ReadInt32();
                     }
+                }
+                //fix model raw: the sections' raw, then the +116 blocks' raw
+                if (XMLlist[i].EndsWith(".mode"))
+                {
+                    Reflexive sections = new Reflexive();
+                    sections.Read(map, newTag.MetaOffset + 36 + ShiftAmount, true);
+                    for (int j = 0; j < sections.ChunkCount; j++)
+                    {
+                        map.bw.BaseStream.Position = sections.Translation + (j * 92) + 56 + ShiftAmount;
+                        map.bw.Write(rc.Offset);
+                        // the size follows the offset
+                        rc.Offset += map.br.ReadInt32();
+                    }
+                    sections.Read(map, newTag.MetaOffset + 116 + ShiftAmount, true);
+                    for (int j = 0; j < sections.ChunkCount; j++)
+                    {
+                        map.bw.BaseStream.Position = sections.Translation + (j * 88) + 52 + ShiftAmount;
+                        map.bw.Write(rc.Offset);
+                        // the size follows the offset
+                        rc.Offset += map.br.ReadInt32();
+                    }
+                }
+                //fix weather raw
+                if (XMLlist[i].EndsWith(".weat"))
+                {
+                    Reflexive weather = new Reflexive();
+                    weather.Read(map, newTag.MetaOffset + ShiftAmount, true);
+                    for (int j = 0; j < weather.ChunkCount; j++)
+                    {
+                        map.bw.BaseStream.Position = weather.Translation + (j * 140) + 64 + ShiftAmount;
+                        map.bw.Write(rc.Offset);
+                        // the size follows the offset
+                        rc.Offset += map.br.ReadInt32();
+                    }
+                }
+                //fix sound, decorator and particle raw
+                map.bw.BaseStream.Position = newTag.MetaOffset + ShiftAmount;
+                if (XMLlist[i].EndsWith(".snd!"))
+                {
+                    map.bw.BaseStream.Position += 8;
+                    map.bw.Write((Int16)RawCount);
+                }
+                if (XMLlist[i].EndsWith(".DECR"))
+                {
+                    map.bw.BaseStream.Position += 56;
+                    map.bw.Write(rc.Offset);
+                }
+                if (XMLlist[i].EndsWith(".PRTM"))
+                {
+                    map.bw.BaseStream.Position += 160;
+                    map.bw.Write(rc.Offset);
                 }
                 //fix sids
                 foreach (ScriptReference script in newTag.ScriptReferences)
