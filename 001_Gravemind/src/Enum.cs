@@ -47,12 +47,7 @@ namespace HaloMap
 
             // Index may be any object. Its text form must parse as an int: the option's position,
             // or with Values, the option's value. Else nothing is selected.
-            string Indexme = this.Index.ToString();
-            try
-            {
-                this.comboBox1.SelectedIndex = Values == null ? Convert.ToInt32(Indexme) : Values.IndexOf(Convert.ToInt32(Indexme));
-            }
-            catch (Exception) { }
+            Update(this.Index);
         }
 
         /// <summary>

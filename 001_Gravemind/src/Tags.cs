@@ -464,6 +464,23 @@ namespace HaloMap
             map.bw.Write(ExtraData);
             map.bw.BaseStream.Position = Offset;
         }
+        /// <summary>
+        /// Points the raw offset at OffsetAt of each Size-byte entry of the reflexive at
+        /// ReflexiveAt (in meta moved by Shift) at RawOffset, which then moves on by the entry's
+        /// raw size, stored at SizeAt.
+        /// </summary>
+        private void PointRaw(Map map, int ReflexiveAt, int Shift, int Size, int OffsetAt, int SizeAt, ref int RawOffset)
+        {
+            Reflexive entries = new Reflexive();
+            entries.Read(map, ReflexiveAt + Shift, true);
+            for (int j = 0; j < entries.ChunkCount; j++)
+            {
+                map.bw.BaseStream.Position = entries.Translation + (j * Size) + OffsetAt + Shift;
+                map.bw.Write(RawOffset);
+                map.br.BaseStream.Position = entries.Translation + (j * Size) + SizeAt + Shift;
+                RawOffset += map.br.ReadInt32();
+            }
+        }
         public void Build(Map map, string Location)
         {
             if (map.Header.MapType != MapType.Multiplayer && map.Header.MapType != MapType.Singleplayer)
@@ -1437,53 +1454,16 @@ namespace HaloMap
                         map.bw.Write(Idents[tempInt]);
                     }
                 }
-                //fix bitmap raw
+                //fix bitmap, model and weather raw: each entry's raw follows the one before
                 if (XMLlist[i].EndsWith(".bitm"))
-                {
-                    Reflexive bitmaps = new Reflexive();
-                    bitmaps.Read(map, newTag.MetaOffset + 68 + ShiftAmount, true);
-                    for (int j = 0; j < bitmaps.ChunkCount; j++)
-                    {
-                        map.bw.BaseStream.Position = bitmaps.Translation + (j * 116) + 28 + ShiftAmount;
-                        map.bw.Write(rc.Offset);
-                        map.br.BaseStream.Position = bitmaps.Translation + (j * 116) + 52 + ShiftAmount;
-                        rc.Offset += map.br.ReadInt32();
-                    }
-                }
-                //fix model raw: the sections' raw, then the +116 blocks' raw
+                    PointRaw(map, newTag.MetaOffset + 68, ShiftAmount, 116, 28, 52, ref rc.Offset);
                 if (XMLlist[i].EndsWith(".mode"))
                 {
-                    Reflexive sections = new Reflexive();
-                    sections.Read(map, newTag.MetaOffset + 36 + ShiftAmount, true);
-                    for (int j = 0; j < sections.ChunkCount; j++)
-                    {
-                        map.bw.BaseStream.Position = sections.Translation + (j * 92) + 56 + ShiftAmount;
-                        map.bw.Write(rc.Offset);
-                        // the size follows the offset
-                        rc.Offset += map.br.ReadInt32();
-                    }
-                    sections.Read(map, newTag.MetaOffset + 116 + ShiftAmount, true);
-                    for (int j = 0; j < sections.ChunkCount; j++)
-                    {
-                        map.bw.BaseStream.Position = sections.Translation + (j * 88) + 52 + ShiftAmount;
-                        map.bw.Write(rc.Offset);
-                        // the size follows the offset
-                        rc.Offset += map.br.ReadInt32();
-                    }
+                    PointRaw(map, newTag.MetaOffset + 36, ShiftAmount, 92, 56, 60, ref rc.Offset);
+                    PointRaw(map, newTag.MetaOffset + 116, ShiftAmount, 88, 52, 56, ref rc.Offset);
                 }
-                //fix weather raw
                 if (XMLlist[i].EndsWith(".weat"))
-                {
-                    Reflexive weather = new Reflexive();
-                    weather.Read(map, newTag.MetaOffset + ShiftAmount, true);
-                    for (int j = 0; j < weather.ChunkCount; j++)
-                    {
-                        map.bw.BaseStream.Position = weather.Translation + (j * 140) + 64 + ShiftAmount;
-                        map.bw.Write(rc.Offset);
-                        // the size follows the offset
-                        rc.Offset += map.br.ReadInt32();
-                    }
-                }
+                    PointRaw(map, newTag.MetaOffset, ShiftAmount, 140, 64, 68, ref rc.Offset);
                 //fix sound, decorator and particle raw
                 map.bw.BaseStream.Position = newTag.MetaOffset + ShiftAmount;
                 if (XMLlist[i].EndsWith(".snd!"))
