@@ -94,6 +94,7 @@ namespace Gravemind.Tests
                 TestMaps.Click(form, "File", "Reload");
                 Assert.Equal("bop!", form.map.ScriptReferences[1].Reference);
                 Assert.Equal("sound\\bop!", form.map.Tags[4].Path);
+                Assert.Single(Coconuts.Permutations);
                 Assert.Equal("Idle...", TestMaps.Find<StatusStrip>(form).Items[0].Text);
                 TreeView tree = TestMaps.Find<TreeView>(form);
                 Assert.Single(tree.Nodes);

@@ -110,10 +110,11 @@ namespace HaloMap
 			Byte[] Bytes = new Byte[0];
 			string Val = Value.ToString();
 			// The byte is widened to short so GetBytes returns two bytes. Only the first 8 bits
-			// are used because size is 8. Convert.ToByte throws when the text is above 255.
-			if (t == typeof(Byte)) { Bytes = BitConverter.GetBytes((short)Convert.ToByte(Val)); }
-			else if (t == typeof(Int16)) { Bytes = BitConverter.GetBytes(Convert.ToUInt16(Val)); }
-			else if (t == typeof(Int32)) { Bytes = BitConverter.GetBytes(Convert.ToUInt32(Val)); }
+			// are used because size is 8. The text may be signed or unsigned (an empty block's
+			// placeholder is -1): it is read wider and cut to the field's width, keeping its bits.
+			if (t == typeof(Byte)) { Bytes = BitConverter.GetBytes((short)(byte)Convert.ToInt16(Val)); }
+			else if (t == typeof(Int16)) { Bytes = BitConverter.GetBytes((ushort)Convert.ToInt32(Val)); }
+			else if (t == typeof(Int32)) { Bytes = BitConverter.GetBytes((uint)Convert.ToInt64(Val)); }
 			bool[] bits = ConvertToBoolArray(Bytes);
 			groupPanel1.Text = Description;
 			List<CheckBox> cBoxes = new List<CheckBox>();
@@ -153,9 +154,9 @@ namespace HaloMap
 		{
 			Byte[] Bytes = new Byte[0];
 			string Val = Value.ToString();
-			if (t == typeof(Byte)) { Bytes = BitConverter.GetBytes((short)Convert.ToByte(Val)); }
-			else if (t == typeof(Int16)) { Bytes = BitConverter.GetBytes(Convert.ToUInt16(Val)); }
-			else if (t == typeof(Int32)) { Bytes = BitConverter.GetBytes(Convert.ToUInt32(Val)); }
+			if (t == typeof(Byte)) { Bytes = BitConverter.GetBytes((short)(byte)Convert.ToInt16(Val)); }
+			else if (t == typeof(Int16)) { Bytes = BitConverter.GetBytes((ushort)Convert.ToInt32(Val)); }
+			else if (t == typeof(Int32)) { Bytes = BitConverter.GetBytes((uint)Convert.ToInt64(Val)); }
 			bool[] bits = ConvertToBoolArray(Bytes);
             for (int i = 0; i < size; i++)
 			{

@@ -79,8 +79,8 @@ namespace Gravemind
         }
 
         /// <summary>
-        /// Crazy keeps its lists in static fields, so they are not reset here and grow on each
-        /// Intialize.
+        /// Crazy keeps its lists in static fields; they are not reset here, but Crazy.Read clears
+        /// them before it reads, so they do not grow on each Intialize.
         /// </summary>
         public void Clear()
         {

@@ -338,11 +338,13 @@ namespace HaloMap
                                         else
                                         {
                                             // -1 marks a nested block that has no data because the
-                                            // parent is empty. Its offset is still kept so a later
-                                            // Update can read it once the parent has entries.
+                                            // parent is empty. Its offset and entry size are still
+                                            // kept so a later Update can read it, and step through
+                                            // its entries, once the parent has entries.
                                             r.ChunkCount = -1;
                                             r.Translation = 0;
                                             r.Offset = offset;
+                                            r.ChunkSize = size;
                                         }
                                         // ReadSubtree limits the child to this element's contents,
                                         // so its loop ends at the nested block's end tag and does
@@ -1064,9 +1066,9 @@ namespace HaloMap
                     else if (v.t == typeof(char[]))
                     {
                         string s = o.ToString();
-                        // Only as many characters as the text holds are written; nothing is padded
-                        // here.
-                        map.bw.Write(s.ToCharArray());
+                        // Zero characters pad the text to the field's length, so a shortened text
+                        // leaves none of the old one behind.
+                        map.bw.Write(s.PadRight(v.Length, '\0').ToCharArray());
                     }
                 }
                 else if (panelEx1.Controls[c].GetType() == typeof(Ident))

@@ -539,7 +539,9 @@ namespace HaloMap
                     else if (temp.t == typeof(System.Char[]))
                     {
                         string Temp = value.ToString();
-                        map.bw.Write(Temp.ToCharArray());
+                        // Padded with zero characters to the field's length, so a shortened text
+                        // leaves none of the old one behind.
+                        map.bw.Write(Temp.PadRight(temp.Length, '\0').ToCharArray());
                     }
                     #endregion
                 }
