@@ -152,8 +152,8 @@ namespace Gravemind.Tests
         }
 
         /// <summary>
-        /// E is empty; P's entry 0 has an empty R, entry 1 an R whose N has two entries; shortened
-        /// texts are saved with the rest of their field cleared.
+        /// E is empty; P's entry 0 has an empty R, entry 1 an R whose N has two entries and whose
+        /// ident names the scenario; shortened texts are saved with the rest of their field cleared.
         /// </summary>
         [Fact]
         public void EmptyBlocksLoadAndShowTheirEntriesLaterAndShortenedTextsAreCleared()
@@ -162,18 +162,18 @@ namespace Gravemind.Tests
             Directory.CreateDirectory(Path.Combine(Application.StartupPath, "Plugins"));
             File.WriteAllText(Path.Combine(Application.StartupPath, "Plugins", "memp.Xml"), (
                 $"<plugin class='memp'><string name='s' offset='0' length='8'/><reflexive name='E' offset='8' size='4'><bitmask8 name='b' offset='0'>{Bits}" +
-                "</bitmask8></reflexive><reflexive name='P' offset='16' size='16'><string name='ps' offset='0' length='8'/><reflexive name='R' offset='8' size='8'>" +
-                "<reflexive name='N' offset='0' size='4'><int name='ni' offset='0'/></reflexive></reflexive></reflexive></plugin>").Replace("><", ">\n<"));
+                "</bitmask8></reflexive><reflexive name='P' offset='16' size='16'><string name='ps' offset='0' length='8'/><reflexive name='R' offset='8' size='16'>" +
+                "<reflexive name='N' offset='0' size='4'><int name='ni' offset='0'/></reflexive><ident name='ri' offset='8'/></reflexive></reflexive></plugin>").Replace("><", ">\n<"));
             MapBuilder b = new MapBuilder(0, 0x1000);
             b.Strings.AddRange(new[] { "default", "beep" });
             b.AddTag("scnr", "scenarios\\test", 700);
-            b.AddTag("memp", "test\\empty", 72);
+            b.AddTag("memp", "test\\empty", 80);
             b.AddTag("ugh!", "sound\\cache", 0x58);
             b.Layout();
             int m = b.MetaOffset[1];
             b.Ascii(m, "abcdefgh"); b.Reflexive(m + 8, 0, 0); b.Reflexive(m + 16, 2, m + 24);
             b.Ascii(m + 24, "abcdefgh"); b.Reflexive(m + 32, 0, 0); b.Ascii(m + 40, "ijklmnop"); b.Reflexive(m + 48, 1, m + 56);
-            b.Reflexive(m + 56, 2, m + 64); b.Int(m + 64, 31); b.Int(m + 68, 32);
+            b.Reflexive(m + 56, 2, m + 72); b.TagRef(m + 64, 0); b.Int(m + 72, 31); b.Int(m + 76, 32);
             string path = TestMaps.Save(b, "empty.map");
 
             MapForm form = TestMaps.Open(path);
@@ -183,6 +183,7 @@ namespace Gravemind.Tests
             Pick(C(form.Meta, "P"), 1);
             Pick(C(form.Meta, "N"), 1);
             Assert.Equal("32", P<TextBox>(C(form.Meta, "ni"), "textBox1").Text);
+            Assert.Equal("scnr", P<ComboBox>(C(form.Meta, "ri"), "comboBoxEx1").Text);
             P<TextBox>(C(form.Meta, "s"), "textBox1").Text = "abc";
             P<TextBox>(C(form.Meta, "ps"), "textBox1").Text = "ij";
             PluginReader.Save(form.map, ref form.Meta);

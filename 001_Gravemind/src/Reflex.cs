@@ -75,8 +75,9 @@ namespace HaloMap
         /// </summary>
         public void LoadControls()
         {
-            // Consumes the block's own start element so the loop below sees only its children.
-            xr.ReadStartElement();
+            // Moves onto the block's own start element, so the loop's first Read steps to its first
+            // child and the loop below sees only its children.
+            xr.MoveToContent();
 
             panelEx1.Hide();
             panelEx1.Refresh();
@@ -934,9 +935,9 @@ namespace HaloMap
                         map.br.BaseStream.Position = v.Offset = Reflexive.Translation + (v.Offset - translation);
                         TagReference tr = new TagReference();
                         tr.Read(map, true);
-                        // Only the inner Tag is replaced; the control keeps its existing
-                        // TagReference object.
-                        v.Tag.Tag = tr.Tag;
+                        // The whole reference is replaced, class included, as a change of entry
+                        // does; Save writes it at the moved Offset.
+                        v.Tag = tr;
                         v.Update();
                     }
                     else if (panelEx1.Controls[i].GetType() == typeof(Reflex))
