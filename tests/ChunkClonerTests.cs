@@ -13,8 +13,7 @@ namespace Gravemind.Tests
     /// Job 4 on a test class "tcln": Outer (16-byte entries) holds Inner (12) holds Deep (4), then
     /// Blocks (4); entries are laid out depth first. The sound cache tag is last, its chunk's data
     /// before the index.
-    /// The plugin is written one element a line, as the readers skip an element that follows a start
-    /// tag directly.
+    /// The plugin is written one element a line, as plugins are.
     /// </summary>
     public class ChunkClonerTests
     {

@@ -261,6 +261,8 @@ namespace Gravemind
                 reader.XmlResolver = null;
                 // Cleared first so reloading does not append a second copy of every reflexive.
                 map.SelectedTag.Reflexives.Clear();
+                try
+                {
                 while (reader.Read())
                 {
                     XmlNodeType switch_on = reader.NodeType;
@@ -290,14 +292,16 @@ namespace Gravemind
                         }
                     }
                 }
-                reader.Close();
+                }
+                finally { reader.Close(); }
             }
         }
 
         private static void RecrusivlyLoadReflexives(Map map, Reflexive r, XmlReader xr)
         {
-            // Consumes the parent reflexive element so the loop sees only its nested elements.
-            xr.ReadStartElement();
+            // Moves onto the parent reflexive element, so the loop's first Read steps to its first
+            // nested node and no nested element is passed over.
+            xr.MoveToContent();
             while (xr.Read())
             {
                 if (xr.NodeType != XmlNodeType.Element)

@@ -28,12 +28,15 @@ namespace HaloMap
             {
                 FileStream fs = new FileStream(Application.StartupPath + "\\Settings\\Settings.cfg", FileMode.Open, FileAccess.Read, FileShare.Read);
                 StreamReader sr = new StreamReader(fs);
-                Shared = sr.ReadLine();
-                MainMenu = sr.ReadLine();
-                SingleplayerShared = sr.ReadLine();
-                CheckForUpdates = bool.Parse(sr.ReadLine());
-                UpdateWithoutPrompt = bool.Parse(sr.ReadLine());
-                sr.Close();
+                try
+                {
+                    Shared = sr.ReadLine();
+                    MainMenu = sr.ReadLine();
+                    SingleplayerShared = sr.ReadLine();
+                    CheckForUpdates = bool.Parse(sr.ReadLine());
+                    UpdateWithoutPrompt = bool.Parse(sr.ReadLine());
+                }
+                finally { sr.Close(); }
 
                 // Collision.cfg and both glyph tables load only when Settings.cfg also exists.
                 // Otherwise the colours keep their defaults and the tables stay zeros and nulls.
@@ -42,14 +45,17 @@ namespace HaloMap
                 else
                 {
                     sr = new StreamReader(Application.StartupPath + "\\Settings\\Collision.cfg");
-                    // Colours are stored as signed ARGB ints. For example, -16776961 is
-                    // 0xFF0000FF, opaque blue.
-                    SphereColor = Color.FromArgb(Convert.ToInt32(sr.ReadLine()));
-                    WorldColor = Color.FromArgb(Convert.ToInt32(sr.ReadLine()));
-                    // The fill mode is stored as its numeric Direct3D value, for example 2 for
-                    // WireFrame.
-                    FillMode = (FillMode)Convert.ToInt32(sr.ReadLine());
-                    sr.Close();
+                    try
+                    {
+                        // Colours are stored as signed ARGB ints. For example, -16776961 is
+                        // 0xFF0000FF, opaque blue.
+                        SphereColor = Color.FromArgb(Convert.ToInt32(sr.ReadLine()));
+                        WorldColor = Color.FromArgb(Convert.ToInt32(sr.ReadLine()));
+                        // The fill mode is stored as its numeric Direct3D value, for example 2 for
+                        // WireFrame.
+                        FillMode = (FillMode)Convert.ToInt32(sr.ReadLine());
+                    }
+                    finally { sr.Close(); }
 
                     //Initialize Uni Dwords
                     uniDwords[0] = -30575; // (X)

@@ -64,6 +64,8 @@ namespace HaloMap
             Author = "";
             Version = "";
             //Read in the file and add components
+            try
+            {
             while (xr.Read())
             {
                 // Only element nodes are acted on; whitespace, comments and end tags fall through.
@@ -493,15 +495,20 @@ namespace HaloMap
                         break;
                 }
             }
-            // XmlTextReader.Close also closes the FileStream it was built on.
-            xr.Close();
             // Top-docked controls stack with the last-added one at the top. Adding them in reverse
             // places the first field of the plugin first in the panel.
             for (int i = Controls.Count - 1; i > -1; --i)
                 Meta.Controls.Add(Controls[i]);
-            // Applies the docking of all the added editors in a single pass.
-            Meta.ResumeLayout(true);
-            Meta.Show();
+            }
+            finally
+            {
+                // XmlTextReader.Close also closes the FileStream it was built on; the panel is
+                // shown again even when a field fails to read.
+                xr.Close();
+                // Applies the docking of all the added editors in a single pass.
+                Meta.ResumeLayout(true);
+                Meta.Show();
+            }
             #endregion
         }
         /// <summary>
@@ -943,8 +950,9 @@ namespace HaloMap
         /// </summary>
         static void RecrusivlyLoadIdents(Map map, Reflexive r, XmlReader xr)
         {
-            // Steps past r's own start tag so that the loop sees only its children.
-            xr.ReadStartElement();
+            // Moves onto r's own start tag, so that the loop's first Read steps to its first child
+            // and the loop sees only its children.
+            xr.MoveToContent();
             while (xr.Read())
             {
                 if (xr.NodeType == XmlNodeType.Element)
@@ -999,7 +1007,7 @@ namespace HaloMap
         /// </summary>
         static void RecrusivlyLoadScripts(Map map, Reflexive r, XmlReader xr)
         {
-            xr.ReadStartElement();
+            xr.MoveToContent();
             while (xr.Read())
             {
                 if (xr.NodeType == XmlNodeType.Element)
@@ -1051,7 +1059,7 @@ namespace HaloMap
         /// </summary>
         static void RecrusivlyLoadReflexives(Map map, Reflexive r, XmlReader xr)
         {
-            xr.ReadStartElement();
+            xr.MoveToContent();
             while (xr.Read())
             {
                 switch (xr.NodeType)
@@ -1150,7 +1158,7 @@ namespace HaloMap
         }
         static void RecrusivlyParseReflexives(Map map, Reflexive r, XmlReader xr, int Shift)
         {
-            xr.ReadStartElement();
+            xr.MoveToContent();
             while (xr.Read())
             {
                 switch (xr.NodeType)
