@@ -153,7 +153,8 @@ namespace Gravemind.Tests
 
         /// <summary>
         /// E is empty; P's entry 0 has an empty R, entry 1 an R whose N has two entries and whose
-        /// ident names the scenario; shortened texts are saved with the rest of their field cleared.
+        /// ident names the scenario; R's entry and N's edit are saved, and shortened texts are saved
+        /// with the rest of their field cleared.
         /// </summary>
         [Fact]
         public void EmptyBlocksLoadAndShowTheirEntriesLaterAndShortenedTextsAreCleared()
@@ -186,10 +187,12 @@ namespace Gravemind.Tests
             Assert.Equal("scnr", P<ComboBox>(C(form.Meta, "ri"), "comboBoxEx1").Text);
             P<TextBox>(C(form.Meta, "s"), "textBox1").Text = "abc";
             P<TextBox>(C(form.Meta, "ps"), "textBox1").Text = "ij";
+            P<TextBox>(C(form.Meta, "ni"), "textBox1").Text = "33";
             PluginReader.Save(form.map, ref form.Meta);
             form.map.Dispose(); form.Close();
             byte[] f = File.ReadAllBytes(path);
             Assert.Equal("abc\0\0\0\0\0|ij\0\0\0\0\0\0", Encoding.ASCII.GetString(f, m, 8) + "|" + Encoding.ASCII.GetString(f, m + 40, 8));
+            Assert.Equal(33, BitConverter.ToInt32(f, m + 76));
         }
 
         [Fact]

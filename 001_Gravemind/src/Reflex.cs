@@ -19,13 +19,13 @@ namespace HaloMap
         public Reflexive Reflexive;
         private Map map;
         /// <summary>
-        /// False only between Reflex_Load and the first drop-down or selection change; while false,
-        /// the combo holds just "0" and the other entry numbers are still to be added.
+        /// False only between Reflex_Load (or Update) and the first drop-down or selection change;
+        /// while false, the combo holds just "0" and the other entry numbers are still to be added.
         /// </summary>
         private bool Loaded = true;
         /// <summary>
-        /// Stays true until Reflex_Load has set the initial selection, so the SelectedIndexChanged
-        /// raised by that assignment is ignored.
+        /// Stays true until Reflex_Load (or Update) has set the initial selection, so the
+        /// SelectedIndexChanged raised by that assignment is ignored.
         /// </summary>
         private bool Start = true;
         private XmlReader xr;
@@ -875,6 +875,12 @@ namespace HaloMap
             int translation = Reflexive.Translation;
 
             Reflexive.Read(map, Offset, true);
+            // The entry list starts again from entry 0, the entry read below, as Reflex_Load sets
+            // it up; a block without data keeps no selection, so Save writes nothing for it.
+            Start = true;
+            comboBox1.Items.Clear();
+            if (Reflexive.ChunkCount > 0 && Reflexive.Translation >= 0) { comboBox1.Items.Add("0"); comboBox1.SelectedIndex = 0; }
+            Loaded = Start = false;
 
             // A negative Translation after reading means there is no data to show, so the panel is
             // collapsed and the fields keep their old values.
