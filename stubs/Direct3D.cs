@@ -2,7 +2,7 @@
 // and collision viewers and Model.DrawMeshes call. Written from those callers. Nothing is drawn:
 // the device keeps the states, matrices and buffers it is given and counts what it is asked to
 // draw, and a vertex buffer keeps the array it hands out from Lock, so what is put in it can be
-// read back.
+// read back. Dispose only marks the device or buffer as released; a disposed buffer keeps its array.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -127,10 +127,16 @@ namespace Microsoft.DirectX.Direct3D
         public int FramesPresented;
         public List<VertexBuffer> VertexBuffers = new List<VertexBuffer>();
 
+        public bool Disposed;
+
         public Device(int adapter, DeviceType deviceType, Control renderWindow, CreateFlags behaviorFlags, PresentParameters presentationParameters)
         {
             RenderWindow = renderWindow;
             PresentParameters = presentationParameters;
+        }
+        public void Dispose()
+        {
+            Disposed = true;
         }
         public void Clear(ClearFlags flags, Color color, float zdepth, int stencil)
         {
@@ -169,6 +175,7 @@ namespace Microsoft.DirectX.Direct3D
         public Array Data;
         public VertexFormats VertexFormat;
         public bool Locked;
+        public bool Disposed;
 
         public VertexBuffer(Type typeVertexType, int numVerts, Device device, Usage usage, VertexFormats vertexFormat, Pool pool)
         {
@@ -184,6 +191,10 @@ namespace Microsoft.DirectX.Direct3D
         public void Unlock()
         {
             Locked = false;
+        }
+        public void Dispose()
+        {
+            Disposed = true;
         }
     }
 
@@ -208,6 +219,13 @@ namespace Microsoft.DirectX.Direct3D
                 return;
             Device.SetStreamSource(0, VertexBuffer, 0);
             Device.DrawPrimitives(PrimitiveType.TriangleStrip, 0, NumberFaces);
+        }
+        /// <summary>
+        /// Releases the mesh's own vertex buffer.
+        /// </summary>
+        public void Dispose()
+        {
+            VertexBuffer.Dispose();
         }
     }
 }

@@ -192,6 +192,8 @@ namespace Gravemind.Tests
             return after => Near(new Vector3((float)(Math.Sin(yaw) * Math.Cos(pitch)), (float)-Math.Sin(pitch), (float)(Math.Cos(yaw) * Math.Cos(pitch))), after);
         }
 
+        const VertexFormats PNTFormat = VertexFormats.Position | VertexFormats.Normal | VertexFormats.Texture1;
+
         [Fact]
         public void BspViewerBuffersTheDetailObjectsAndTurnsOnARightDrag()
         {
@@ -213,6 +215,8 @@ namespace Gravemind.Tests
                 Assert.True(seen.IsDisposed && form.Visible);
                 PNT[] buf = (PNT[])seen.DetailObjects.Data;
                 Assert.Equal(4, buf.Length);
+                // Buffer and device declare the texture coordinates the vertex type holds.
+                Assert.Equal(new[] { PNTFormat, PNTFormat }, new[] { seen.DetailObjects.VertexFormat, seen.Dev.VertexFormat });
                 Near(Verts, i => new Vector3(buf[i].X, buf[i].Y, buf[i].Z));
                 Near(Normals, i => new Vector3(buf[i].Nx, buf[i].Ny, buf[i].Nz));
             }
@@ -242,7 +246,9 @@ namespace Gravemind.Tests
                 Assert.True(seen.IsDisposed && form.Visible);
                 float l = (float)Math.Sqrt(110);
                 Near(new Vector3(5 / l, 6 / l, 7 / l), aimed);
-                PNT[] buf = (PNT[])((VertexBuffer)Get(seen, "vb")).Data;
+                VertexBuffer vb = (VertexBuffer)Get(seen, "vb");
+                PNT[] buf = (PNT[])vb.Data;
+                Assert.Equal(new[] { PNTFormat, PNTFormat }, new[] { vb.VertexFormat, ((Device)Get(seen, "Device")).VertexFormat });
                 Near(new[] { new Vector3(5, 6, 7), new Vector3(1, 2, 3) }, i => new Vector3(buf[i].X, buf[i].Y, buf[i].Z));
                 Assert.Equal(2, buf.Length);
 
@@ -276,10 +282,42 @@ namespace Gravemind.Tests
                 Near(at.Select(a => Normals[a]).ToArray(), i => all[i].Normal);
                 // Texture coordinates keep their fraction, wrapped into 0..1.
                 for (int i = 0; i < 6; i++) { Assert.Equal(U[at[i]] < 0 ? 1 + U[at[i]] : U[at[i]], all[i].Tu0, 3); Assert.Equal(V[at[i]] < 0 ? 1 + V[at[i]] : V[at[i]], all[i].Tv0, 3); }
-                // One triangle of each section's strip.
+                // One triangle of each section's strip; the buffers made for the call are released.
                 Assert.Equal(2, dev.PrimitiveCount);
+                Assert.True(dev.VertexBuffers.Count == 3 && dev.VertexBuffers.All(v => v.Disposed));
             }
             finally { form.Close(); }
+        }
+    
+
+        [Fact]
+        public void ViewMatrixAndMovesFollowYawAndPitch()
+        {
+            Vector3 at = new Vector3(1, 2, 3);
+            FPCamera c = new FPCamera(at);
+            c.Yaw(0.5f); c.Pitch(0.2f);
+            Matrix m = Matrix.Identity;
+            c.CalculateViewMatrix(ref m);
+            Vector3 look = new Vector3((float)(Math.Sin(0.5) * Math.Cos(0.2)), (float)-Math.Sin(0.2), (float)(Math.Cos(0.5) * Math.Cos(0.2)));
+            Near(look, new Vector3(m.M13, m.M23, m.M33));
+            Assert.Equal(-Vector3.Dot(at, look), m.M43, 3);
+            c.MoveForward(2);
+            Near(at + look * 2, c.m_position);
+        }
+
+        [Fact]
+        public void TwoBoneVertexHasOneBoneEntry()
+        {
+            MemoryStream ms = new MemoryStream();
+            BinaryWriter w = new BinaryWriter(ms);
+            w.Write(new byte[6]); w.Write((short)8); w.Write(28); w.Write(16);
+            // Stride 0x8: a position, then two bone indices (4 and 0 means one bone only).
+            for (int i = 0; i < 2; i++) { W(ms, 0, 0, 0); w.Write((byte)(i + 1)); w.Write((byte)(4 - 4 * i)); }
+            ms.Position = 0;
+            BinaryReader br = new BinaryReader(ms);
+            HaloMap.Models.VerticeBlock v = new HaloMap.Models.VerticeBlock(br);
+            v.Read(br, new BoundingBox(), 0, 2);
+            Assert.Equal(new[] { "1 4", "2" }, v.Bones.Select(n => string.Join(" ", n.BoneIndex)).ToArray());
         }
     }
 }

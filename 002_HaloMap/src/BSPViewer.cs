@@ -17,6 +17,7 @@ namespace HaloMap
         public Device Dev;
         public Material m;
         public VertexBuffer DetailObjects;
+        public int Count;
         protected override void Dispose(bool disposing)
         {
             if (disposing && (components != null))
@@ -79,6 +80,8 @@ namespace HaloMap
                     }
                     catch { break; }
                 }
+                DetailObjects.Dispose();
+                Dev.Dispose();
             }
         }
         public void InitGraphics()
@@ -116,10 +119,10 @@ namespace HaloMap
             Dev.Material = m;
             Dev.RenderState.FillMode = FillMode.Solid;
             Dev.SetStreamSource(0, DetailObjects, 0);
-            Dev.VertexFormat = VertexFormats.Position | VertexFormats.Normal;
-            // A triangle strip of n vertices yields n - 2 triangles, so 98 triangles read 100
-            // vertices.
-            Dev.DrawPrimitives(PrimitiveType.TriangleStrip, 0, 98);
+            Dev.VertexFormat = VertexFormats.Position | VertexFormats.Normal | VertexFormats.Texture1;
+            // A triangle strip of n vertices yields n - 2 triangles, so every buffered vertex is
+            // drawn.
+            Dev.DrawPrimitives(PrimitiveType.TriangleStrip, 0, Count - 2);
 
             //End
             Dev.RenderState.AlphaTestEnable = false;
@@ -153,10 +156,12 @@ namespace HaloMap
         public void SetUp()
         {
                 // The buffer holds the vertices of all detail objects, one after another.
-                int Count = 0, v = 0;
+                // The managed pool keeps the contents when the device is reset.
+                int v = 0;
+                Count = 0;
                 for (int i = 0; i < b.DetailObjects.Count; i++)
                     Count += b.DetailObjects[i].Raw.Vertices.Vertice.Count;
-                DetailObjects = new VertexBuffer(typeof(CustomVertex.PositionNormalTextured), Count, this.Dev, Usage.Dynamic, VertexFormats.Position | VertexFormats.Normal, Pool.Default);
+                DetailObjects = new VertexBuffer(typeof(CustomVertex.PositionNormalTextured), Count, this.Dev, Usage.WriteOnly, VertexFormats.Position | VertexFormats.Normal | VertexFormats.Texture1, Pool.Managed);
                 CustomVertex.PositionNormalTextured[] verts = (CustomVertex.PositionNormalTextured[])DetailObjects.Lock(0, LockFlags.None);
                 // Any entry that throws is dropped by the empty catch, and the loop moves on.
                 for (int i = 0; i < b.DetailObjects.Count; i++)
@@ -183,9 +188,9 @@ namespace HaloMap
         {
             Dev.Transform.World = Matrix.Identity;
             Dev.Transform.View = Matrix.LookAtRH(Cam.Position, Cam.LookAt, Cam.UpVector);
-            // 45-degree field of view, fixed square aspect, near plane 0.1 and far plane 10000,
+            // 45-degree field of view, the client area's aspect, near plane 0.1 and far plane 10000,
             // right-handed like the view matrix.
-            Dev.Transform.Projection = Matrix.PerspectiveFovRH((float)Math.PI / 4, 1.0f, 0.1f, 10000.0f);
+            Dev.Transform.Projection = Matrix.PerspectiveFovRH((float)Math.PI / 4, (float)ClientSize.Width / ClientSize.Height, 0.1f, 10000.0f);
         }
 
         private void BSPViewer_MouseDown(object sender, MouseEventArgs e)

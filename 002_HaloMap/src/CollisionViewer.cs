@@ -143,7 +143,8 @@ namespace HaloMap
         public void LoadMesh()
         {
             Coll = new Collision(map);
-            vb = new VertexBuffer(typeof(CustomVertex.PositionNormalTextured), Coll.Verts.Count, Device, Usage.WriteOnly, VertexFormats.Position | VertexFormats.Normal, Pool.Default);
+            // The managed pool keeps the buffer's contents when the device is reset.
+            vb = new VertexBuffer(typeof(CustomVertex.PositionNormalTextured), Coll.Verts.Count, Device, Usage.WriteOnly, VertexFormats.Position | VertexFormats.Normal | VertexFormats.Texture1, Pool.Managed);
             // Lock(0, 0) maps the whole buffer. Only positions are written, and normals keep
             // whatever the buffer holds.
             CustomVertex.PositionNormalTextured[] verts = (CustomVertex.PositionNormalTextured[])vb.Lock(0, 0);
@@ -169,10 +170,10 @@ namespace HaloMap
                 // each frame.
                 Device.RenderState.FillMode = FillMode.Solid;
                 Device.SetStreamSource(0, vb, 0);
-                Device.VertexFormat = VertexFormats.Position | VertexFormats.Normal;
-                // A triangle strip of 98 primitives reads 100 vertices starting at index 0,
-                // whatever Coll.Verts.Count is.
-                Device.DrawPrimitives(PrimitiveType.TriangleStrip, 0, 98);
+                Device.VertexFormat = VertexFormats.Position | VertexFormats.Normal | VertexFormats.Texture1;
+                // A triangle strip of n vertices yields n - 2 triangles, so every vertex in the
+                // buffer is drawn.
+                Device.DrawPrimitives(PrimitiveType.TriangleStrip, 0, Coll.Verts.Count - 2);
                 Device.RenderState.AlphaTestEnable = false;
                 Device.RenderState.AlphaBlendEnable = false;
                 Device.EndScene();
@@ -183,15 +184,17 @@ namespace HaloMap
         {
             Device.Transform.World = Matrix.Identity;
             Device.Transform.View = Matrix.LookAtRH(Cam.Position, Cam.LookAt, Cam.UpVector);
-            // Aspect ratio is fixed at 1.0 while the client area is 800x600, and the depth range
-            // runs from 0.1 to 10000.
-            Device.Transform.Projection = Matrix.PerspectiveFovRH((float)Math.PI / 4, 1.0f, 0.1f, 10000.0f);
+            // Aspect ratio follows the client area, and the depth range runs from 0.1 to 10000.
+            Device.Transform.Projection = Matrix.PerspectiveFovRH((float)Math.PI / 4, (float)ClientSize.Width / ClientSize.Height, 0.1f, 10000.0f);
         }
 
         private void CollisionViewer_FormClosing(object sender, System.Windows.Forms.FormClosingEventArgs e)
         {
-            // The camera is released before the references are cleared and the form is disposed.
+            // The camera, buffer and device are released before the references are cleared and the
+            // form is disposed.
             Cam.Dispose();
+            vb.Dispose();
+            Device.Dispose();
             Device = null;
             Coll = null;
             this.Dispose();

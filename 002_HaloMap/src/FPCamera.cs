@@ -24,14 +24,14 @@ namespace HaloMap
             m_look = new Vector3(0, 0, 1);
             m_right = new Vector3(1, 0, 0);
         }
-        public void CalculateViewMatrix(Matrix viewMatrix)
+        public void CalculateViewMatrix(ref Matrix viewMatrix)
         {
-            // The basis is reset to the fixed axes on every call, so movement always follows the
-            // world X, Y and Z axes rather than the rotated view.
-            m_up = new Vector3(0, 1, 0);
-            m_look = new Vector3(0, 0, 1);
-            m_right = new Vector3(1, 0, 0);
+            // The basis is the rows of the yaw, pitch and roll rotation, turned afresh on every
+            // call, so movement follows the rotated view.
             viewMatrix.RotateYawPitchRoll(m_yaw, m_pitch, m_roll);
+            m_right = new Vector3(viewMatrix.M11, viewMatrix.M12, viewMatrix.M13);
+            m_up = new Vector3(viewMatrix.M21, viewMatrix.M22, viewMatrix.M23);
+            m_look = new Vector3(viewMatrix.M31, viewMatrix.M32, viewMatrix.M33);
             viewMatrix.M11 = m_right.X;
             viewMatrix.M12 = m_up.X;
             viewMatrix.M13 = m_look.X;

@@ -71,11 +71,14 @@ namespace HaloMap
             device.RenderState.FillMode = FillMode.Solid;
             device.SetStreamSource(0, VBuffer, 0);
             x = 0;
-            // Each section's mesh holds its faces in its own subset 0.
+            // Each section's mesh holds its faces in its own subset 0. The meshes and the buffer
+            // are made afresh on every call, so each is released once drawn.
             for (; x < Model1.Count; x++)
             {
                 mOut[x].DrawSubset(0);
+                mOut[x].Dispose();
             }
+            VBuffer.Dispose();
         }
         /// <summary>
         /// Maps a signed 16-bit value onto [min, max]. -32768 gives min and 32767 gives max. For
