@@ -143,7 +143,11 @@ namespace Gravemind.Tests
                     Assert.Equal(10f, b.Permutations[0].VMax);
 
                     b.ExportBSP(map, dir);
-                    b.Extract(map, dir);
+                    // The OBJ keeps a decimal point where the culture writes a comma.
+                    System.Globalization.CultureInfo was = System.Threading.Thread.CurrentThread.CurrentCulture;
+                    System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                    try { b.Extract(map, dir); }
+                    finally { System.Threading.Thread.CurrentThread.CurrentCulture = was; }
                     // Both 16-byte resource entries, as Read took them.
                     Assert.Equal("010003000500000007000000020004000600000008000000", BitConverter.ToString(File.ReadAllBytes(Path.Combine(dir, "DetailObjects", "Block[0].meta"))).Replace("-", ""));
                     Assert.Equal(PermutationRaw, File.ReadAllBytes(Path.Combine(dir, "Permutations", "Block[0].raw")));

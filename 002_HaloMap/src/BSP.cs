@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using Microsoft.DirectX;
 using HaloMap.Models;
 using HaloMap.BSP;
@@ -332,7 +333,7 @@ namespace HaloMap
         }
         /// <summary>
         /// Writes only "v" and "vn" lines to OBJ text. No faces or texture coordinates are written.
-        /// ToString uses the current culture, so the decimal separator depends on it.
+        /// Numbers are written in the invariant culture, with a point as the decimal separator.
         /// </summary>
         public void Extract(Map map, string Path)
         {
@@ -341,11 +342,11 @@ namespace HaloMap
                 StreamWriter f = new StreamWriter(Path + "\\" + "DetailObject[" + i.ToString() + "].obj");
                 for (int a = 0; a < DetailObjects[i].Raw.Vertices.Vertice.Count; a++)
                 {
-                    f.WriteLine("v " + DetailObjects[i].Raw.Vertices.Vertice[a].X.ToString() + " " + DetailObjects[i].Raw.Vertices.Vertice[a].Y.ToString() + " " + DetailObjects[i].Raw.Vertices.Vertice[a].Z.ToString());
+                    f.WriteLine("v " + DetailObjects[i].Raw.Vertices.Vertice[a].X.ToString(CultureInfo.InvariantCulture) + " " + DetailObjects[i].Raw.Vertices.Vertice[a].Y.ToString(CultureInfo.InvariantCulture) + " " + DetailObjects[i].Raw.Vertices.Vertice[a].Z.ToString(CultureInfo.InvariantCulture));
                 }
                 for (int a = 0; a < DetailObjects[i].Raw.Normals.Normals.Count; a++)
                 {
-                    f.WriteLine("vn " + DetailObjects[i].Raw.Normals.Normals[a].X.ToString() + " " + DetailObjects[i].Raw.Normals.Normals[a].Y.ToString() + " " + DetailObjects[i].Raw.Normals.Normals[a].Z.ToString());
+                    f.WriteLine("vn " + DetailObjects[i].Raw.Normals.Normals[a].X.ToString(CultureInfo.InvariantCulture) + " " + DetailObjects[i].Raw.Normals.Normals[a].Y.ToString(CultureInfo.InvariantCulture) + " " + DetailObjects[i].Raw.Normals.Normals[a].Z.ToString(CultureInfo.InvariantCulture));
                 }
                 f.Close();
             }
