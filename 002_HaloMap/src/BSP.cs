@@ -199,65 +199,65 @@ namespace HaloMap
                 BinaryWriter bw = new BinaryWriter(new FileStream(Path + "\\DetailObjects\\" + "Block[" + i.ToString() + "].raw", FileMode.Create, FileAccess.Write, FileShare.Write));
                 try
                 {
-                    // The header int is followed by the raw size without header, then 0x70 zero bytes.
-                    bw.Write((int)0x626C6B68);
-                    bw.Write(DetailObjects[i].RawSizeWithoutHeader);
-                    bw.Write(new byte[(0x70)]);
-                    // The same marker int separates each section below: parts, indices, vertices, UVs
-                    // and normals.
-                    bw.Write((int)0x72737263);
-                    bw.Write((int)0);
-                    // Each part is written as shader number, indice start and indice count. The loop
-                    // runs up to Raw.IndiceCount.
-                    for(int a = 0; a < DetailObjects[i].Raw.IndiceCount; a++)
-                    {
-                        bw.Write(DetailObjects[i].Raw.Mesh.ShaderNumber[a]);
-                        bw.Write(DetailObjects[i].Raw.Mesh.IndiceStart[a]);
-                        bw.Write(DetailObjects[i].Raw.Mesh.IndiceCount[a]);
-                    }
-                    bw.Write((int)0x72737263);
-                    for (int a = 0; a < DetailObjects[i].Raw.IndiceCount; a++)
-                    {
-                        bw.Write(DetailObjects[i].Raw.Indices.Indice[a]);
-                    }
-                    bw.Write((int)0x72737263);
-                    bw.Write((int)0x72737263);
-                    for (int a = 0; a < DetailObjects[i].Raw.VerticeCount; a++)
-                    {
-                        // Positions are packed against this detail object's own bounds, so the bounds
-                        // read in Read must match the vertex data.
-                        bw.Write(CompressVertice(DetailObjects[i].Raw.Vertices.Vertice[a].X, DetailObjects[i].Raw.MinX, DetailObjects[i].Raw.MaxX));
-                        bw.Write(CompressVertice(DetailObjects[i].Raw.Vertices.Vertice[a].Y, DetailObjects[i].Raw.MinY, DetailObjects[i].Raw.MaxY));
-                        bw.Write(CompressVertice(DetailObjects[i].Raw.Vertices.Vertice[a].Z, DetailObjects[i].Raw.MinZ, DetailObjects[i].Raw.MaxZ));
-                    }
-                    bw.Write((int)0x72737263);
-                    for (int a = 0; a < DetailObjects[i].Raw.VerticeCount; a++)
-                    {
-                        bw.Write(CompressVertice(DetailObjects[i].Raw.UVData.UVs[a].X, -1.0F, 1.0F));
-                        bw.Write(CompressVertice(DetailObjects[i].Raw.UVData.UVs[a].Y, -1.0F, 1.0F));
-                    }
-                    bw.Write((int)0x72737263);
-                    for (int a = 0; a < DetailObjects[i].Raw.VerticeCount; a++)
-                    {
-                        // Each vertex gets three packed ints in a fixed order: normal, binormal,
-                        // tangent.
-                        bw.Write(CompressNormal(DetailObjects[i].Raw.Normals.Normals[a]));
-                        bw.Write(CompressNormal(DetailObjects[i].Raw.Normals.Binormals[a]));
-                        bw.Write(CompressNormal(DetailObjects[i].Raw.Normals.Tangents[a]));
-                    }
-                    bw.Write((int)0x72737263);
-                    bw.Close();
-                    bw = new BinaryWriter(new FileStream(Path + "\\DetailObjects\\" + "Block[" + i.ToString() + "].meta", FileMode.Create, FileAccess.Write, FileShare.Write));
-                    // The meta file holds each resource as its four fields in read order, with no
-                    // count or header.
-                    for(int a = 0; a < DetailObjects[i].Resources.Count; a++)
-                    {
-                        bw.Write(DetailObjects[i].Resources[a].PrimaryLocator);
-                        bw.Write(DetailObjects[i].Resources[a].ChunkSize);
-                        bw.Write(DetailObjects[i].Resources[a].Size);
-                        bw.Write(DetailObjects[i].Resources[a].Offset);
-                    }
-                    bw.Close();
+                // The header int is followed by the raw size without header, then 0x70 zero bytes.
+                bw.Write((int)0x626C6B68);
+                bw.Write(DetailObjects[i].RawSizeWithoutHeader);
+                bw.Write(new byte[(0x70)]);
+                // The same marker int separates each section below: parts, indices, vertices, UVs
+                // and normals.
+                bw.Write((int)0x72737263);
+                bw.Write((int)0);
+                // Each part is written as shader number, indice start and indice count. The loop
+                // runs up to Raw.IndiceCount.
+                for(int a = 0; a < DetailObjects[i].Raw.IndiceCount; a++)
+                {
+                    bw.Write(DetailObjects[i].Raw.Mesh.ShaderNumber[a]);
+                    bw.Write(DetailObjects[i].Raw.Mesh.IndiceStart[a]);
+                    bw.Write(DetailObjects[i].Raw.Mesh.IndiceCount[a]);
+                }
+                bw.Write((int)0x72737263);
+                for (int a = 0; a < DetailObjects[i].Raw.IndiceCount; a++)
+                {
+                    bw.Write(DetailObjects[i].Raw.Indices.Indice[a]);
+                }
+                bw.Write((int)0x72737263);
+                bw.Write((int)0x72737263);
+                for (int a = 0; a < DetailObjects[i].Raw.VerticeCount; a++)
+                {
+                    // Positions are packed against this detail object's own bounds, so the bounds
+                    // read in Read must match the vertex data.
+                    bw.Write(CompressVertice(DetailObjects[i].Raw.Vertices.Vertice[a].X, DetailObjects[i].Raw.MinX, DetailObjects[i].Raw.MaxX));
+                    bw.Write(CompressVertice(DetailObjects[i].Raw.Vertices.Vertice[a].Y, DetailObjects[i].Raw.MinY, DetailObjects[i].Raw.MaxY));
+                    bw.Write(CompressVertice(DetailObjects[i].Raw.Vertices.Vertice[a].Z, DetailObjects[i].Raw.MinZ, DetailObjects[i].Raw.MaxZ));
+                }
+                bw.Write((int)0x72737263);
+                for (int a = 0; a < DetailObjects[i].Raw.VerticeCount; a++)
+                {
+                    bw.Write(CompressVertice(DetailObjects[i].Raw.UVData.UVs[a].X, -1.0F, 1.0F));
+                    bw.Write(CompressVertice(DetailObjects[i].Raw.UVData.UVs[a].Y, -1.0F, 1.0F));
+                }
+                bw.Write((int)0x72737263);
+                for (int a = 0; a < DetailObjects[i].Raw.VerticeCount; a++)
+                {
+                    // Each vertex gets three packed ints in a fixed order: normal, binormal,
+                    // tangent.
+                    bw.Write(CompressNormal(DetailObjects[i].Raw.Normals.Normals[a]));
+                    bw.Write(CompressNormal(DetailObjects[i].Raw.Normals.Binormals[a]));
+                    bw.Write(CompressNormal(DetailObjects[i].Raw.Normals.Tangents[a]));
+                }
+                bw.Write((int)0x72737263);
+                bw.Close();
+                bw = new BinaryWriter(new FileStream(Path + "\\DetailObjects\\" + "Block[" + i.ToString() + "].meta", FileMode.Create, FileAccess.Write, FileShare.Write));
+                // The meta file holds each resource as its four fields in read order, with no
+                // count or header.
+                for(int a = 0; a < DetailObjects[i].Resources.Count; a++)
+                {
+                    bw.Write(DetailObjects[i].Resources[a].PrimaryLocator);
+                    bw.Write(DetailObjects[i].Resources[a].ChunkSize);
+                    bw.Write(DetailObjects[i].Resources[a].Size);
+                    bw.Write(DetailObjects[i].Resources[a].Offset);
+                }
+                bw.Close();
                 }
                 finally { bw.Close(); }
             }
