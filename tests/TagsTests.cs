@@ -23,7 +23,7 @@ namespace Gravemind.Tests
         // Tag 1 "sky": one bitmap whose 16 pixel bytes lie before the index. Tag 2 "thing" (64
         // bytes): +0 bitm reference, +8 reflexive of 16-byte parts at +40 (part reference at +0,
         // weight at +8), +16 string id, +20 value, +24 string id. Tag 3 "other": same class, zeros.
-        static MapBuilder Small(int magic)
+        static MapBuilder Small(int magic, string other = "test")
         {
             TestPlugin();
             MapBuilder b = new MapBuilder(0, magic);
@@ -31,7 +31,7 @@ namespace Gravemind.Tests
             b.AddTag("scnr", "scenarios\\test", 700);
             b.AddTag("bitm", "textures\\sky", 200);
             b.AddTag("test", "objects\\thing", 64);
-            b.AddTag("test", "objects\\other", 64);
+            b.AddTag(other, "objects\\other", 64);
             b.AddTag("ugh!", "sound\\cache", 220);
             b.Gap = 16;
             b.Layout();
@@ -113,6 +113,7 @@ namespace Gravemind.Tests
             MapForm form = OpenOn(b, "inject.map", "test", "objects\\thing");
             Map map = form.map;
             byte[] before = Meta(map, map.SelectedTag);
+            File.WriteAllBytes(file, new byte[100]);
             map.TagHandler.ExtractMeta(map, map.SelectedTag, file);
             string xml = File.ReadAllText(file + ".test");
             Assert.Equal(before, File.ReadAllBytes(file));
@@ -225,6 +226,83 @@ namespace Gravemind.Tests
             Assert.Equal(Pixels.Reverse(), BitmapPixels(map, map.Tags[4]));
             Assert.Equal(Pixels, BitmapPixels(map, map.Tags[1]));
             AssertLastTagMoved(map);
+            form.Close();
+        }
+
+        [Fact]
+        public void RecursiveExtractListsTheFileItWroteForAClassWithReplacedCharactersAndBuildPointsAtTheBuiltTag()
+        {
+            string dir = Path.Combine(TestMaps.Dir, "fx");
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            Directory.CreateDirectory(dir);
+            MapForm form = OpenOn(Small(0x1000, "<fx>"), "fx.map", "test", "objects\\thing");
+            File.Copy(Path.Combine(Application.StartupPath, "Plugins", "test.Xml"), Path.Combine(Application.StartupPath, "Plugins", "_fx_.Xml"), true);
+            Assert.Empty(TestMaps.Answering(() => form.map.TagHandler.RecrusiveExtract(form.map, dir)));
+            form.Close();
+            Assert.All(File.ReadAllLines(Path.Combine(dir, "thing.Tag")), line => Assert.True(File.Exists(dir + line), line));
+            form = OpenOn(Small(0x1000, "<fx>"), "fx.map", "test", "objects\\thing");
+            Assert.Empty(TestMaps.Answering(() => form.map.TagHandler.Build(form.map, Path.Combine(dir, "thing.Tag"))));
+            form.map.bw.Flush();
+            form.Close();
+            form = OpenOn(null, "fx.map", "test", "objects\\thing");
+            AssertThing(form.map, form.map.FindTag("test", "objects\\thing(1)"), new[] { "textures\\sky(1)", "objects\\other(1)" }, new[] { "beep4", "default7" });
+            form.Close();
+        }
+
+        // Clicks No on each Yes/No box Action opens.
+        static void AnsweringNo(System.Action action)
+        {
+            Timer timer = new Timer();
+            timer.Interval = 100;
+            timer.Tick += delegate
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                    foreach (Button no in f.Controls.OfType<Button>().Where(c => c.Text.Replace("&", "") == "No").ToList()) no.PerformClick();
+            };
+            timer.Start();
+            try { action(); }
+            finally { timer.Dispose(); }
+        }
+
+        // A new bsp then its lightmap (each list entry's own file is what Build reads as its raw),
+        // built into a map whose bsp detail raw and then lightmap cluster raw follow the header.
+        [Fact]
+        public void BuildingANewBspAndItsLightmapInsertsTheirRawAtTheLightmapsAndKeepsTheRawAround()
+        {
+            string dir = Path.Combine(TestMaps.Dir, "bspbuild");
+            Directory.CreateDirectory(dir);
+            foreach (string c in new[] { "sbsp", "ltmp" })
+            {
+                File.WriteAllBytes(Path.Combine(dir, c), new byte[776]);
+                File.WriteAllText(Path.Combine(dir, c + "." + c), "<Tag><Class>" + c + "</Class><Path>scenarios\\new</Path><Ident>0</Ident><Size>776</Size>" +
+                    "<IdentCount>0</IdentCount><ReflexiveCount>0</ReflexiveCount><ScriptCount>0</ScriptCount></Tag>");
+            }
+            File.WriteAllText(Path.Combine(dir, "new.Tag"), "\\sbsp.sbsp\r\n\\ltmp.ltmp\r\n");
+            MapBuilder b = new MapBuilder(0, 0x1000);
+            b.Strings.Add("default");
+            b.Unicode.Add("Hello");
+            foreach (string[] t in new[] { new[] { "scnr", "scenarios\\test", "700" }, new[] { "sbsp", "scenarios\\test_bsp", "776" },
+                new[] { "ltmp", "scenarios\\test_lightmap", "324" }, new[] { "ugh!", "sound\\cache", "88" } })
+                b.AddTag(t[0], t[1], int.Parse(t[2]));
+            int detail = b.Front(Data(8, 1)), cluster = b.Front(Data(4, 9));
+            b.Layout();
+            int[] m = b.MetaOffset;
+            b.Reflexive(m[1] + 156, 1, m[1] + 600); b.Int(m[1] + 600, 3); b.Int(m[1] + 604, 1); b.Int(m[1] + 640, detail); b.Int(m[1] + 644, 8);
+            b.Reflexive(m[2] + 128, 1, m[2] + 136); b.Reflexive(m[2] + 168, 1, m[2] + 240); b.Int(m[2] + 280, cluster); b.Int(m[2] + 284, 4);
+            MapForm form = OpenOn(b, "bspbuild.map", "sbsp", "scenarios\\test_bsp");
+            AnsweringNo(() => form.map.TagHandler.Build(form.map, Path.Combine(dir, "new.Tag")));
+            form.map.bw.Flush();
+            form.Close();
+            form = OpenOn(null, "bspbuild.map", "sbsp", "scenarios\\test_bsp");
+            Map map = form.map;
+            Assert.Equal(new[] { "scenarios\\test", "scenarios\\test_bsp", "scenarios\\test_lightmap", "scenarios\\new(1)", "scenarios\\new(1)", "sound\\cache" }, map.Tags.Select(t => t.Path));
+            map.br.BaseStream.Position = map.Bsps[0].DetailObjects[0].RawOffset;
+            Assert.Equal(Data(8, 1), map.br.ReadBytes(8));
+            byte[] bsp = File.ReadAllBytes(Path.Combine(dir, "sbsp.sbsp")), lightmap = File.ReadAllBytes(Path.Combine(dir, "ltmp.ltmp"));
+            map.br.BaseStream.Position = cluster;
+            Assert.Equal(bsp, map.br.ReadBytes(bsp.Length));
+            map.br.BaseStream.Position = map.Lightmaps[0].Groups[0].Clustors[0].RawOffset;
+            Assert.Equal(Data(4, 9).Concat(lightmap), map.br.ReadBytes(4 + lightmap.Length));
             form.Close();
         }
 

@@ -268,7 +268,7 @@ namespace HaloMap
             }
             xw.WriteEndElement();
             xw.Close();
-            BinaryWriter bw = new BinaryWriter(new FileStream(Location, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write));
+            BinaryWriter bw = new BinaryWriter(new FileStream(Location, FileMode.Create, FileAccess.Write, FileShare.Write));
             map.br.BaseStream.Position = Tag.MetaOffset;
             bw.Write(map.br.ReadBytes(Tag.MetaSize));
             bw.Close();
@@ -294,6 +294,7 @@ namespace HaloMap
                         if (xr.Name != "Tag")
                         {
                             MessageBox.Show("Invalid Meta!");
+                            xr.Close();
                             return;
                         }
                         xr.ReadStartElement();
@@ -304,6 +305,7 @@ namespace HaloMap
                         if (MetaSize > Tag.MetaSize)
                         {
                             MessageBox.Show("New Meta is to big!");
+                            xr.Close();
                             return;
                         }
                         int IdentCount = Convert.ToInt32(xr.ReadElementString("IdentCount"));
@@ -345,6 +347,7 @@ namespace HaloMap
                         break;
                 }
             }
+            xr.Close();
             BinaryReader br = new BinaryReader(new FileStream(Location.Remove(Location.LastIndexOf(".")), FileMode.Open, FileAccess.Read, FileShare.Read));
             map.bw.BaseStream.Position = Tag.MetaOffset;
             map.bw.Write(br.ReadBytes((int)br.BaseStream.Length));
@@ -412,7 +415,7 @@ namespace HaloMap
                     SaveRaw(map, tag.Tag, Location);
                 }
             }
-            sw.WriteLine(FinalPath + "." + Tag.Class);
+            sw.WriteLine(FinalPath + "." + Tag.Class.Replace('*', '!').Replace('/', '_').Replace('\\', '_').Replace('<', '_').Replace('>', '_'));
         }
         public void SaveRaw(Map map, Tag tag, string Location)
         {
@@ -500,6 +503,8 @@ namespace HaloMap
                 XMLlist.Add(sr.ReadLine());
                 Idents.Add(map.Tags[map.Index.TagCount - 1].Identifier + (65537 * (XMLlist.Count - 1)));
             }
+            sr.Close();
+            bool isBSP = false;
             for (int i = 0; i < XMLlist.Count; i++)
             {
                 List<Tag> bspList = Tags.FilterBSP(map);
@@ -513,7 +518,6 @@ namespace HaloMap
                 List<Tag> bitmapList = Tags.FilterBitmaps(map);
                 map.UpdateProccess("Building (" + i + "/" + XMLlist.Count + ")...");
                 int ShiftAmount = 0;
-                bool isBSP = false;
                 int RawCount = -1;
                 Tag lastTag = map.Tags[map.Index.TagCount - 1];
                 RawChunk rc = new RawChunk();
@@ -700,6 +704,7 @@ namespace HaloMap
                 {
                     #region Insert Raw
                     RawType RawType = RawType.BSP;
+                    isBSP = false;
                     if (bspList.Count != 8)
                     {
                         if (MessageBox.Show("Would you like to overwrite an existing Bsp(Yes)?\nOr create a new one(No)?", "Bsp Tag Detected", MessageBoxButtons.YesNo) == DialogResult.No)
@@ -716,13 +721,13 @@ namespace HaloMap
                             map.bw.Write(rc.Raw);
                             int Padding = map.Padding();
                             map.bw.Write(new byte[Padding]);
+                            map.bw.Write(ExtraData);
 
                             ShiftAmount += rc.Size;
                             ShiftAmount += Padding;
                             map.Header.ModelRawTableSize += ShiftAmount;
                         }
                     }
-                    isBSP = false;
                     #endregion
                 }
 
@@ -752,6 +757,7 @@ namespace HaloMap
                         map.bw.Write(rc.Raw);
                         int Padding = map.Padding();
                         map.bw.Write(new byte[Padding]);
+                        map.bw.Write(ExtraData);
 
                         ShiftAmount += rc.Size;
                         ShiftAmount += Padding;
@@ -947,6 +953,7 @@ namespace HaloMap
                             break;
                     }
                 }
+                xr.Close();
                 #endregion
                 #region External Raw Manipulation
 
@@ -1013,7 +1020,7 @@ namespace HaloMap
 
                 #region Fix Bsp
 
-                if (FixStart <= 1)
+                if (FixStart < 1)
                 {
                     Translation = 0;
                     foreach (Bsp bsp in map.Bsps)
@@ -1072,7 +1079,7 @@ namespace HaloMap
 
                 #region Fix Lightmaps
 
-                if (FixStart <= 2)
+                if (FixStart < 2)
                 {
                     Translation = 0;
                     foreach (Lightmap lightmap in map.Lightmaps)
@@ -1448,7 +1455,7 @@ namespace HaloMap
                 foreach (TagReference tagref in newTag.Idents)
                 {
                     map.bw.BaseStream.Position = newTag.MetaOffset + tagref.Offset + 4 + ShiftAmount;
-                    int tempInt = XMLlist.IndexOf("\\" + tagref.Tag.Path + "." + tagref.Tag.Class);
+                    int tempInt = XMLlist.IndexOf(("\\" + tagref.Tag.Path).Replace('*', '!').Replace('<', '_').Replace('>', '_') + "." + tagref.Tag.Class.Replace('*', '!').Replace('/', '_').Replace('\\', '_').Replace('<', '_').Replace('>', '_'));
                     if (!(tempInt == -1))
                     {
                         map.bw.Write(Idents[tempInt]);
@@ -1595,6 +1602,10 @@ namespace HaloMap
 
                 map.Index.SecondaryMagic = Diff;
                 map.TagHandler.Read(map);
+                map.Lightmaps.Clear();
+                map.ReadLightmaps();
+                map.Bsps.Clear();
+                map.ReadBsps();
             }
 
             #region Fix Map Header
