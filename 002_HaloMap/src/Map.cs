@@ -845,7 +845,8 @@ namespace HaloMap
             TagHandler.MorphMeta(this, Tag, ResolveUnder(Location, FullLocation));
             TagHandler.SaveRaw(this, Tag, Location);
 
-            sw.WriteLine(FullLocation + "." + Tag.Class);
+            // The class is written as MorphMeta names the file, with the same characters replaced.
+            sw.WriteLine(FullLocation + "." + Tag.Class.Replace('*', '!').Replace('/', '_').Replace('\\', '_').Replace('<', '_').Replace('>', '_'));
         }
 
         /// <summary>
