@@ -334,16 +334,18 @@ namespace Gravemind
         public static void Extract(Map map, BitmapChunk Chunk, string Path)
         {
             BinaryWriter bw  = new BinaryWriter(new FileStream(Path,FileMode.Create, FileAccess.Write, FileShare.Write));
-            byte[] data = Bitmap.Decode(map, Chunk);
+            try
+            {
+                byte[] data = Bitmap.Decode(map, Chunk);
 
-            DDS_Header dds_Header = new DDS_Header();
-            dds_Header.Generate(ref Chunk);
+                DDS_Header dds_Header = new DDS_Header();
+                dds_Header.Generate(ref Chunk);
 
-            dds_Header.WriteStruct(ref bw);
+                dds_Header.WriteStruct(ref bw);
 
-            bw.Write(data);
-
-            bw.Close();
+                bw.Write(data);
+            }
+            finally { bw.Close(); }
         }
 
         /// <summary>
@@ -352,20 +354,21 @@ namespace Gravemind
         /// </summary>
         public static void Inject(Map map, BitmapChunk Chunk, string Path)
         {
-            BinaryReader br = new BinaryReader(new FileStream(Path, FileMode.Open, FileAccess.Read, FileShare.Read));
-            DDS_Header dds = new DDS_Header();
-                dds.ReadStruct(ref br);
-
-
             int oldlength = Chunk.SourceData.Length;
 
-            // Skips the 128-byte header (4-byte magic plus 124-byte description) to reach the
-            // pixel data.
-            br.BaseStream.Position = 128;
-            Chunk.SourceData = br.ReadBytes((int)(map.br.BaseStream.Length - 128));
-            Chunk.SourceData = Bitmap.Encode(map, Chunk);
+            BinaryReader br = new BinaryReader(new FileStream(Path, FileMode.Open, FileAccess.Read, FileShare.Read));
+            try
+            {
+                DDS_Header dds = new DDS_Header();
+                dds.ReadStruct(ref br);
 
-            br.Close();
+                // Skips the 128-byte header (4-byte magic plus 124-byte description) to reach the
+                // pixel data.
+                br.BaseStream.Position = 128;
+                Chunk.SourceData = br.ReadBytes((int)(br.BaseStream.Length - 128));
+                Chunk.SourceData = Bitmap.Encode(map, Chunk);
+            }
+            finally { br.Close(); }
 
             byte[] temp;
             int length = 0;
@@ -427,10 +430,10 @@ namespace Gravemind
                     map.bw.Write(Chunk.Height);
                     map.bw.Write(Chunk.Depth);
                     map.bw.BaseStream.Position = r.Translation + 28;
-                    // +28 holds the raw data offset and +48 holds its size. Both must match the
+                    // +28 holds the raw data offset and +52 holds its size. Both must match the
                     // newly written data.
                     map.bw.Write(Chunk.LOD1);
-                    map.bw.BaseStream.Position = r.Translation + 48;
+                    map.bw.BaseStream.Position = r.Translation + 52;
                     map.bw.Write(Chunk.SourceData.Length);
                 }
             }
@@ -469,7 +472,7 @@ namespace Gravemind
 
             map.bw.BaseStream.Position = r.Translation + 28;
             map.bw.Write(LOD1);
-            map.bw.BaseStream.Position = r.Translation + 48;
+            map.bw.BaseStream.Position = r.Translation + 52;
             map.bw.Write(Chunk.SourceData.Length);
         }
     }
