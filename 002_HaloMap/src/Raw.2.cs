@@ -38,7 +38,7 @@ namespace HaloMap
                     map.br.BaseStream.Position = raw.Offset;
                     raw.Raw = map.br.ReadBytes(raw.Size);
                 }
-                else if (raw.RawLocation != RawLocation.Internal && raw.Offset != -1)
+                else if (raw.RawLocation != RawLocation.Internal && raw.Offset != 0x3FFFFFFF)
                 {
                     // Each external chunk opens and closes its own reader, so a chunk table spread
                     // over several files costs one open per chunk.
@@ -80,7 +80,7 @@ namespace HaloMap
                     map.br.BaseStream.Position = raw.Offset;
                     raw.Raw = map.br.ReadBytes(raw.Size);
                 }
-                else if (raw.RawLocation != RawLocation.Internal && raw.Offset != -1)
+                else if (raw.RawLocation != RawLocation.Internal && raw.Offset != 0x3FFFFFFF)
                 {
                     BinaryReader reader = map.OpenMap(raw.RawLocation);
                     reader.BaseStream.Position = raw.Offset;
@@ -190,8 +190,9 @@ namespace HaloMap
 
         public static void Decompile(Map map, Tag tag, string Location)
         {
-            // Unlike Read, this does not clear the previous choice lists, so the sound chunk lists
-            // of shared choices grow on repeated export.
+            // Like Read, this clears the previous choice lists, so the sound chunk lists of shared
+            // choices do not grow on repeated export.
+            Clear();
             Sounds.Clear();
             if (!map.VerifySettings())
             {

@@ -13,7 +13,8 @@ namespace HaloMap
     {
         /// <summary>
         /// Rewrites Offset in place to its low 30 bits. A stored -1 comes back as 0x3FFFFFFF and is
-        /// reported as SingleplayerShared, so a -1 check after this call never matches.
+        /// reported as SingleplayerShared, so a -1 check after this call never matches; test for
+        /// 0x3FFFFFFF instead.
         /// </summary>
         public static RawLocation RawLocator(ref Int32 Offset)
         {
@@ -230,7 +231,7 @@ namespace HaloMap
 
                 Reader.WriteElementString("Location", Chunk.RawLocation.ToString());
 
-                if (Chunk.LOD1 != -1 && Chunk.RawLocation != RawLocation.Internal)
+                if (Chunk.LOD1 != 0x3FFFFFFF && Chunk.RawLocation != RawLocation.Internal)
                 {
                     BinaryReader mapfile = map.OpenMap(Chunk.RawLocation);
                     mapfile.BaseStream.Position = Chunk.LOD1;
@@ -306,13 +307,13 @@ namespace HaloMap
 
                 Chunk.RawLocation = RawData.RawLocator(ref Chunk.Offset);
 
-                // Offset has already been masked, so Offset != -1 holds for every location here.
+                // Offset has already been masked, so a stored -1 (no data) shows here as 0x3FFFFFFF.
                 if (Chunk.RawLocation == RawLocation.Internal && Chunk.Offset != -1)
                 {
                     map.br.BaseStream.Position = Chunk.Offset;
                     Chunk.Raw = ReadRaw(map.br, Chunk.Size);
                 }
-                else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != -1)
+                else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != 0x3FFFFFFF)
                 {
                     BinaryReader mapfile = map.OpenMap(Chunk.RawLocation);
                     mapfile.BaseStream.Position = Chunk.Offset;
@@ -341,7 +342,7 @@ namespace HaloMap
                     map.br.BaseStream.Position = Chunk.Offset;
                     Chunk.Raw = ReadRaw(map.br, Chunk.Size);
                 }
-                else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != -1)
+                else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != 0x3FFFFFFF)
                 {
                     BinaryReader mapfile = map.OpenMap(Chunk.RawLocation);
                     mapfile.BaseStream.Position = Chunk.Offset;
@@ -399,7 +400,7 @@ namespace HaloMap
                     map.br.BaseStream.Position = Chunk.Offset;
                     Chunk.Raw = ReadRaw(map.br, Chunk.Size);
                 }
-                else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != -1)
+                else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != 0x3FFFFFFF)
                 {
                     BinaryReader mapfile = map.OpenMap(Chunk.RawLocation);
                     mapfile.BaseStream.Position = Chunk.Offset;
@@ -456,7 +457,7 @@ namespace HaloMap
                     map.br.BaseStream.Position = Chunk.Offset;
                     Chunk.Raw = ReadRaw(map.br, Chunk.Size);
                 }
-                else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != -1)
+                else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != 0x3FFFFFFF)
                 {
                     BinaryReader mapfile = map.OpenMap(Chunk.RawLocation);
                     mapfile.BaseStream.Position = Chunk.Offset;
@@ -521,7 +522,7 @@ namespace HaloMap
                 map.br.BaseStream.Position = Chunk.Offset;
                 Chunk.Raw = ReadRaw(map.br, Chunk.Size);
             }
-            else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != -1)
+            else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != 0x3FFFFFFF)
             {
                 BinaryReader mapfile = map.OpenMap(Chunk.RawLocation);
                 mapfile.BaseStream.Position = Chunk.Offset;
@@ -558,7 +559,7 @@ namespace HaloMap
                 map.br.BaseStream.Position = Chunk.Offset;
                 Chunk.Raw = ReadRaw(map.br, Chunk.Size);
             }
-            else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != -1)
+            else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != 0x3FFFFFFF)
             {
                 BinaryReader mapfile = map.OpenMap(Chunk.RawLocation);
                 mapfile.BaseStream.Position = Chunk.Offset;
@@ -611,7 +612,7 @@ namespace HaloMap
                 map.br.BaseStream.Position = Chunk.Offset;
                 Chunk.Raw = ReadRaw(map.br, Chunk.Size);
             }
-            else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != -1)
+            else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != 0x3FFFFFFF)
             {
                 BinaryReader mapfile = map.OpenMap(Chunk.RawLocation);
                 mapfile.BaseStream.Position = Chunk.Offset;
@@ -648,7 +649,7 @@ namespace HaloMap
                 map.br.BaseStream.Position = Chunk.Offset;
                 Chunk.Raw = ReadRaw(map.br, Chunk.Size);
             }
-            else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != -1)
+            else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != 0x3FFFFFFF)
             {
                 BinaryReader mapfile = map.OpenMap(Chunk.RawLocation);
                 mapfile.BaseStream.Position = Chunk.Offset;
@@ -705,7 +706,7 @@ namespace HaloMap
                     map.br.BaseStream.Position = Chunk.Offset;
                     Chunk.Raw = ReadRaw(map.br, Chunk.Size);
                 }
-                else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != -1)
+                else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != 0x3FFFFFFF)
                 {
                     BinaryReader mapfile = map.OpenMap(Chunk.RawLocation);
                     mapfile.BaseStream.Position = Chunk.Offset;
@@ -752,7 +753,7 @@ namespace HaloMap
                     map.br.BaseStream.Position = Chunk.Offset;
                     Chunk.Raw = ReadRaw(map.br, Chunk.Size);
                 }
-                else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != -1)
+                else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != 0x3FFFFFFF)
                 {
                     BinaryReader mapfile = map.OpenMap(Chunk.RawLocation);
                     mapfile.BaseStream.Position = Chunk.Offset;
@@ -814,7 +815,7 @@ namespace HaloMap
                 map.br.BaseStream.Position = Chunk.Offset;
                 Chunk.Raw = ReadRaw(map.br, Chunk.Size);
             }
-            else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != -1)
+            else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != 0x3FFFFFFF)
             {
                 BinaryReader mapfile = map.OpenMap(Chunk.RawLocation);
                 mapfile.BaseStream.Position = Chunk.Offset;
@@ -861,7 +862,7 @@ namespace HaloMap
                     map.br.BaseStream.Position = Chunk.Offset;
                     Chunk.Raw = ReadRaw(map.br, Chunk.Size);
                 }
-                else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != -1)
+                else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != 0x3FFFFFFF)
                 {
                     BinaryReader mapfile = map.OpenMap(Chunk.RawLocation);
                     mapfile.BaseStream.Position = Chunk.Offset;
