@@ -66,67 +66,71 @@ namespace Gravemind
 
             //Prepairs the file system to save extracted tags
             XmlWriter xtw = XmlWriter.Create(Location + ".Rawxml");
-            xtw.WriteStartDocument();
-
-            xtw.WriteStartElement("Raw");
-
-            Permutation = new SoundPermutation();
-            xtw.WriteStartElement("Permutation");
-
-            //Reading from the tags blam meta data
-            map.br.BaseStream.Position = (tag.MetaOffset + 8);
-            int i = map.br.ReadInt16();
-            Permutation = Crazy.Permutations[i];
-
-            // "Index" holds ChoiceIndex, not the permutation index read above.
-            xtw.WriteElementString("Index", Permutation.ChoiceIndex.ToString());
-            xtw.WriteElementString("Unknown1", Permutation.Unknown1.ToString());
-            xtw.WriteElementString("Unknown2", Permutation.Unknown2.ToString());
-            xtw.WriteElementString("Unknown3", Permutation.Unknown3.ToString());
-            xtw.WriteElementString("Unknown4", Permutation.Unknown4.ToString());
-            xtw.WriteElementString("ChunkNumber", Permutation.ChunkNumber.ToString());
-            xtw.WriteElementString("ChunkCount", Permutation.ChunkCount.ToString());
-
-            for (int j = 0; j < Permutation.ChunkCount; j++)
+            try
             {
-                xtw.WriteStartElement("Choice");
-                int temp = Permutation.ChoiceIndex + j;
-                Permutation.Choices.Add(Crazy.Choices[temp]);
+                xtw.WriteStartDocument();
 
-                xtw.WriteElementString("Index1", Crazy.Choices[temp].NameIndex.ToString());
-                xtw.WriteElementString("SoundIndex", Crazy.Choices[temp].SoundIndex.ToString());
-                xtw.WriteElementString("ChunkCount", Crazy.Choices[temp].ChunkCount.ToString());
-                xtw.WriteElementString("Unknown1", Crazy.Choices[temp].Unknown1.ToString());
-                xtw.WriteElementString("Unknown2", Crazy.Choices[temp].Unknown2.ToString());
+                xtw.WriteStartElement("Raw");
 
-                for (int k = 0; k < Crazy.Choices[temp].ChunkCount; k++)
+                Permutation = new SoundPermutation();
+                xtw.WriteStartElement("Permutation");
+
+                //Reading from the tags blam meta data
+                map.br.BaseStream.Position = (tag.MetaOffset + 8);
+                int i = map.br.ReadInt16();
+                Permutation = Crazy.Permutations[i];
+
+                // "Index" holds ChoiceIndex, not the permutation index read above.
+                xtw.WriteElementString("Index", Permutation.ChoiceIndex.ToString());
+                xtw.WriteElementString("Unknown1", Permutation.Unknown1.ToString());
+                xtw.WriteElementString("Unknown2", Permutation.Unknown2.ToString());
+                xtw.WriteElementString("Unknown3", Permutation.Unknown3.ToString());
+                xtw.WriteElementString("Unknown4", Permutation.Unknown4.ToString());
+                xtw.WriteElementString("ChunkNumber", Permutation.ChunkNumber.ToString());
+                xtw.WriteElementString("ChunkCount", Permutation.ChunkCount.ToString());
+
+                for (int j = 0; j < Permutation.ChunkCount; j++)
                 {
-                    xtw.WriteStartElement("Sound");
-                    int temp1 = Crazy.Choices[temp].SoundIndex + k;
-                    Permutation.Choices[j].SoundChunks.Add(Crazy.SoundChunks1[temp1]);
+                    xtw.WriteStartElement("Choice");
+                    int temp = Permutation.ChoiceIndex + j;
+                    Permutation.Choices.Add(Crazy.Choices[temp]);
 
-                    xtw.WriteElementString("Offset", Crazy.SoundChunks1[temp1].Offset.ToString());
-                    xtw.WriteElementString("Size", Crazy.SoundChunks1[temp1].Size.ToString());
-                    // Concatenating with "" writes an empty element when RawLocation is null.
-                    xtw.WriteElementString("Location", Crazy.SoundChunks1[temp1].RawLocation + "");
+                    xtw.WriteElementString("Index1", Crazy.Choices[temp].NameIndex.ToString());
+                    xtw.WriteElementString("SoundIndex", Crazy.Choices[temp].SoundIndex.ToString());
+                    xtw.WriteElementString("ChunkCount", Crazy.Choices[temp].ChunkCount.ToString());
+                    xtw.WriteElementString("Unknown1", Crazy.Choices[temp].Unknown1.ToString());
+                    xtw.WriteElementString("Unknown2", Crazy.Choices[temp].Unknown2.ToString());
 
-                    RawChunk Add = new RawChunk();
-                    Add.Offset = Crazy.SoundChunks1[temp1].Offset;
-                    Add.Size = Crazy.SoundChunks1[temp1].Size;
-                    Add.RawLocation = Crazy.SoundChunks1[temp1].RawLocation;
-                    Add.Raw = Crazy.SoundChunks1[temp1].Raw;
-                    Sounds.Add(Add);
+                    for (int k = 0; k < Crazy.Choices[temp].ChunkCount; k++)
+                    {
+                        xtw.WriteStartElement("Sound");
+                        int temp1 = Crazy.Choices[temp].SoundIndex + k;
+                        Permutation.Choices[j].SoundChunks.Add(Crazy.SoundChunks1[temp1]);
 
-                    xtw.WriteEndElement(); //Sound
+                        xtw.WriteElementString("Offset", Crazy.SoundChunks1[temp1].Offset.ToString());
+                        xtw.WriteElementString("Size", Crazy.SoundChunks1[temp1].Size.ToString());
+                        // Concatenating with "" writes an empty element when RawLocation is null.
+                        xtw.WriteElementString("Location", Crazy.SoundChunks1[temp1].RawLocation + "");
+
+                        RawChunk Add = new RawChunk();
+                        Add.Offset = Crazy.SoundChunks1[temp1].Offset;
+                        Add.Size = Crazy.SoundChunks1[temp1].Size;
+                        Add.RawLocation = Crazy.SoundChunks1[temp1].RawLocation;
+                        Add.Raw = Crazy.SoundChunks1[temp1].Raw;
+                        Sounds.Add(Add);
+
+                        xtw.WriteEndElement(); //Sound
+                    }
+                    xtw.WriteEndElement(); //Choice
                 }
-                xtw.WriteEndElement(); //Choice
-            }
-            xtw.WriteEndElement(); //Permutation
+                xtw.WriteEndElement(); //Permutation
 
-            xtw.WriteEndElement(); //Raw
-            xtw.Close();
+                xtw.WriteEndElement(); //Raw
+            }
+            finally { xtw.Close(); }
 
             //Spits out the sound raw
+            File.Delete(Location + ".Raw");
             for (int j = 0; j < Sounds.Count; j++)
             {
                 // The file is reopened for every chunk and the position is moved to its end, so
