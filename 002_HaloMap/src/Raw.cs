@@ -559,7 +559,7 @@ namespace HaloMap
                 map.br.BaseStream.Position = Chunk.Offset;
                 Chunk.Raw = ReadRaw(map.br, Chunk.Size);
             }
-            else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != 0x3FFFFFFF)
+            else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != -1)
             {
                 BinaryReader mapfile = map.OpenMap(Chunk.RawLocation);
                 mapfile.BaseStream.Position = Chunk.Offset;
@@ -649,7 +649,7 @@ namespace HaloMap
                 map.br.BaseStream.Position = Chunk.Offset;
                 Chunk.Raw = ReadRaw(map.br, Chunk.Size);
             }
-            else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != 0x3FFFFFFF)
+            else if (Chunk.RawLocation != RawLocation.Internal && Chunk.Offset != -1)
             {
                 BinaryReader mapfile = map.OpenMap(Chunk.RawLocation);
                 mapfile.BaseStream.Position = Chunk.Offset;
