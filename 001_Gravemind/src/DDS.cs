@@ -336,14 +336,14 @@ namespace Gravemind
             BinaryWriter bw  = new BinaryWriter(new FileStream(Path,FileMode.Create, FileAccess.Write, FileShare.Write));
             try
             {
-                byte[] data = Bitmap.Decode(map, Chunk);
+            byte[] data = Bitmap.Decode(map, Chunk);
 
-                DDS_Header dds_Header = new DDS_Header();
-                dds_Header.Generate(ref Chunk);
+            DDS_Header dds_Header = new DDS_Header();
+            dds_Header.Generate(ref Chunk);
 
-                dds_Header.WriteStruct(ref bw);
+            dds_Header.WriteStruct(ref bw);
 
-                bw.Write(data);
+            bw.Write(data);
             }
             finally { bw.Close(); }
         }
@@ -359,14 +359,14 @@ namespace Gravemind
             BinaryReader br = new BinaryReader(new FileStream(Path, FileMode.Open, FileAccess.Read, FileShare.Read));
             try
             {
-                DDS_Header dds = new DDS_Header();
-                dds.ReadStruct(ref br);
+            DDS_Header dds = new DDS_Header();
+            dds.ReadStruct(ref br);
 
-                // Skips the 128-byte header (4-byte magic plus 124-byte description) to reach the
-                // pixel data.
-                br.BaseStream.Position = 128;
-                Chunk.SourceData = br.ReadBytes((int)(br.BaseStream.Length - 128));
-                Chunk.SourceData = Bitmap.Encode(map, Chunk);
+            // Skips the 128-byte header (4-byte magic plus 124-byte description) to reach the
+            // pixel data.
+            br.BaseStream.Position = 128;
+            Chunk.SourceData = br.ReadBytes((int)(br.BaseStream.Length - 128));
+            Chunk.SourceData = Bitmap.Encode(map, Chunk);
             }
             finally { br.Close(); }
 

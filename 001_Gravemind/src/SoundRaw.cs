@@ -68,64 +68,64 @@ namespace Gravemind
             XmlWriter xtw = XmlWriter.Create(Location + ".Rawxml");
             try
             {
-                xtw.WriteStartDocument();
+            xtw.WriteStartDocument();
 
-                xtw.WriteStartElement("Raw");
+            xtw.WriteStartElement("Raw");
 
-                Permutation = new SoundPermutation();
-                xtw.WriteStartElement("Permutation");
+            Permutation = new SoundPermutation();
+            xtw.WriteStartElement("Permutation");
 
-                //Reading from the tags blam meta data
-                map.br.BaseStream.Position = (tag.MetaOffset + 8);
-                int i = map.br.ReadInt16();
-                Permutation = Crazy.Permutations[i];
+            //Reading from the tags blam meta data
+            map.br.BaseStream.Position = (tag.MetaOffset + 8);
+            int i = map.br.ReadInt16();
+            Permutation = Crazy.Permutations[i];
 
-                // "Index" holds ChoiceIndex, not the permutation index read above.
-                xtw.WriteElementString("Index", Permutation.ChoiceIndex.ToString());
-                xtw.WriteElementString("Unknown1", Permutation.Unknown1.ToString());
-                xtw.WriteElementString("Unknown2", Permutation.Unknown2.ToString());
-                xtw.WriteElementString("Unknown3", Permutation.Unknown3.ToString());
-                xtw.WriteElementString("Unknown4", Permutation.Unknown4.ToString());
-                xtw.WriteElementString("ChunkNumber", Permutation.ChunkNumber.ToString());
-                xtw.WriteElementString("ChunkCount", Permutation.ChunkCount.ToString());
+            // "Index" holds ChoiceIndex, not the permutation index read above.
+            xtw.WriteElementString("Index", Permutation.ChoiceIndex.ToString());
+            xtw.WriteElementString("Unknown1", Permutation.Unknown1.ToString());
+            xtw.WriteElementString("Unknown2", Permutation.Unknown2.ToString());
+            xtw.WriteElementString("Unknown3", Permutation.Unknown3.ToString());
+            xtw.WriteElementString("Unknown4", Permutation.Unknown4.ToString());
+            xtw.WriteElementString("ChunkNumber", Permutation.ChunkNumber.ToString());
+            xtw.WriteElementString("ChunkCount", Permutation.ChunkCount.ToString());
 
-                for (int j = 0; j < Permutation.ChunkCount; j++)
+            for (int j = 0; j < Permutation.ChunkCount; j++)
+            {
+                xtw.WriteStartElement("Choice");
+                int temp = Permutation.ChoiceIndex + j;
+                Permutation.Choices.Add(Crazy.Choices[temp]);
+
+                xtw.WriteElementString("Index1", Crazy.Choices[temp].NameIndex.ToString());
+                xtw.WriteElementString("SoundIndex", Crazy.Choices[temp].SoundIndex.ToString());
+                xtw.WriteElementString("ChunkCount", Crazy.Choices[temp].ChunkCount.ToString());
+                xtw.WriteElementString("Unknown1", Crazy.Choices[temp].Unknown1.ToString());
+                xtw.WriteElementString("Unknown2", Crazy.Choices[temp].Unknown2.ToString());
+
+                for (int k = 0; k < Crazy.Choices[temp].ChunkCount; k++)
                 {
-                    xtw.WriteStartElement("Choice");
-                    int temp = Permutation.ChoiceIndex + j;
-                    Permutation.Choices.Add(Crazy.Choices[temp]);
+                    xtw.WriteStartElement("Sound");
+                    int temp1 = Crazy.Choices[temp].SoundIndex + k;
+                    Permutation.Choices[j].SoundChunks.Add(Crazy.SoundChunks1[temp1]);
 
-                    xtw.WriteElementString("Index1", Crazy.Choices[temp].NameIndex.ToString());
-                    xtw.WriteElementString("SoundIndex", Crazy.Choices[temp].SoundIndex.ToString());
-                    xtw.WriteElementString("ChunkCount", Crazy.Choices[temp].ChunkCount.ToString());
-                    xtw.WriteElementString("Unknown1", Crazy.Choices[temp].Unknown1.ToString());
-                    xtw.WriteElementString("Unknown2", Crazy.Choices[temp].Unknown2.ToString());
+                    xtw.WriteElementString("Offset", Crazy.SoundChunks1[temp1].Offset.ToString());
+                    xtw.WriteElementString("Size", Crazy.SoundChunks1[temp1].Size.ToString());
+                    // Concatenating with "" writes an empty element when RawLocation is null.
+                    xtw.WriteElementString("Location", Crazy.SoundChunks1[temp1].RawLocation + "");
 
-                    for (int k = 0; k < Crazy.Choices[temp].ChunkCount; k++)
-                    {
-                        xtw.WriteStartElement("Sound");
-                        int temp1 = Crazy.Choices[temp].SoundIndex + k;
-                        Permutation.Choices[j].SoundChunks.Add(Crazy.SoundChunks1[temp1]);
+                    RawChunk Add = new RawChunk();
+                    Add.Offset = Crazy.SoundChunks1[temp1].Offset;
+                    Add.Size = Crazy.SoundChunks1[temp1].Size;
+                    Add.RawLocation = Crazy.SoundChunks1[temp1].RawLocation;
+                    Add.Raw = Crazy.SoundChunks1[temp1].Raw;
+                    Sounds.Add(Add);
 
-                        xtw.WriteElementString("Offset", Crazy.SoundChunks1[temp1].Offset.ToString());
-                        xtw.WriteElementString("Size", Crazy.SoundChunks1[temp1].Size.ToString());
-                        // Concatenating with "" writes an empty element when RawLocation is null.
-                        xtw.WriteElementString("Location", Crazy.SoundChunks1[temp1].RawLocation + "");
-
-                        RawChunk Add = new RawChunk();
-                        Add.Offset = Crazy.SoundChunks1[temp1].Offset;
-                        Add.Size = Crazy.SoundChunks1[temp1].Size;
-                        Add.RawLocation = Crazy.SoundChunks1[temp1].RawLocation;
-                        Add.Raw = Crazy.SoundChunks1[temp1].Raw;
-                        Sounds.Add(Add);
-
-                        xtw.WriteEndElement(); //Sound
-                    }
-                    xtw.WriteEndElement(); //Choice
+                    xtw.WriteEndElement(); //Sound
                 }
-                xtw.WriteEndElement(); //Permutation
+                xtw.WriteEndElement(); //Choice
+            }
+            xtw.WriteEndElement(); //Permutation
 
-                xtw.WriteEndElement(); //Raw
+            xtw.WriteEndElement(); //Raw
             }
             finally { xtw.Close(); }
 

@@ -327,11 +327,11 @@ namespace HaloMap
             BinaryWriter bw = new BinaryWriter(new FileStream(Path + ".dds", FileMode.Create, FileAccess.Write, FileShare.Write));
             try
             {
-                byte[] Buff = Bitmap.Decode(map, Chunk);
-                DDS_Header dds = new DDS_Header();
-                dds.Generate(ref Chunk);
-                dds.WriteStruct(ref bw);
-                bw.Write(Buff);
+            byte[] Buff = Bitmap.Decode(map, Chunk);
+            DDS_Header dds = new DDS_Header();
+            dds.Generate(ref Chunk);
+            dds.WriteStruct(ref bw);
+            bw.Write(Buff);
             }
             finally { bw.Close(); }
         }
@@ -341,20 +341,20 @@ namespace HaloMap
             BinaryReader br = new BinaryReader(new FileStream(Path, FileMode.Open, FileAccess.Read, FileShare.Read));
             try
             {
-                DDS_Header dds = new DDS_Header();
-                dds.ReadStruct(ref br);
-                // The casts to UInt16 truncate dimensions and flags wider than 16 bits.
-                Chunk.Height = (UInt16)dds.dds_SurfaceDesc.height;
-                Chunk.Width = (UInt16)dds.dds_SurfaceDesc.width;
-                Chunk.MipMapCount = (UInt16)dds.dds_SurfaceDesc.MipMapCount;
-                Chunk.Flags = (UInt16)dds.dds_SurfaceDesc.flags;
-                Chunk.Depth = (UInt16)dds.dds_SurfaceDesc.depth;
-                Chunk.BitmapFormat = dds.dds_SurfaceDesc.dds_PixelFormat.Format;
-                // 128 bytes is the 4-byte magic plus the 124-byte descriptor. Everything after that,
-                // mip levels included, is taken as pixel data.
-                br.BaseStream.Position = 128;
-                Chunk.SourceData = br.ReadBytes((int)(br.BaseStream.Length - 128));
-                Chunk.SourceData = Bitmap.Encode(map, Chunk);
+            DDS_Header dds = new DDS_Header();
+            dds.ReadStruct(ref br);
+            // The casts to UInt16 truncate dimensions and flags wider than 16 bits.
+            Chunk.Height = (UInt16)dds.dds_SurfaceDesc.height;
+            Chunk.Width = (UInt16)dds.dds_SurfaceDesc.width;
+            Chunk.MipMapCount = (UInt16)dds.dds_SurfaceDesc.MipMapCount;
+            Chunk.Flags = (UInt16)dds.dds_SurfaceDesc.flags;
+            Chunk.Depth = (UInt16)dds.dds_SurfaceDesc.depth;
+            Chunk.BitmapFormat = dds.dds_SurfaceDesc.dds_PixelFormat.Format;
+            // 128 bytes is the 4-byte magic plus the 124-byte descriptor. Everything after that,
+            // mip levels included, is taken as pixel data.
+            br.BaseStream.Position = 128;
+            Chunk.SourceData = br.ReadBytes((int)(br.BaseStream.Length - 128));
+            Chunk.SourceData = Bitmap.Encode(map, Chunk);
             }
             finally { br.Close(); }
             // When the new data fits, internal data is overwritten in place. The rest of the old
