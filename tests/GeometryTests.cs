@@ -292,7 +292,6 @@ namespace Gravemind.Tests
             }
             finally { form.Close(); }
         }
-    
 
         [Fact]
         public void ViewMatrixAndMovesFollowYawAndPitch()
