@@ -220,16 +220,19 @@ namespace HaloMap
         }
         #endregion
         #region Extraction
+        /// <summary>
+        /// The class as extracted files name it: '*' becomes '!', and '/', '\', '<' and '>' become '_'.
+        /// </summary>
+        public static string FileClass(string Class)
+        {
+            return Class.Replace('*', '!').Replace('/', '_').Replace('\\', '_').Replace('<', '_').Replace('>', '_');
+        }
         public void ExtractMeta(Map map, Tag Tag, string Location)
         {
             Tag selectedTag = map.SelectedTag;
             map.SelectedTag = Tag;
             PluginReader.ReadReferences(map);
-            string altClass = map.SelectedTag.Class.Replace('*', '!');
-            altClass = altClass.Replace('/', '_');
-            altClass = altClass.Replace('\\', '_');
-            altClass = altClass.Replace('<', '_');
-            altClass = altClass.Replace('>', '_');
+            string altClass = FileClass(map.SelectedTag.Class);
             XmlWriter xw = XmlWriter.Create(Location + "." + altClass);
             xw.WriteStartDocument();
             xw.WriteStartElement("Tag");
@@ -415,7 +418,7 @@ namespace HaloMap
                     SaveRaw(map, tag.Tag, Location);
                 }
             }
-            sw.WriteLine(FinalPath + "." + Tag.Class.Replace('*', '!').Replace('/', '_').Replace('\\', '_').Replace('<', '_').Replace('>', '_'));
+            sw.WriteLine(FinalPath + "." + FileClass(Tag.Class));
         }
         public void SaveRaw(Map map, Tag tag, string Location)
         {
@@ -1455,7 +1458,7 @@ namespace HaloMap
                 foreach (TagReference tagref in newTag.Idents)
                 {
                     map.bw.BaseStream.Position = newTag.MetaOffset + tagref.Offset + 4 + ShiftAmount;
-                    int tempInt = XMLlist.IndexOf(("\\" + tagref.Tag.Path).Replace('*', '!').Replace('<', '_').Replace('>', '_') + "." + tagref.Tag.Class.Replace('*', '!').Replace('/', '_').Replace('\\', '_').Replace('<', '_').Replace('>', '_'));
+                    int tempInt = XMLlist.IndexOf(("\\" + tagref.Tag.Path).Replace('*', '!').Replace('<', '_').Replace('>', '_') + "." + FileClass(tagref.Tag.Class));
                     if (!(tempInt == -1))
                     {
                         map.bw.Write(Idents[tempInt]);

@@ -846,7 +846,7 @@ namespace HaloMap
             TagHandler.SaveRaw(this, Tag, Location);
 
             // The class is written as MorphMeta names the file, with the same characters replaced.
-            sw.WriteLine(FullLocation + "." + Tag.Class.Replace('*', '!').Replace('/', '_').Replace('\\', '_').Replace('<', '_').Replace('>', '_'));
+            sw.WriteLine(FullLocation + "." + HaloMap.Tags.FileClass(Tag.Class));
         }
 
         /// <summary>
